@@ -53,14 +53,12 @@ namespace FenveRen
                     }
                     m_contactLookupList.Add(newContact.FileName, newContact);
 
+                    // The old copy is replaced, so a changed contact shows its new data.
                     if (ContainsThreadSafe(newContact))
                     {
                         RemoveThreadSafe(newContact);
                     }
-                    else
-                    {
-                        AddThreadSafe(newContact);
-                    }
+                    AddThreadSafe(newContact);
                 }
             }
             catch (Exception ex)

@@ -5,7 +5,6 @@ using System.Windows.Input;
 using System.Windows.Media.Imaging;
 using System.Threading;
 using System.Web;
-using FenveRen.Classes;
 using FenveRen.Keyboards;
 using System.Speech.Synthesis;
 
@@ -248,7 +247,7 @@ namespace FenveRen
                 // Any speech still running is cancelled first so the new prompt does not overlap
                 // it. Null or empty text skips both calls.
                 Global.SpeakCancelCurrentlySpeaking();
-                Global.Speak(m_textToSpeak);
+                Global.Speak(m_textToSpeak, false);
             }
         }
 

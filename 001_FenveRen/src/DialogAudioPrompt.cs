@@ -1,4 +1,3 @@
-using NAudio.FileFormats.Wav;
 using NAudio.Wave;
 using System;
 using System.Windows.Forms;
@@ -8,7 +7,7 @@ namespace FenveRen
 {
     public partial class DialogAudioPrompt
     {
-        private WaveInStream waveInStream;
+        private WaveIn waveInStream;
         private WaveFileWriter writer;
 
         private readonly Timer m_myTimer;
@@ -74,7 +73,12 @@ namespace FenveRen
                 ProcessRecordingTick();
             }
 
-            m_myTimer.Start();
+            // A tick that closed the window (microphone error, five-minute limit) leaves the
+            // timer stopped.
+            if (IsVisible)
+            {
+                m_myTimer.Start();
+            }
         }
 
         public void ProcessCountdownTick()
@@ -126,7 +130,12 @@ namespace FenveRen
                     // about 13.2 MB of WAV.
                     WaveFormat m_fileFormat = new WaveFormat(22050, 16, 1);
                     writer = new WaveFileWriter(WavFileName, m_fileFormat);
-                    waveInStream = new WaveInStream(0, m_fileFormat, null);
+                    // WaveIn is made here on the UI thread: its data arrives through window
+                    // messages, so DataAvailable runs on this thread and StopRecording hands over
+                    // the last chunks before it returns. The device is the one chosen in Configure.
+                    waveInStream = new WaveIn();
+                    waveInStream.DeviceNumber = SoundRecorder.ConvertDeviceStringToIndex(Global.CurrentProgramSettings.AudioInputDevice);
+                    waveInStream.WaveFormat = m_fileFormat;
 
                     waveInStream.DataAvailable += waveInStream_DataAvailable;
                     waveInStream.StartRecording();

@@ -341,17 +341,7 @@ namespace FenveRen
                         ets.Save();
 
                         // The reply details are recorded only after the voicemail has been saved.
-                        if (emailToReplyTo != null)
-                        {
-                            emailToReplyTo.DateReplied = DateTime.Now; 
-                            emailToReplyTo.Replied = true;
-                            emailToReplyTo.UnRead = false;
-                            if (Global.CurrentUserData != null)
-                            {
-                                Global.CurrentUserData.SetEmailReplyDate(emailToReplyTo.EmailUID, emailToReplyTo.DateReplied);
-                            }
-                            emailToReplyTo.Save();
-                        }
+                        MarkEmailReplied(emailToReplyTo);
 
                         DialogSinglePrompt pHeard = new DialogSinglePrompt(new System.Windows.Media.Imaging.BitmapImage(new Uri("pack://application:,,,/Images/checkmark.png")), "Voicemail message sent!\n\nTo continue touch OK.", "OK");
                         pHeard.ShowDialog();
@@ -439,11 +429,37 @@ namespace FenveRen
             return false;
         }
 
-        public static void SendTheMessage(string name, string email, string body, string subject, bool showConfirmationDialogue)
+        /// <summary>
+        /// Records that the user has answered this email (by voicemail or a typed reply). Does
+        /// nothing for a new message, where there is no email.
+        /// </summary>
+        public static void MarkEmailReplied(Email emailToReplyTo)
+        {
+            if (emailToReplyTo != null)
+            {
+                emailToReplyTo.DateReplied = DateTime.Now; 
+                emailToReplyTo.Replied = true;
+                emailToReplyTo.UnRead = false;
+                if (Global.CurrentUserData != null)
+                {
+                    Global.CurrentUserData.SetEmailReplyDate(emailToReplyTo.EmailUID, emailToReplyTo.DateReplied);
+                }
+                emailToReplyTo.Save();
+            }
+        }
+
+        /// <summary>
+        /// A typed reply passes the email it answers: the message is sent as a response to it and
+        /// that email is marked replied once the message is in the outbox.
+        /// </summary>
+        public static void SendTheMessage(string name, string email, string body, string subject, bool showConfirmationDialogue, Email emailToReplyTo = null)
         {
             // No sound file is attached, unlike the voicemail path.
             EmailToSend ets = new EmailToSend(false, name, email, body, subject, null, Global.CurrentUserData.UserDirectoryPath);
+            if (emailToReplyTo != null)
+                ets.RespondingToEmailUID = emailToReplyTo.EmailUID;
             ets.Save();
+            MarkEmailReplied(emailToReplyTo);
             if (showConfirmationDialogue)
             {
                 DialogSinglePrompt pHeard = new DialogSinglePrompt(new System.Windows.Media.Imaging.BitmapImage(new Uri("pack://application:,,,/Images/checkmark.png")), "Message sent!\n\nTo continue touch OK.", "OK");

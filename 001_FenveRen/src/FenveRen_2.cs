@@ -8,7 +8,7 @@ namespace FenveRen {
     /// <summary>
     /// Bookmarks
     /// </summary>
-    public partial class Bookmarks : System.Windows.Window, System.Windows.Markup.IComponentConnector, System.Windows.Markup.IStyleConnector {
+    public partial class Bookmarks : System.Windows.Window {
         
         
         #region Fields
@@ -445,7 +445,7 @@ namespace FenveRen {
     /// <summary>
     /// This dialog lets the user answer a question with a single line of text.
     /// </summary>
-    public partial class DialogSingleTextInput : System.Windows.Window, System.Windows.Markup.IComponentConnector {
+    public partial class DialogSingleTextInput : System.Windows.Window {
         
         private string m_Answer;
 

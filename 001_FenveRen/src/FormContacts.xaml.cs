@@ -12,8 +12,6 @@ using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using System.IO;
 using System.Text.RegularExpressions;
-using FenveRen.Common;
-using typingbutton;
 
 namespace FenveRen
 {

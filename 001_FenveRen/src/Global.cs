@@ -2159,20 +2159,21 @@ namespace FenveRen
             Log(" ------------- Starting SHUTDOWN Sequence...");
 
             // A second call during shutdown returns at once, so the sequence below runs only once.
-            if (Global.CurrentProgramState == Global.ProgramState.ShuttingDown)
+            if (Global.CurrentProgramState == ProgramState.ShuttingDown)
             {
                 Log("Shutdown command given but we're already in shut down state!", true);
                 return;
             }
 
-            Global.CurrentProgramState = Global.ProgramState.ShuttingDown;
+            // This runs while the mail and POST threads are still alive. AbortActiveThreads comes
+            // after it. It must run before the state below replaces ComposingEmail, which it checks.
+            SendAnyEmailMessagesInProgressBeforeExit();
+
+            Global.CurrentProgramState = ProgramState.ShuttingDown;
 
             // The update time is changed before the settings Save below so that the new value is
             // written to disk.
             ChangeLastUpdateTimeIfNeeded();
-            // This runs while the mail and POST threads are still alive. AbortActiveThreads comes
-            // after it.
-            SendAnyEmailMessagesInProgressBeforeExit();
             Global.CurrentProgramSettings.Save();
             AbortActiveThreads();
 
@@ -2375,7 +2376,7 @@ namespace FenveRen
          // if the user doesn't return within X amount of seconds we log them out (without deleting queue) send whatever is in
          // the UI at the time.
 
-            if (CurrentProgramState == Global.ProgramState.ComposingEmail)
+            if (CurrentProgramState == ProgramState.ComposingEmail)
             {
                 // Both forms are handled if both are open.
                 if (EmailComposeForm != null)

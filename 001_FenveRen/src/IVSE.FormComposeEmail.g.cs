@@ -33,25 +33,14 @@ namespace FenveRen {
     /// <summary>
     /// FormComposeEmail
     /// </summary>
-    public class FormComposeEmail : System.Windows.Window, System.Windows.Markup.IComponentConnector {
+    public partial class FormComposeEmail : System.Windows.Window {
         private Contact m_contactToSendTo;
         private int m_currentPage;
         private int m_numberOfPages;
         private bool m_showedPreviousPageToolTip;
         private bool m_showedNextPageToolTip;
-        internal System.Windows.Controls.Grid mainGrid;
-        internal FenveRen.ImageAndSingleTextButton buttonMainMenu;
-        internal System.Windows.Controls.TextBox textblockToolTip;
-        internal System.Windows.Controls.Grid gridScalable;
-        internal System.Windows.Controls.RichTextBox lblPrompt;
-        internal FenveRen.EnabledFlowDocument promptDocument;
-        internal System.Windows.Controls.TextBox textboxPageNumberString;
-        internal FenveRen.ImageOnLeftAndSingleTextButton buttonPreviousPage;
-        internal FenveRen.ImageOnRightAndSingleTextButton buttonNextPage;
-        internal System.Windows.Controls.TextBox textBoxMessageBody;
-        internal FenveRen.ImageOnLeftAndSingleTextButton buttonSendMail;
-        internal FenveRen.ImageOnLeftAndSingleTextButton buttonDontSendMail;
-        private bool _contentLoaded;
+        // Set by FormReplyEmail: the email this message answers. Null for a new message.
+        protected Email m_emailToReplyTo;
         
         public FormComposeEmail(Contact c) {
             this.InitializeComponent();
@@ -236,7 +225,7 @@ namespace FenveRen {
                         " \n", m_contactToSendTo.Email, Global.CurrentUserData.FirstName, Global.CurrentUserData.LastName, Global.CurrentUserData.FullName, Global.CurrentUserData.EmailAddress, Global.CurrentUserData.PublicPassword, Global.CurrentUserData.GetPrivatePassword(), Global.CurrentUserData.UserID));
             this.mainGrid.Visibility = System.Windows.Visibility.Collapsed;
             if (Emails.UserSaysSendTheMessage(message, n)) {
-                Emails.SendTheMessage(n, address, message, Email.getSubjectFromMessageBody(message), true);
+                Emails.SendTheMessage(n, address, message, Email.getSubjectFromMessageBody(message), true, m_emailToReplyTo);
                 this.Close();
             }
             this.mainGrid.Visibility = System.Windows.Visibility.Visible;
@@ -253,7 +242,7 @@ namespace FenveRen {
                         "e photos and websites with FLAG_FIRSTNAME at:\nFLAG_WEB_INTRO_TO_FENVEREN_CUSTOM" +
                         "IZATION?u=FLAG_USERID&s=FLAG_SENDER_EMAILADDRESS&c=FLAG_CODE&st=FLAG_SOFTWARE_TYPE" +
                         " \n", m_contactToSendTo.Email, Global.CurrentUserData.FirstName, Global.CurrentUserData.LastName, Global.CurrentUserData.FullName, Global.CurrentUserData.EmailAddress, Global.CurrentUserData.PublicPassword, Global.CurrentUserData.GetPrivatePassword(), Global.CurrentUserData.UserID));
-            Emails.SendTheMessage(n, address, message, Email.getSubjectFromMessageBody(message), false);
+            Emails.SendTheMessage(n, address, message, Email.getSubjectFromMessageBody(message), false, m_emailToReplyTo);
             this.Close();
             Global.EmailsForm.Activate();
         }
@@ -264,85 +253,6 @@ namespace FenveRen {
                 return;
             }
             this.Close();
-        }
-        
-        /// <summary>
-        /// InitializeComponent
-        /// </summary>
-        [System.Diagnostics.DebuggerNonUserCodeAttribute()]
-        public void InitializeComponent() {
-            if (_contentLoaded) {
-                return;
-            }
-            _contentLoaded = true;
-            System.Uri resourceLocater = new System.Uri("/FenveRen;component/email/formcomposeemail.xaml", System.UriKind.Relative);
-            
-        #line 1 "..\..\..\..\email\FormComposeEmail.xaml"
-            System.Windows.Application.LoadComponent(this, resourceLocater);
-            
-        #line default
-        #line hidden
-        }
-        
-        [System.Diagnostics.DebuggerNonUserCodeAttribute()]
-        [System.CodeDom.Compiler.GeneratedCodeAttribute("PresentationBuildTasks", "4.0.0.0")]
-        internal System.Delegate _CreateDelegate(System.Type delegateType, string handler) {
-            return System.Delegate.CreateDelegate(delegateType, this, handler);
-        }
-        
-        [System.Diagnostics.DebuggerNonUserCodeAttribute()]
-        [System.CodeDom.Compiler.GeneratedCodeAttribute("PresentationBuildTasks", "4.0.0.0")]
-        [System.ComponentModel.EditorBrowsableAttribute(System.ComponentModel.EditorBrowsableState.Never)]
-        [System.Diagnostics.CodeAnalysis.SuppressMessageAttribute("Microsoft.Design", "CA1033:InterfaceMethodsShouldBeCallableByChildTypes")]
-        [System.Diagnostics.CodeAnalysis.SuppressMessageAttribute("Microsoft.Maintainability", "CA1502:AvoidExcessiveComplexity", Justification="Generated code.")]
-        [System.Diagnostics.CodeAnalysis.SuppressMessageAttribute("Microsoft.Performance", "CA1800:DoNotCastUnnecessarily", Justification="Generated code.")]
-        void System.Windows.Markup.IComponentConnector.Connect(int connectionId, object target) {
-            switch (connectionId)
-            {
-            case 1:
-            this.mainGrid = ((System.Windows.Controls.Grid)(target));
-            return;
-            case 2:
-            this.buttonMainMenu = ((FenveRen.ImageAndSingleTextButton)(target));
-            return;
-            case 3:
-            this.textblockToolTip = ((System.Windows.Controls.TextBox)(target));
-            return;
-            case 4:
-            this.gridScalable = ((System.Windows.Controls.Grid)(target));
-            return;
-            case 5:
-            this.lblPrompt = ((System.Windows.Controls.RichTextBox)(target));
-            return;
-            case 6:
-            this.promptDocument = ((FenveRen.EnabledFlowDocument)(target));
-            return;
-            case 7:
-            this.textboxPageNumberString = ((System.Windows.Controls.TextBox)(target));
-            return;
-            case 8:
-            this.buttonPreviousPage = ((FenveRen.ImageOnLeftAndSingleTextButton)(target));
-            return;
-            case 9:
-            this.buttonNextPage = ((FenveRen.ImageOnRightAndSingleTextButton)(target));
-            return;
-            case 10:
-            this.textBoxMessageBody = ((System.Windows.Controls.TextBox)(target));
-            
-            #line 104 "..\..\..\..\email\FormComposeEmail.xaml"
-            this.textBoxMessageBody.LostKeyboardFocus += new System.Windows.Input.KeyboardFocusChangedEventHandler(this.textboxLostFocus);
-            
-            #line default
-            #line hidden
-            return;
-            case 11:
-            this.buttonSendMail = ((FenveRen.ImageOnLeftAndSingleTextButton)(target));
-            return;
-            case 12:
-            this.buttonDontSendMail = ((FenveRen.ImageOnLeftAndSingleTextButton)(target));
-            return;
-            }
-            this._contentLoaded = true;
         }
     }
 }

@@ -118,7 +118,7 @@ namespace FenveRen
             else
             {
                 // Reloads the settings already loaded by isNewConfiguration. If loading fails the
-                // run ends with m_returnValue still INSTALL_OK.
+                // run ends as an invalid licence, so the licence check is not skipped.
                 if (Global.LoadProgramSettings())
                 {
                     this.Current = (int)(this.Total * 0.2); //200/1000
@@ -159,6 +159,8 @@ namespace FenveRen
                 }
                 else
                 {
+                    m_returnValue = InstallReturnValues.INVALID_LICENSE_ACCOUNT_ON_INSTALL;
+                    m_errorString = "Could not validate your account information!\nPlease check your internet connection.";
                     return;
                 }
             }
@@ -298,6 +300,13 @@ namespace FenveRen
         /// </summary>
         private void worker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
+            // An exception part way through fails the run, so it cannot pass the licence check.
+            if (e.Error != null)
+            {
+                Global.Log("Install - InitializeAndLoadProgramSettings - Error = " + e.Error.Message, true);
+                m_returnValue = InstallReturnValues.INVALID_LICENSE_ACCOUNT_ON_INSTALL;
+                m_errorString = e.Error.Message;
+            }
             OnComplete(EventArgs.Empty);
         }
 
@@ -502,7 +511,7 @@ namespace FenveRen
                 m_returnValue = InstallReturnValues.INVALID_LICENSE_ACCOUNT_DISABLED;
                 return false;
             }
-            else if (result == GetUserPosts.UserLicenseResult.INVALID_LICENSE_PARAMTERS)
+            else if (result == GetUserPosts.UserLicenseResult.INVALID_LICENSE_PARAMETERS)
             {
                 m_returnValue = InstallReturnValues.INVALID_LICENSE_ACCOUNT_LOGIN;
                 return false;

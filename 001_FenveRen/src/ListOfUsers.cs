@@ -45,7 +45,11 @@ namespace FenveRen
                UserID.Add(secondResult[7].Trim());
                // A non-numeric counter throws and stops the whole parse.
                UserContactsAddedCounters.Add(Convert.ToUInt32(secondResult[8]));
-               UserPasswordType.Add(secondResult[9]);
+               // The tenth field is optional like the eleventh; without it the type is empty.
+               if (secondResult.Length >= 10)
+                  UserPasswordType.Add(secondResult[9]);
+               else
+                  UserPasswordType.Add("");
 
                if (secondResult.Length >= 11)
                {

@@ -1685,4 +1685,15 @@ namespace FenveRen
     };
 
     }
+
+    /// <summary>
+    /// What the program is doing now (Global.CurrentProgramState).
+    /// </summary>
+    public enum ProgramState
+    {
+        UserLoggedIn,
+        ComposingEmail,
+        ShuttingDown
+    };
+
 }

@@ -148,6 +148,8 @@ namespace FenveRen
                fs = new FileStream(tmpFilename, FileMode.Create, FileAccess.Write, FileShare.Read);
                tw = new StreamWriter(fs);
                serializer.Serialize(tw, this);
+               // Closed before the copy, so the copy sees all the text and can open the file.
+               tw.Close();
 
                File.Copy(tmpFilename, filePath, true);
                resave = false;

@@ -830,7 +830,7 @@ namespace FenveRenConfigure
                 // Set default shutdown type based on license type
                 if (Global.CurrentProgramSettings.SoftwareTypeUsed == "institution")
                 {
-                    Global.CurrentProgramSettings.ShutDownMode = ProgramSettings.ShutDownOptions.LockProfile;
+                    Global.CurrentProgramSettings.ShutDownMode = ProgramSettings.ShutDownOptions.GoToLoginScreen;
                 }
                 else
                 {
@@ -891,16 +891,16 @@ namespace FenveRenConfigure
                 return ProgramSettings.ShutDownOptions.ExitToWindows;
 
             if (radioButtonHibernate.IsChecked.Value)
-                return ProgramSettings.ShutDownOptions.Hibernate;
+                return ProgramSettings.ShutDownOptions.HibernateComputer;
 
             if (radioButtonLogin.IsChecked.Value)
-                return ProgramSettings.ShutDownOptions.LockProfile;
+                return ProgramSettings.ShutDownOptions.GoToLoginScreen;
 
             if (radioButtonStandBy.IsChecked.Value)
-                return ProgramSettings.ShutDownOptions.Standby;
+                return ProgramSettings.ShutDownOptions.StandbyComputer;
 
             // This default applies when radioButtonTurnOff or none of the buttons is checked.
-            return ProgramSettings.ShutDownOptions.TurnMachineOff;
+            return ProgramSettings.ShutDownOptions.ShutDownComputer;
         }
 
         private void SetShutdownTypeRadioButtons(ProgramSettings.ShutDownOptions O)
@@ -912,19 +912,19 @@ namespace FenveRenConfigure
                     radioButtonExitToWindows.IsChecked = true;
                     break;
 
-                case ProgramSettings.ShutDownOptions.Hibernate:
+                case ProgramSettings.ShutDownOptions.HibernateComputer:
                     radioButtonHibernate.IsChecked = true;
                     break;
 
-                case ProgramSettings.ShutDownOptions.LockProfile:
+                case ProgramSettings.ShutDownOptions.GoToLoginScreen:
                     radioButtonLogin.IsChecked = true;
                     break;
 
-                case ProgramSettings.ShutDownOptions.Standby:
+                case ProgramSettings.ShutDownOptions.StandbyComputer:
                     radioButtonStandBy.IsChecked = true;
                     break;
 
-                case ProgramSettings.ShutDownOptions.TurnMachineOff:
+                case ProgramSettings.ShutDownOptions.ShutDownComputer:
                     radioButtonTurnOff.IsChecked = true;
                     break;
             }
@@ -1283,10 +1283,12 @@ namespace FenveRenConfigure
 
                 int deviceNumber = SoundRecorder.ConvertDeviceStringToIndex(comboBoxAudioDevices.Text);
 
-                waveInStream = new NAudio.Wave.WaveInStream(deviceNumber, format, (System.Windows.Forms.Control)null);
+                waveInStream = new NAudio.Wave.WaveIn();
+                waveInStream.DeviceNumber = deviceNumber;
+                waveInStream.WaveFormat = format;
                 
                 waveInStream.DataAvailable += waveInStream_DataAvailable;
-                waveInStream.RecordingStopped += new EventHandler(waveInStream_RecordingStopped);
+                waveInStream.RecordingStopped += new EventHandler<NAudio.Wave.StoppedEventArgs>(waveInStream_RecordingStopped);
                 // Streams are kept in this list so they stay reachable while recording callbacks
                 // are pending. Nothing here removes entries.
                 m_listOfStreamRefsSoTheyAreNotGC.Add(waveInStream);
@@ -1331,9 +1333,9 @@ namespace FenveRenConfigure
             }
 
         }
-        NAudio.Wave.WaveInStream waveInStream; 
+        NAudio.Wave.WaveIn waveInStream; 
         NAudio.Wave.WaveFileWriter writer;
-        private List<WaveInStream> m_listOfStreamRefsSoTheyAreNotGC = new List<WaveInStream>();
+        private List<WaveIn> m_listOfStreamRefsSoTheyAreNotGC = new List<WaveIn>();
 
         /// <summary>
         /// Data arriving after RecordingStopped has cleared writer is dropped.
@@ -1409,7 +1411,7 @@ namespace FenveRenConfigure
         }
         
 
-        void waveInStream_RecordingStopped(object sender, EventArgs e)
+        void waveInStream_RecordingStopped(object sender, NAudio.Wave.StoppedEventArgs e)
         {
             if (writer != null)
             {
@@ -1433,6 +1435,9 @@ namespace FenveRenConfigure
             if (waveInStream != null)
             {
                 waveInStream.StopRecording();
+                // WaveIn posts RecordingStopped to the dispatcher, so it comes after the caller has
+                // already started the MP3 conversion; the WAV is completed here instead.
+                waveInStream_RecordingStopped(waveInStream, null);
             }
         }
 

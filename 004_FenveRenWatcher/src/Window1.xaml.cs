@@ -220,9 +220,9 @@ namespace FenveRenWatcher {
                 Log("Continuing sleep for " + minutesLeft + " more minutes.");
                 // ReadSleepTime returns whole minutes, and this multiplies them by 60 s and then
                 // by 1000 ms. Example: 90 minutes left gives 90 * 60 * 1000 = 5,400,000 ms. A
-                // result of 0 minutes gives an interval of 0, and Windows Forms rejects an
-                // interval below 1.
-                m_timerUserToldWatcherToSleep.Interval = minutesLeft * TIMER_ASK_USER_BEFORE_STARTING_PROGRAM_AGAIN_SEC * 1000;
+                // result of 0 minutes or less (under a minute was left, or the file could not be
+                // read) sleeps 1 minute, because Windows Forms rejects an interval below 1.
+                m_timerUserToldWatcherToSleep.Interval = Math.Max(1, minutesLeft) * TIMER_ASK_USER_BEFORE_STARTING_PROGRAM_AGAIN_SEC * 1000;
                 m_timerUserToldWatcherToSleep.Start();
             }
 
@@ -382,7 +382,7 @@ namespace FenveRenWatcher {
             Log("Trying to send report email....");
             string currentLogFilename = "";
             try {
-                currentLogFilename = FenveRen.Global.GetCurrentLogfile(LOG_DIR + LOG_FILENAME, ".txt");
+                currentLogFilename = FenveRen.Global.GetCurrentLogfile(LOG_FILENAME, ".txt");
             }
             catch (Exception e) {
                 Log("Could retrieve watcher log filename for sending in an email: " + e.Message);
