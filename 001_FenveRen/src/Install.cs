@@ -160,7 +160,7 @@ namespace FenveRen
                 else
                 {
                     m_returnValue = InstallReturnValues.INVALID_LICENSE_ACCOUNT_ON_INSTALL;
-                    m_errorString = "Could not validate your account information!\nPlease check your internet connection.";
+                    m_errorString = "Could not load the program settings!\nPlease run FenveRenConfigure.";
                     return;
                 }
             }
