@@ -625,7 +625,7 @@ namespace FenveRenConfigure
             // Large Cursor Mouse
             SetMouseCursors(Global.CurrentProgramSettings.UseLargeMouseCursor);
 
-            // If no radio button is checked, GetShutdownType falls back to TurnMachineOff.
+            // If no radio button is checked, GetShutdownType falls back to ShutDownComputer.
             Global.CurrentProgramSettings.ShutDownMode = GetShutdownType();
 
    

@@ -226,6 +226,11 @@ namespace FenveRenWatcher {
                 m_timerUserToldWatcherToSleep.Start();
             }
 
+            // A disabled watcher keeps every timer off, or the first check that finds FenveRen
+            // running would set it back to FenveRenRunningFine.
+            else if (m_stateCurrent == WatcherState.WatcherDisabled) {
+                StopAllTimers();
+            }
             else {
                 Log("Waiting and watching...");
             }
