@@ -9,8 +9,8 @@ namespace FenveRen
     /// <summary>
     /// Interaction logic for App.xaml. Startup makes the program folders, the server branch and
     /// version, the screen size and the debug form, then runs Install's licence and user setup on
-    /// its background worker. When that completes, the user logs in, the main menu is shown and
-    /// the worker threads are let go.
+    /// its background worker. When that completes, the worker threads are let go, the user logs
+    /// in and the main menu is shown.
     /// </summary>
     public partial class App : Application
     {
@@ -75,6 +75,13 @@ namespace FenveRen
                 return;
             }
 
+            // The worker threads started by Install wait for these. They also serve the users
+            // that are not logged in, so they go on while the login screens wait.
+            Global.threadEmailWaitEvent.Set();
+            Global.threadAdminEmailWaitEvent.Set();
+            Global.threadPOSTWaitEvent.Set();
+            Global.threadPOSTLowPriorityWaitEvent.Set();
+
             m_idleTimer = new System.Windows.Forms.Timer();
             m_idleTimer.Interval = 5000;
             m_idleTimer.Tick += new EventHandler(m_idleTimer_Tick);
@@ -95,13 +102,6 @@ namespace FenveRen
             Global.CurrentProgramState = ProgramState.UserLoggedIn;
             Global.MainmenuForm = new FormMainMenu();
             Global.MainmenuForm.Show();
-
-            // The worker threads started by Install wait for these until the start is done and
-            // a user is logged in.
-            Global.threadEmailWaitEvent.Set();
-            Global.threadAdminEmailWaitEvent.Set();
-            Global.threadPOSTWaitEvent.Set();
-            Global.threadPOSTLowPriorityWaitEvent.Set();
         }
 
         /// <summary>

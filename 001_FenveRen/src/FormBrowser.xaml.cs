@@ -993,13 +993,14 @@ namespace FenveRen
 
             this.Close();
 
-            // Only windows opened from the homepage or bookmarks hand focus back to the browser
-            // form. Email and games origins get nothing activated here.
+            // Only windows opened from the homepage or bookmarks show the browser form again,
+            // which hid itself, and hand it focus. Email and games origins get nothing here.
             if (m_currentBrowserState == BrowserState.FROM_HOMEPAGE_BOOKMARK
                      || m_currentBrowserState == BrowserState.FROM_HOMEPAGE_SEARCH_TERM
                      || m_currentBrowserState == BrowserState.FROM_HOMEPAGE_SEARCH_URL
                      || m_currentBrowserState == BrowserState.FROM_BOOKMARKS_BOOKMARK)
             {
+                Global.BrowserForm.Show();
                 Global.BrowserForm.Activate();
             }
         }

@@ -44,8 +44,10 @@ namespace FenveRen
 
         private void promptDocument_MouseDown(object sender, MouseButtonEventArgs e)
         {
-            // The flag is set before Close so UseGuestAccount already holds it once the window has
-            // closed.
+            // Marked handled so the MouseDown does not bubble on to myParagraph, whose handler
+            // would close the closed window again. The flag is set before Close so
+            // UseGuestAccount already holds it once the window has closed.
+            e.Handled = true;
             m_useGuestAccount = true;
             this.Close();
         }

@@ -795,8 +795,8 @@ namespace FenveRen
         Version = Global.Version;
         MultiUserPasswordType = multiUserPasswordType;
         LicenseSerialNumber = m_serialNumber;
-        // Load, the admin email id lists and their setters all dereference this object, so they
-        // throw NullReferenceException until this or ConfirmInitialize has created it.
+        // The admin email id lists and their setters dereference this object, so they throw
+        // NullReferenceException until this or ConfirmInitialize has created it.
         m_adminMailState = new ProgramMailState();
         m_adminMailState.Initialize();
         // MinValue marks that no licence tracking update has been made yet.
@@ -871,12 +871,12 @@ namespace FenveRen
       }
         
       /// <summary>
-      /// Loads only the admin mail state. m_adminMailState must already exist, through Initialize
-      /// or ConfirmInitialize.
+      /// Loads only the admin mail state. Until Initialize or ConfirmInitialize has created it
+      /// there is none, and nothing is loaded, as Save skips it too.
       /// </summary>
       public void Load() 
       {
-        m_adminMailState.Load();
+        if (m_adminMailState != null){ m_adminMailState.Load(); }
       }
 
       /// <summary>

@@ -91,7 +91,7 @@ namespace FenveRen
             }
             catch (Exception e)
             {
-                Console.WriteLine("SoundRecorder: Could not read the length of " + wavFile + ". Exception = " + e.Message);
+                Global.Log("SoundRecorder: Could not read the length of " + wavFile + ". Exception = " + e.Message, true);
             }
 
             return Math.Max(durationMS, 1);

@@ -13,7 +13,7 @@ namespace FenveRen
     /// </summary>
     public class ThreadSendPOSTs
     {
-        private Thread T;
+        private Thread m_thread;
         private string m_queueDirectory;
         private int m_intervalMs;
         private string m_threadID;
@@ -29,9 +29,9 @@ namespace FenveRen
             m_threadID = threadID;
             m_waitEvent = waitEvent;
 
-            T = new Thread(new ThreadStart(DoWork));
-            T.Priority = ThreadPriority.BelowNormal;
-            T.Start();
+            m_thread = new Thread(new ThreadStart(DoWork));
+            m_thread.Priority = ThreadPriority.BelowNormal;
+            m_thread.Start();
         }
 
         /// <summary>
@@ -51,16 +51,16 @@ namespace FenveRen
 
         public bool IsDone()
         {
-            return m_bIsDone || T == null || !T.IsAlive;
+            return m_bIsDone || m_thread == null || !m_thread.IsAlive;
         }
 
         public void Abort()
         {
-            if (T != null && T.IsAlive)
+            if (m_thread != null && m_thread.IsAlive)
             {
                 try
                 {
-                    T.Abort();
+                    m_thread.Abort();
                 }
                 catch (Exception)
                 {

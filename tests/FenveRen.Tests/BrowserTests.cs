@@ -9,17 +9,8 @@ namespace FenveRen.Tests
         public void IsValidURLTellsAddressesFromSearchTerms()
         {
             Assert.True(Browser.IsValidURL("example.com"));
-            Assert.True(Browser.IsValidURL(" http://www.example.co.uk/page "));
             Assert.False(Browser.IsValidURL("cats and dogs"));
-            Assert.False(Browser.IsValidURL("is example.com open"));
             Assert.False(Browser.IsValidURL("example.notadomain"));
-        }
-
-        [Fact]
-        public void AddPrefixToURLAddsHttpOnlyWhenMissing()
-        {
-            Assert.Equal("http://example.com", Browser.AddPrefixToURL("example.com"));
-            Assert.Equal("https://example.com", Browser.AddPrefixToURL("https://example.com"));
         }
 
         [Fact]

@@ -32,5 +32,13 @@ namespace FenveRen.Tests
             Assert.Equal(1u, settings.NumDaysWithInvalidLicense);
             Assert.True(settings.LastInvalidDate <= DateTime.Now);
         }
+
+        // With no settings file, FenveRen's start makes the settings from scratch on Instance,
+        // which has no admin mail state yet, and loads them before Install's licence check.
+        [Fact]
+        public void SettingsMadeFromScratchLoadWithoutAdminMailState()
+        {
+            ProgramSettings.Instance.Load();
+        }
     }
 }
