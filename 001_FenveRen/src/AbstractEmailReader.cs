@@ -254,10 +254,9 @@ namespace FenveRen
                 {
                     foreach (string s in ProgramSettings.SOUND_EXTENSIONS)
                     {
-                        // Unlike the detection loop above, this extension test uses the name as
-                        // stored, without lowercasing. vmCount numbers the buttons in the order
-                        // the attachments are met.
-                        if (f.Contains(s))
+                        // Like the detection loop above, the extension test is on the lowercased
+                        // name. vmCount numbers the buttons in the order the attachments are met.
+                        if (f.ToLower().Contains(s))
                         {
                             if (File.Exists(Global.CurrentUserPath + "Emails\\Voicemail\\" + f))
                             {
@@ -339,10 +338,10 @@ namespace FenveRen
                                     //Only two thumbnails are shown, the rest are counted
                                     if (imageCount > 1)
                                     {
-                                        // This counts every attachment left after the thumbnails,
-                                        // not only images. Example: five attachments with two
-                                        // thumbnails shown gives "+ 3 more!".
-                                        int remainingAttachments = e.AttachmentFileNames.Count - imageCount;
+                                        // This counts the photos left after the thumbnails, found
+                                        // as in the detection loop above. Example: five photos with
+                                        // two thumbnails shown gives "+ 3 more!".
+                                        int remainingAttachments = e.AttachmentFileNames.Count(a => ProgramSettings.IMAGE_EXTENSIONS.Any(x => a.ToLower().Contains(x)) && Photos.GetPictureOriginalPath(a) != "") - imageCount;
                                         if (remainingAttachments > 0)
                                         {
                                             TextBlock tb1 = new TextBlock();
@@ -408,10 +407,10 @@ namespace FenveRen
 
                 TextButton tb = new TextButton();
                 string name = Browser.GetDomainNameOnly(s);
-                // The loop stops at the first link that has no domain name or points at a FenveRen
-                // address, so later links in the body get no button even if they are valid.
+                // A link that has no domain name or points at a FenveRen address is skipped, and
+                // later links in the body still get a button.
                 if ((name == null) || Emails.URLContainsFenveRenEmailSuffix(s))
-                    break;
+                    continue;
                 else
                 {
                     foundValidURLs = true;

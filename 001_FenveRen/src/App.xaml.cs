@@ -49,7 +49,14 @@ namespace FenveRen
             // Made now but shown only on Ctrl + tilde; several screens call Show on it directly.
             Global.DebugForm = new FormDebug();
 
-            Global.LoadProgramSettings();
+            if (!Global.LoadProgramSettings() && Global.CurrentProgramSettings == null)
+            {
+                // An unreadable settings file leaves no settings, and Install needs the licence in them.
+                DialogSinglePrompt prompt = new DialogSinglePrompt(new BitmapImage(new Uri("pack://application:,,,/Images/alert.png")), "Could not load the program settings!\nPlease run FenveRenConfigure.", "OK");
+                prompt.ShowDialog();
+                Shutdown();
+                return;
+            }
             m_install = new Install(Global.CurrentProgramSettings.LicenseSerialNumber, Global.CurrentProgramSettings.GetLicensePassword());
             m_install.Complete += new EventHandler(install_Complete);
             m_install.Start();

@@ -127,16 +127,18 @@ namespace FenveRen
 
             bool bSuccess = false;
             int iAttempts = 0;
-            // The loop ends only after a successful read. A first sharing-violation failure, or
-            // any failure whose message contains "error", retries at once without logging or
-            // waiting. Every other failure logs and waits one second before the next attempt.
+            // The loop ends after a successful read, or rethrows the error at the fifth failed
+            // attempt. A first sharing-violation failure, or any failure whose message contains
+            // "error", retries at once without logging or waiting. Every other failure logs and
+            // waits one second before the next attempt.
             while (!bSuccess)
             {
+                Stream sr = null;
                 try
                 {
                     // Opening with FileShare.Read fails while another handle has the file open for
                     // writing, for example during Save. The retry loop waits that out.
-                    Stream sr = new FileStream(filename, System.IO.FileMode.Open, System.IO.FileAccess.Read, FileShare.Read);
+                    sr = new FileStream(filename, System.IO.FileMode.Open, System.IO.FileAccess.Read, FileShare.Read);
                     XmlSerializer s = new XmlSerializer(typeof(Contact));
 
                     Contact contact = (Contact)s.Deserialize(sr);
@@ -164,6 +166,11 @@ namespace FenveRen
                 catch (Exception ex)
                 {
                     iAttempts++;
+                    if (iAttempts == 5)
+                    {
+                        Global.Log("Contact - Could not create contact from: " + filename + ". Giving up. Error = " + ex.Message, true);
+                        throw;
+                    }
                     bool bKillWhileLoop = false;
 
                     if (ex.Message.Contains("it is being used by another process"))
@@ -185,6 +192,13 @@ namespace FenveRen
                         System.Threading.Thread.Sleep(1000);
                     }
 
+                }
+                finally
+                {
+                    if (sr != null)
+                    {
+                        sr.Close();
+                    }
                 }
             }
         }
@@ -468,6 +482,8 @@ namespace FenveRen
 
                     Bitmap newContactThumbnail = Contacts.ScaleImageToResolutionIndependentContactThumbnail(tempImage); //scale appropriately
                     newContactThumbnail.Save(@tempFileName, format);
+                    newContactThumbnail.Dispose();
+                    tempImage.Dispose();
 
                     image = tempFileName;
                 }
@@ -698,6 +714,7 @@ namespace FenveRen
                                                 // deletion at next startup instead of being deleted
                                                 // now.
                                                 FenveRen.Email.SaveFileIntoPhotos(curFile, img, format, curUserData.UserDirectoryPath);
+                                                img.Dispose();
                                                 
                                                 //get rid of the temp files
                                                 Global.CurrentProgramSettings.FilesToDeleteOnStartupQueue.Add(fullPathOfAttachment);
@@ -823,7 +840,7 @@ namespace FenveRen
             }
             else if (file.Contains(".gif"))
             {
-                format = ImageFormat.Jpeg;
+                format = ImageFormat.Gif;
             }
             else if (file.Contains(".jpeg"))
             {

@@ -25,11 +25,11 @@ namespace FenveRen
             m_contactWatcher.Deleted += new FileSystemEventHandler(OnContactDeleted);
             m_contactWatcher.Changed += new FileSystemEventHandler(OnContactChanged);
             ReloadList();
-            m_contactWatcher.EnableRaisingEvents = true;
             // The lookup list is static, so every construction replaces it for all callers of
             // getContact. ReloadList adds only to the collection, so entries reach this list only
             // through change events.
             m_contactLookupList = new Dictionary<string, Contact>();
+            m_contactWatcher.EnableRaisingEvents = true;
         }
 
         private void OnContactChanged(object sender, FileSystemEventArgs e)
@@ -200,6 +200,8 @@ namespace FenveRen
             double xPos = (GetPhotoMaxWidth() - tmpBmp.Width) / 2;
             double yPos = (GetPhotoMaxHeight() - tmpBmp.Height) / 2;
             graph.DrawImage(tmpBmp, (float)xPos, (float)yPos);
+            tmpBmp.Dispose();
+            graph.Dispose();
 
             return bmp;
         }

@@ -150,6 +150,8 @@ namespace FenveRen
                     System.Threading.Thread.Sleep(1000);
                     // The timer must stay stopped, or a later tick would run on a closing window.
                     m_myTimer.Stop();
+                    // Releases the WAV file and any microphone opened before the failure.
+                    StopRecording();
                     Close();
                 }
             }

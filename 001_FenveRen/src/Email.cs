@@ -114,9 +114,10 @@ namespace FenveRen
                         try
                         {
                             XmlSerializer ser = new XmlSerializer(typeof(Email));
-                            FileStream fs = new FileStream(filename, FileMode.Open, FileAccess.Read, FileShare.Read);
-                            obj = ((Email)ser.Deserialize(fs));
-                            fs.Close();
+                            using (FileStream fs = new FileStream(filename, FileMode.Open, FileAccess.Read, FileShare.Read))
+                            {
+                                obj = ((Email)ser.Deserialize(fs));
+                            }
                             break;
                         }
                         catch (Exception e)
@@ -657,7 +658,7 @@ namespace FenveRen
                          @"(<( )*(/)( )*script( )*>)", "</script>",
                          System.Text.RegularExpressions.RegexOptions.IgnoreCase);
                 result = System.Text.RegularExpressions.Regex.Replace(result,
-                         @"(<script>).*(</script>)", string.Empty,
+                         @"(<script>).*?(</script>)", string.Empty,
                          System.Text.RegularExpressions.RegexOptions.IgnoreCase);
 
                 // remove all styles (prepare first by clearing attributes)
@@ -668,7 +669,7 @@ namespace FenveRen
                          @"(<( )*(/)( )*style( )*>)", "</style>",
                          System.Text.RegularExpressions.RegexOptions.IgnoreCase);
                 result = System.Text.RegularExpressions.Regex.Replace(result,
-                         @"(<style>).*(</style>)", string.Empty,
+                         @"(<style>).*?(</style>)", string.Empty,
                          System.Text.RegularExpressions.RegexOptions.IgnoreCase);
 
                 // insert tabs in spaces of <td> tags
@@ -1402,6 +1403,7 @@ namespace FenveRen
                 catch (Exception e)
                 {
                     Global.Log("Email - SaveUserFile - Error while trying to write the file = " + newFile + ". Keeping the old file = " + path, true);
+                    return false;
                 }
 
                 if (File.Exists(newFile))
@@ -1741,9 +1743,10 @@ namespace FenveRen
                 try
                 {
                     XmlSerializer s = new XmlSerializer(typeof(Email));
-                    FileStream f = new FileStream(fullpath, FileMode.Create);
-                    s.Serialize(f, this);
-                    f.Close();
+                    using (FileStream f = new FileStream(fullpath, FileMode.Create))
+                    {
+                        s.Serialize(f, this);
+                    }
                 }
                 catch (Exception e)
                 {
@@ -1843,7 +1846,7 @@ namespace FenveRen
                     return ".jpeg";
                 case ("image/bmp"):
                     return ".bmp";
-                case ("image/pjeg"):
+                case ("image/pjpeg"):
                     return ".jpeg";
                 case ("image/png"):
                     return ".png";

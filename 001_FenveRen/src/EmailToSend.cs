@@ -40,13 +40,13 @@ namespace FenveRen
             {
                 FenveRen.Global.WaitUntilFileUnlocked(filename);
                 XmlSerializer ser = new XmlSerializer(typeof(EmailToSend));
-                System.IO.FileStream stream = new System.IO.FileStream(filename, System.IO.FileMode.Open);
-                email = (EmailToSend)ser.Deserialize(stream);
+                using (System.IO.FileStream stream = new System.IO.FileStream(filename, System.IO.FileMode.Open))
+                {
+                    email = (EmailToSend)ser.Deserialize(stream);
+                }
                 // A private field is not restored by XmlSerializer, so the flag is set explicitly
                 // for every mail loaded from the outbox.
                 email.isControlMessage_flag = false;
-
-                stream.Close();
             }
             else
             {
@@ -106,9 +106,10 @@ namespace FenveRen
             if (!File.Exists(fullpath))
             {
                 XmlSerializer ser = new XmlSerializer(typeof(EmailToSend));
-                System.IO.FileStream stream = new System.IO.FileStream(fullpath, System.IO.FileMode.Create);
-                ser.Serialize((Stream)stream, this);
-                stream.Close();
+                using (System.IO.FileStream stream = new System.IO.FileStream(fullpath, System.IO.FileMode.Create))
+                {
+                    ser.Serialize((Stream)stream, this);
+                }
             }
         }
         
@@ -116,10 +117,9 @@ namespace FenveRen
         {
             get
             {
-                // This compares elapsed time, not the calendar day. A mail from 23:00 read at
-                // 10:00 the next day shows "Today, 23:00". A future date also gives a negative
-                // span and shows "Today".
-                if (DateTime.Now.Subtract(this.m_date) < TimeSpan.FromDays(1))
+                // This compares the calendar day, so a mail from 23:00 read at 10:00 the next day
+                // shows its date.
+                if (this.m_date.Date == DateTime.Today)
                 {
                     return "Today, " + this.m_date.ToShortTimeString();
                 }

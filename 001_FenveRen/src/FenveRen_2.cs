@@ -142,9 +142,12 @@ namespace FenveRen {
                 newLink.RequestNavigate += new System.Windows.Navigation.RequestNavigateEventHandler(this.HandleRequestNavigate);
                 // also add a header event when entering the mouse over it
                 newLink.MouseEnter += new System.Windows.Input.MouseEventHandler(this.button_MouseEnter);
-                // The Uri constructor throws on a malformed or relative URL, which stops the
-                // rebuild part way.
-                newLink.NavigateUri = new System.Uri(link.URL);
+                // A malformed or relative URL gets no link target, so its row does nothing when
+                // touched but can still be moved or deleted.
+                System.Uri linkUri;
+                if (System.Uri.TryCreate(link.URL, System.UriKind.Absolute, out linkUri)) {
+                    newLink.NavigateUri = linkUri;
+                }
                 // This name is 1-based, unlike the 0-based delete and arrow button names.
                 newLink.Name = "link" + bookmarkCounter;
 

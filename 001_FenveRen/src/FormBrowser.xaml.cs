@@ -379,19 +379,29 @@ namespace FenveRen
                 HttpWebRequest myRequest = (HttpWebRequest)WebRequest.Create(navigateTo);
                 myRequest.Timeout = 15 * 1000;
                 // Include Default Credentials for connecting to proxy server
-                myRequest.Credentials = System.Net.CredentialCache.DefaultCredentials;
+                myRequest.Proxy.Credentials = System.Net.CredentialCache.DefaultCredentials;
                 myRequest.UserAgent = "Mozilla/4.0 (compatible; MSIE 6.0; Windows NT 5.0; .NET CLR 1.0.3705; .NET CLR 1.1.4322)";
-                HttpWebResponse resp = (HttpWebResponse)myRequest.GetResponse();
-                resp.ProtocolVersion.ToString();
-                if (resp.StatusCode == HttpStatusCode.OK)
+                using (HttpWebResponse resp = (HttpWebResponse)myRequest.GetResponse())
                 {
-                    wb.DocumentStream = resp.GetResponseStream();
-                    // navigate
-                    wb.Navigate(navigateTo);
-                }
-                else
-                {
-                    Global.Log("FormBrowser - AttemptNavigation - Navigation attempt to " + navigateTo + " return status code " + resp.StatusCode, false);
+                    resp.ProtocolVersion.ToString();
+                    if (resp.StatusCode == HttpStatusCode.OK)
+                    {
+                        // The control keeps the stream after the response is closed, so it gets a copy.
+                        MemoryStream page = new MemoryStream();
+                        resp.GetResponseStream().CopyTo(page);
+                        page.Position = 0;
+                        // The browser control belongs to the window's thread, and this can run on the worker.
+                        this.Dispatcher.Invoke(new Action(() =>
+                        {
+                            wb.DocumentStream = page;
+                            // navigate
+                            wb.Navigate(navigateTo);
+                        }));
+                    }
+                    else
+                    {
+                        Global.Log("FormBrowser - AttemptNavigation - Navigation attempt to " + navigateTo + " return status code " + resp.StatusCode, false);
+                    }
                 }
             }
             catch (Exception exc)
@@ -497,9 +507,9 @@ namespace FenveRen
                 }
             }
 
-            // Any URL containing "pls" anywhere triggers the radio prompt. The navigation itself
-            // is not cancelled.
-            if (e.Url.OriginalString.Contains("pls"))
+            // A URL whose path ends in ".pls" (a radio station playlist) triggers the radio
+            // prompt. The navigation itself is not cancelled.
+            if (e.Url.AbsolutePath.EndsWith(".pls", StringComparison.OrdinalIgnoreCase))
             {
                 BookmarkShoutCastRadioStation(e);
             }
@@ -553,6 +563,7 @@ namespace FenveRen
             }
 
             Browser.StopWinamp();
+            this.Topmost = true;
         }
 
         /// <summary>
@@ -790,6 +801,7 @@ namespace FenveRen
                 this.Topmost = false;
 
                 promptToSaveInput.ShowDialog();
+                this.Topmost = true;
 
                 if ((wb != null))
                 {

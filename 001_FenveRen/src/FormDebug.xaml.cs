@@ -34,9 +34,9 @@ namespace FenveRen
       //---------------------------------------------------------------
       void buttonSendEmail_Click(object sender, RoutedEventArgs e)
       {
-         // Non-numeric text throws FormatException, and a value above 32767 throws
-         // OverflowException. A value of zero or less sends nothing.
-         int numMessagesToSend = Convert.ToInt16(textBoxNumberOfMessagesToSend.Text);
+         // Text that is not a whole number up to 32767, or a value of zero or less, sends nothing.
+         short numMessagesToSend;
+         short.TryParse(textBoxNumberOfMessagesToSend.Text, out numMessagesToSend);
          for (int iui = 0; iui < numMessagesToSend; iui++)
          {
             // The entered address with the loop index appended is passed as the second argument.

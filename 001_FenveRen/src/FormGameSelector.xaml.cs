@@ -541,8 +541,6 @@ namespace FenveRen
                     }
                 }
 
-                m_gameIsCurrentlyRunning = false;
-
                 // Restore volume
                 SoundRecorder.SetVolume(currentVolume);
 
@@ -555,6 +553,8 @@ namespace FenveRen
                         "Using");
                 }
             }
+
+            m_gameIsCurrentlyRunning = false;
         }
 
         private void GenerateJavaSecurityStringHashTable()
@@ -622,7 +622,7 @@ namespace FenveRen
         {
             // Starting a .jar path relies on UseShellExecute, which defaults to true, to open the
             // file with the program associated with .jar. Any exception in launching is only
-            // logged.
+            // logged, and game clicks are taken again.
             try
             {
                 Global.Log("FormGameSelector - RunStandAloneJavaGame - User has chosen to play: " + filename, true);
@@ -644,6 +644,10 @@ namespace FenveRen
 
                     string securityString = GenerateJavaSecurityStringFromFilename(filename);
 
+                    if (m_currentGameProcess != null)
+                    {
+                        m_currentGameProcess.Dispose();
+                    }
                     m_currentGameProcess = new System.Diagnostics.Process();
                     // Exited is raised only while this is true. It is set before Start so a fast
                     // exit is still seen.
@@ -659,10 +663,15 @@ namespace FenveRen
                     m_bringJavaToFrontTimer.Start();
 
                 }
+                else
+                {
+                    m_gameIsCurrentlyRunning = false;
+                }
             }
             catch (Exception)
             {
                 Global.Log("FormGameSelector - RunStandAloneJavaGame - Error while trying to run: " + filename, true);
+                m_gameIsCurrentlyRunning = false;
             }
         }
 

@@ -254,7 +254,7 @@ namespace FenveRen
                     buttonScrollDown15.Visibility = System.Windows.Visibility.Hidden;
                     buttonScrollUp15.Visibility = System.Windows.Visibility.Hidden;
                     buttonDelete.Visibility = System.Windows.Visibility.Visible;
-                    buttonFromEmailDelete.Visibility = System.Windows.Visibility.Hidden;
+                    buttonFromEmailDelete.Visibility = System.Windows.Visibility.Visible;
                     labelNoPhotosBox.Visibility = Visibility.Hidden;
                     break;
 

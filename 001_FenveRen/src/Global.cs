@@ -55,8 +55,11 @@ namespace FenveRen
 
             Stream input = response.GetResponseStream();
             StreamReader reader = new StreamReader(input, encoding);
-            string str = reader.ReadLine();
-            str = str.Substring(0, str.Length - 1);
+            string str = reader.ReadLine() ?? "";
+            if (str.Length > 0)
+            {
+                str = str.Substring(0, str.Length - 1);
+            }
             reader.Close();
             input.Close();
             Log("Global.GetDataFromServer: ... got response: " + str);
@@ -690,6 +693,7 @@ namespace FenveRen
             // A missing recording is rendered to file first and then spoken aloud below, so the
             // text is synthesized twice on that call.
             if (CurrentProgramSettings.WriteSpeechToFile &&
+                text.IndexOfAny(Path.GetInvalidFileNameChars()) < 0 &&
                 !File.Exists(pathForSpokenText))
             {
                 m_speechSynth.SetOutputToWaveFile(pathForSpokenText);
@@ -981,7 +985,7 @@ namespace FenveRen
         }
         /// <summary>
         /// Deletes program settings, every user directory, and the numbered log files in the
-        /// working directory.
+        /// Logs folder.
         /// </summary>
         public static void ClearAllSettings()
         {
@@ -996,22 +1000,22 @@ namespace FenveRen
                 Directory.Delete("users", true);
             }
             // delete log files
-            String logFile = "logfile.txt";
+            String logFile = "Logs\\logfile.txt";
             int counter = 1;
             // Deletion stops at the first missing number. With logfile.txt, logfile1.txt and
             // logfile3.txt present, logfile3.txt survives.
             while (File.Exists(logFile))
             {
                 File.Delete(logFile);
-                logFile = "logfile" + counter.ToString() + ".txt";
+                logFile = "Logs\\logfile" + counter.ToString() + ".txt";
                 counter++;
             }
-            logFile = "admin_logfile.txt";
+            logFile = "Logs\\admin_logfile.txt";
             counter = 1;
             while (File.Exists(logFile))
             {
                 File.Delete(logFile);
-                logFile = "admin_logfile" + counter.ToString() + ".txt";
+                logFile = "Logs\\admin_logfile" + counter.ToString() + ".txt";
                 counter++;
             }
 
@@ -1020,17 +1024,18 @@ namespace FenveRen
         // Load Program Settings
         public static bool LoadProgramSettings()
         {
-            // Returns false only when a loaded file fails ConfirmInitialize. A missing file is
-            // replaced by defaults and saved before Load runs.
+            // Returns false when the file cannot be read or fails ConfirmInitialize. A missing file
+            // is replaced by defaults and saved before Load runs.
             Global.Log("Global.LoadProgramSettings: Attempting to load Program Settings...");
             System.Xml.Serialization.XmlSerializer x = new XmlSerializer(typeof(ProgramSettings));
             if (File.Exists("Admin\\program_settings.xml"))
             {
                 try
                 {
-                    FileStream fs = new FileStream("Admin\\program_settings.xml", FileMode.Open);
-                    m_currentProgramSettings = (ProgramSettings)x.Deserialize(fs);
-                    fs.Close();
+                    using (FileStream fs = new FileStream("Admin\\program_settings.xml", FileMode.Open))
+                    {
+                        m_currentProgramSettings = (ProgramSettings)x.Deserialize(fs);
+                    }
                     if (m_currentProgramSettings.ConfirmInitialize())
                     {
                         Global.Log("Global.LoadProgramSettings: Successfuly loaded program settings file: Admin\\program_settings.xml");
@@ -1044,6 +1049,7 @@ namespace FenveRen
                 catch (Exception ex)
                 {
                     Global.Log("Global.LoadProgramSettings: Error loading settings file: Admin\\program_settings.xml" + ex.Message, true);
+                    return false;
                 }
 
             }
@@ -1177,7 +1183,7 @@ namespace FenveRen
 
         public static void EraseAllUsers()
         {
-            // Each directory path is passed as a user name. LoadUserData matches it by substring,
+            // Each directory path is passed as a user name. LoadUserData matches it exactly,
             // and a null result is skipped by EraseCurrentUser.
             List<string> userDirs = GetUserDirectories();
             foreach (string userDir in userDirs)
@@ -1315,8 +1321,7 @@ namespace FenveRen
                 Log("Global - LoadUserData - Trying to find user " + userName, false, ProgramSettings.LogLevels.INFO);
                 foreach (string path in GetUserDirectories())
                 {
-                    //WARNING: incorrectly allows parts of usernames to authenticate.
-                    if (path.Contains(userName))
+                    if (path == userName)
                     {
                         userFound = true;
                         userDirectory = path + "user_settings.xml";
@@ -1408,8 +1413,8 @@ namespace FenveRen
             try
             {
                 UserSettings returnObj = null;
-                // Encoding.Default is the system ANSI code page, not UTF-8.
-                Stream myStream = new MemoryStream(System.Text.Encoding.Default.GetBytes(userSettingsFile));
+                // UTF-8, the encoding the settings XML declares.
+                Stream myStream = new MemoryStream(System.Text.Encoding.UTF8.GetBytes(userSettingsFile));
                 returnObj = LoadUserSettingsFile(myStream);
                 return returnObj;
             }
@@ -1560,9 +1565,10 @@ namespace FenveRen
                 {
                     try
                     {
-                        FileStream fs = new FileStream(userNonSynchronizedDataFile, FileMode.Open, FileAccess.Read, FileShare.Read);
-                        returnObj = (UserNonSynchronizedData)x.Deserialize(fs);
-                        fs.Close();
+                        using (FileStream fs = new FileStream(userNonSynchronizedDataFile, FileMode.Open, FileAccess.Read, FileShare.Read))
+                        {
+                            returnObj = (UserNonSynchronizedData)x.Deserialize(fs);
+                        }
                         returnObj.ConfirmInitialize();
                         Global.Log("Global - LoadUserNonSynchronizedDataFromFile - Successfuly loaded UserNonSynchronizedData file: " + userNonSynchronizedDataFile, false, ProgramSettings.LogLevels.TRACE);
                         tryUserNonSyncData = false;
@@ -2294,9 +2300,10 @@ namespace FenveRen
                     RunFenveRenLauncher("restart_remote_command");
                 }
             }
-            // Cleared on every path. The settings Save in ShutDown has already happened by this
-            // point.
+            // Cleared on every path and saved again, because the settings Save in ShutDown has
+            // already happened by this point.
             Global.CurrentProgramSettings.RestartRequested = false;
+            Global.CurrentProgramSettings.Save();
         }
 
         private static void RunFenveRenLauncher(string commandLineArgument)

@@ -133,9 +133,11 @@ namespace FenveRen
                 hl = new Hyperlink();
                 hl.FontSize = 30 * Global.ScaleHeightFactor();
                 hl.RequestNavigate += new System.Windows.Navigation.RequestNavigateEventHandler(HandleRequestNavigate); // hyperlink requested automatically handles navigation to a site rather than using TextButton
-                // new Uri throws for a bookmark URL that is not a well-formed absolute address,
-                // and that stops the rest of the list from being built.
-                hl.NavigateUri = new Uri(wl.URL);
+                // A bookmark URL that is not a well-formed absolute address gets no link target,
+                // so its line does nothing when touched and the rest of the list is still built.
+                Uri linkUri;
+                if (Uri.TryCreate(wl.URL, UriKind.Absolute, out linkUri))
+                    hl.NavigateUri = linkUri;
                 hl.Name = "link" + i.ToString();
 
                 // shorten or pad the page title to a fixed width
@@ -189,7 +191,7 @@ namespace FenveRen
             Uri uri = new Uri(textButton.Tag as string);
 
             // radio stations not allowed during this function
-            if (uri.AbsoluteUri.Contains("pls"))
+            if (uri.AbsolutePath.EndsWith(".pls", StringComparison.OrdinalIgnoreCase))
                 return;
 
             FormBrowser.BrowserState browserState = FormBrowser.BrowserState.FROM_HOMEPAGE_BOOKMARK;
@@ -205,9 +207,9 @@ namespace FenveRen
             Hyperlink hyperLink = sender as Hyperlink;
 
             Console.WriteLine("Homepage - navigating to " + hyperLink.NavigateUri);
-            // Any address containing "pls" anywhere is played as radio instead of opening the
+            // An address whose path ends in ".pls" is played as radio instead of opening the
             // browser, and no usage is recorded for it.
-            if (hyperLink.NavigateUri.OriginalString.Contains("pls")) // play a shoutcast station
+            if (hyperLink.NavigateUri.AbsolutePath.EndsWith(".pls", StringComparison.OrdinalIgnoreCase)) // play a shoutcast station
             {
                 PlayInternetRadio(hyperLink);
                 return;

@@ -194,8 +194,8 @@ namespace FenveRen
             }
             else if (Type == PostTypeEnum.PostREST)
             {
-                // Each key is wrapped as client[key], e.g. "client[a]=x+y". The text from PostData
-                // is not passed back to the caller.
+                // Each key is wrapped as client[key], e.g. "client[a]=x+y". Only an error text from
+                // PostData is passed back to the caller.
                 StringBuilder text = new StringBuilder();
                 for (int i=0; i < m_values.Count; ++i)
                 {
@@ -203,7 +203,7 @@ namespace FenveRen
                         m_values.GetKey(i), m_values[i], "client");
                 }
                 string requestText = PostData(m_url, text.ToString(), null);
-                return "Success.";
+                return requestText.StartsWith("Error.") ? requestText : "Success.";
             }
             else if (Type == PostTypeEnum.MultipartPost)
             {
@@ -271,7 +271,7 @@ namespace FenveRen
                     webRequest = (HttpWebRequest)System.Net.WebRequest.Create(uri);
                     webRequest.Method = "POST";
                     webRequest.ContentType = "application/x-www-form-urlencoded";
-                    webRequest.ContentLength = postData.Length;
+                    webRequest.ContentLength = Encoding.UTF8.GetByteCount(postData);
                     // 25000 ms, i.e. 25 seconds per request.
                     webRequest.Timeout = 25000;
                     using (Stream requestStream = webRequest.GetRequestStream())

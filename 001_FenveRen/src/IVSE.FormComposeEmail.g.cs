@@ -66,7 +66,6 @@ namespace FenveRen {
                 theFigure.Height = new System.Windows.FigureLength((Global.ScreenHeight / 3));
                 theFigure.Blocks.Add(blockContainer);
                 System.Windows.Documents.Paragraph p0 = new System.Windows.Documents.Paragraph();
-                p0.Inlines.Add(theFigure);
                 System.Windows.Documents.Run r;
                 System.Windows.Documents.Paragraph p = new System.Windows.Documents.Paragraph();
                 p.Margin = new System.Windows.Thickness(0);

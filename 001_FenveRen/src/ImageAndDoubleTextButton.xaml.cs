@@ -58,7 +58,7 @@ namespace FenveRen
 
             textElementSubText.TextChanged += new TextChangedEventHandler(OnSubTextChanged);
             textElementButtonText.TextChanged += new TextChangedEventHandler(OnTextChanged);
-            imageImageToDisplay.SourceUpdated += new EventHandler<DataTransferEventArgs>(imageImageToDisplay_SourceUpdated);
+            imageImageToDisplay.TargetUpdated += new EventHandler<DataTransferEventArgs>(imageImageToDisplay_SourceUpdated);
 
             // Added through AddHandler with a plain RoutedEventHandler, so a press on any mouse
             // button starts the cycle. Presses already marked handled below this control are not

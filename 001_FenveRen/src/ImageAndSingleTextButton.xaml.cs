@@ -73,7 +73,7 @@ namespace FenveRen
          m_buttonReadyForAnotherClickTimer.Tick += new EventHandler(m_buttonReadyForAnotherClickTimer_Tick);
 
          textElementButtonText.TextChanged += new TextChangedEventHandler(OnTextChanged);
-         imageImageToDisplay.SourceUpdated += new EventHandler<DataTransferEventArgs>(imageImageToDisplay_SourceUpdated);
+         imageImageToDisplay.TargetUpdated += new EventHandler<DataTransferEventArgs>(imageImageToDisplay_SourceUpdated);
          this.AddHandler(UserControl .MouseDownEvent, new RoutedEventHandler(Button_Click));
          this.AddHandler(UserControl.MouseUpEvent, new RoutedEventHandler(Button_Release));
       }

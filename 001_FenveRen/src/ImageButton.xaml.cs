@@ -59,7 +59,7 @@ namespace FenveRen
             m_buttonReadyForAnotherClickTimer.Interval = 600;//ms
             m_buttonReadyForAnotherClickTimer.Tick += new EventHandler(m_buttonReadyForAnotherClickTimer_Tick);
 
-            this.imageImageToDisplay.SourceUpdated += new EventHandler<DataTransferEventArgs>(imageImageToDisplay_SourceUpdated);
+            this.imageImageToDisplay.TargetUpdated += new EventHandler<DataTransferEventArgs>(imageImageToDisplay_SourceUpdated);
 
             //required for when the mouse is down a long time and the button click needs to repeat
             this.AddHandler(MouseDownEvent, new RoutedEventHandler(Button_Click));

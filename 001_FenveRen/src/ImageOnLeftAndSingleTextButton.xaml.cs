@@ -64,7 +64,7 @@ namespace FenveRen
 
 			//setup an event for when the text changes
 			textElementButtonText.TextChanged += new TextChangedEventHandler(OnTextChanged);
-			imageImageToDisplay.SourceUpdated += new EventHandler<System.Windows.Data.DataTransferEventArgs>(imageImageToDisplay_SourceUpdated);
+			imageImageToDisplay.TargetUpdated += new EventHandler<System.Windows.Data.DataTransferEventArgs>(imageImageToDisplay_SourceUpdated);
 
 			//Handel the click events
 			this.AddHandler(Button.MouseDownEvent, new System.Windows.RoutedEventHandler(this.Button_Click));

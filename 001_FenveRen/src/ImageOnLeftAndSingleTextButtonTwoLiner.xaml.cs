@@ -67,7 +67,7 @@ namespace FenveRen
             textElementButtonText.TextChanged += new TextChangedEventHandler(OnTextChanged);    // Make actual text changed notification roll up the wpf chain.
             textElementButtonText2.TextChanged += new TextChangedEventHandler(OnTextChanged2); 
 
-            imageImageToDisplay.SourceUpdated += new EventHandler<DataTransferEventArgs>(imageImageToDisplay_SourceUpdated);
+            imageImageToDisplay.TargetUpdated += new EventHandler<DataTransferEventArgs>(imageImageToDisplay_SourceUpdated);
 
             // Hook our mouse events up so the user can treat us like a true button.
             AddHandler(Button.MouseDownEvent, new RoutedEventHandler(Button_Click));

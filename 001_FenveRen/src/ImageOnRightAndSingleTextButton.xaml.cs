@@ -108,7 +108,7 @@ namespace FenveRen
 
             textElementButtonText.TextChanged += new TextChangedEventHandler(OnTextChanged);
 
-            this.imageImageToDisplay.SourceUpdated += new EventHandler<System.Windows.Data.DataTransferEventArgs>(imageImageToDisplay_SourceUpdated);
+            this.imageImageToDisplay.TargetUpdated += new EventHandler<System.Windows.Data.DataTransferEventArgs>(imageImageToDisplay_SourceUpdated);
 
 
   			this.AddHandler(Control.MouseDownEvent, new RoutedEventHandler(Button_Click));

@@ -87,7 +87,7 @@ namespace FenveRen
 
             this.textElementButtonText.TextChanged += OnTextChanged;
             this.textElementButtonText2.TextChanged += OnTextChanged2;
-            this.imageImageToDisplay.SourceUpdated += new EventHandler<DataTransferEventArgs>(imageImageToDisplay_SourceUpdated);
+            this.imageImageToDisplay.TargetUpdated += new EventHandler<DataTransferEventArgs>(imageImageToDisplay_SourceUpdated);
             this.AddHandler(UserControl.MouseDownEvent, new RoutedEventHandler(Button_Click));
             this.AddHandler(UserControl.MouseUpEvent, new RoutedEventHandler(Button_Release));
         }

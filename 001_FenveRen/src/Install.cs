@@ -577,7 +577,7 @@ namespace FenveRen
                 // Example: Current 200, Total 1000, 3 users gives (800 - 200) / 3 = 200 per user,
                 // ending at 800. On a brand-new install Current is 2, so 3 users give 798 / 3 =
                 // 266 each.
-                int amountPerUser = (int)((double)(this.Total * 0.8 - this.Current) / numUserPathsInInstall);
+                int amountPerUser = Math.Max(0, (int)((double)(this.Total * 0.8 - this.Current) / numUserPathsInInstall));
                 // Starts as every local user directory. Each directory that belongs to a listed
                 // user is taken out, and the ones left at the end are moved to the recycled users
                 // folder. The names must match the format produced by UserDirectoryFromUserName,

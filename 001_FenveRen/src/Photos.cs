@@ -167,7 +167,7 @@ namespace FenveRen
                 Global.Log("FormPhotos: Error while adding photos from folder = " + this.m_savedPhotosPath + " error = " + e.Message, true);
             }
             TimeSpan ts2 = DateTime.Now.Subtract(dt2);
-            Global.Log("FormPhotos - AddPhotosInFolder took " + ts2.Milliseconds + "ms", false);
+            Global.Log("FormPhotos - AddPhotosInFolder took " + (int)ts2.TotalMilliseconds + "ms", false);
         }
 
         public static string GetPicturePath(string picturePath)

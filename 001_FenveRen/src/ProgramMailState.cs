@@ -109,9 +109,11 @@ namespace FenveRen
 
                 try
                 {
-                    FileStream savedFile = new FileStream(programSettingsForSavingOrRestoring, FileMode.Open);
-                    ProgramMailState savedSettings = (ProgramMailState)readXML.Deserialize(savedFile);
-                    savedFile.Close();
+                    ProgramMailState savedSettings;
+                    using (FileStream savedFile = new FileStream(programSettingsForSavingOrRestoring, FileMode.Open))
+                    {
+                        savedSettings = (ProgramMailState)readXML.Deserialize(savedFile);
+                    }
 
                     // Fills in lists the file left out, so the assignments below never store null.
                     savedSettings.ConfirmInitialize();
@@ -166,16 +168,16 @@ namespace FenveRen
 
                     // The Admin folder is not created here. If it does not exist, every attempt
                     // fails.
-                    FileStream fileWrite = new FileStream(tempFileName, System.IO.FileMode.Create);
+                    using (FileStream fileWrite = new FileStream(tempFileName, System.IO.FileMode.Create))
+                    {
+                        TextWriter writer = new StreamWriter(fileWrite);
+                        xmlSerializerObject.Serialize(writer, this);
 
-                    TextWriter writer = new StreamWriter(fileWrite);
-                    xmlSerializerObject.Serialize(writer, this);
+                        Global.Log("Saved program admin email state file: " + "Admin" + "\\" + "program_settings_admin_email_state.xml",
+                                    false, ProgramSettings.LogLevels.INFO);
 
-                    Global.Log("Saved program admin email state file: " + "Admin" + "\\" + "program_settings_admin_email_state.xml",
-                                false, ProgramSettings.LogLevels.INFO);
-
-                    writer.Close();
-                    fileWrite.Close();
+                        writer.Close();
+                    }
 
                     // The real file is replaced only after the temp file is complete and closed. A
                     // failed serialization leaves the last saved state in place.

@@ -901,15 +901,16 @@ namespace FenveRen
 
                 XmlSerializer serializer = new XmlSerializer(typeof(ProgramSettings));
                 if (File.Exists(fileNameToSave)) { System.IO.File.Delete(fileNameToSave); }
-                FileStream stream = new FileStream(fileNameToSave, FileMode.Create);
-                TextWriter writer = new StreamWriter(stream);
-                // XmlSerializer reads every public read/write property here. That includes the
-                // IncrementorForUniqueFilenames getter, which advances its counter, and the
-                // AdminEmailPasswordEncrypted getter, which encrypts the password.
-                serializer.Serialize(writer, this);
-                Global.Log("Saved program config: " + PROGRAM_SETTINGS_FILENAME, false);
-                writer.Close();
-                stream.Close();
+                using (FileStream stream = new FileStream(fileNameToSave, FileMode.Create))
+                {
+                    TextWriter writer = new StreamWriter(stream);
+                    // XmlSerializer reads every public read/write property here. That includes the
+                    // IncrementorForUniqueFilenames getter, which advances its counter, and the
+                    // AdminEmailPasswordEncrypted getter, which encrypts the password.
+                    serializer.Serialize(writer, this);
+                    Global.Log("Saved program config: " + PROGRAM_SETTINGS_FILENAME, false);
+                    writer.Close();
+                }
 
                 // Overwrites the live file in one call. The side file is deleted only after the
                 // copy succeeds. If an exception comes between the two, the next attempt starts by

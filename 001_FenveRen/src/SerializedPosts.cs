@@ -53,21 +53,21 @@ namespace FenveRen
 
          bool bSucceeded = false;
          int numRetries = 0;
-         while (!bSucceeded)
+         while (!bSucceeded && numRetries < 10)
          {
             try
             {
-               FileStream stream = new FileStream(filename, FileMode.Open, FileAccess.Read, FileShare.Read);
                XmlSerializer ser = new XmlSerializer(typeof(SerializedPosts));
-               SerializedPosts deserFiles = (SerializedPosts)ser.Deserialize(stream);
+               SerializedPosts deserFiles;
+               using (FileStream stream = new FileStream(filename, FileMode.Open, FileAccess.Read, FileShare.Read))
+                  deserFiles = (SerializedPosts)ser.Deserialize(stream);
                URL = deserFiles.URL;
                PostItems = deserFiles.PostItems;
-               m_filename = deserFiles.m_filename;
+               m_filename = Path.GetFileName(filename);
                UserEmail = deserFiles.UserEmail;
                TimeOfUpdate = deserFiles.TimeOfUpdate;
                PostType = deserFiles.PostType;
 
-               stream.Close();
                bSucceeded = true;
                Global.PostLog("SerializedPosts - Load - Successfully loaded " + filename, false, threadID);
             }
@@ -78,8 +78,8 @@ namespace FenveRen
                bool bIgnoreErrorAndKeepRetrying = false;
 
                // Only the first "in use" failure retries straight away, without logging or
-               // waiting. Every later failure logs and waits one second. The loop exits only on
-               // success, so an unreadable file keeps it retrying.
+               // waiting. Every later failure logs and waits one second. The loop gives up after
+               // ten failures.
                if (ex.Message.Contains("it is being used by another process") && numRetries == 1)
                   bIgnoreErrorAndKeepRetrying = true;
 
@@ -111,9 +111,8 @@ namespace FenveRen
          XmlSerializer serializer = new XmlSerializer(typeof(SerializedPosts));
          try
          {
-            FileStream stream = File.Open(fileName, FileMode.Create, FileAccess.Write, FileShare.Read);
-            serializer.Serialize(stream, this);
-            stream.Close();
+            using (FileStream stream = File.Open(fileName, FileMode.Create, FileAccess.Write, FileShare.Read))
+               serializer.Serialize(stream, this);
             Global.Log("SerializedPosts - Save - serialized the http POST " + m_filename, false, ProgramSettings.LogLevels.INFO);
          }
          catch (Exception ex)

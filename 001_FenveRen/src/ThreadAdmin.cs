@@ -120,7 +120,7 @@ namespace FenveRen
               AdminResults = sendMessage(client, m);
 
               // if there was an error, leave it there, it will be processed again next time
-              if (AdminResults.Contains("Failure sending mail"))
+              if (AdminResults != "")
               {
                 Global.AdminLog("ThreadCheckEmail - SendOutbox - send failed, leaving the file and will attempt to send it again later. Error = " + AdminResults, true);
                 MessageWasSent = false;
@@ -134,7 +134,15 @@ namespace FenveRen
 
               // Whether or not the message was sent, save a copy of the Zip file we created in the file system
               string nextFileName = SentMessagesPath + zipFileInfo.Name;
-              zipFileInfo.CopyTo(nextFileName, true);
+              try
+              {
+                zipFileInfo.CopyTo(nextFileName, true);
+              }
+              catch (Exception copyErr)
+              {
+                // a failed copy must not send the message again
+                Global.AdminLog("ThreadAdmin: SendOutbox - could not copy the attachment to the Sent folder. " + copyErr.Message, true);
+              }
             }
             catch (Exception err)
             {
@@ -148,7 +156,7 @@ namespace FenveRen
             {
               Global.AdminLog("ThreadAdmin: Message sent from " + Global.CurrentProgramSettings.LicenseEmailAccount + " to " + e2s.RecipientEmail, false);
               AdminResults = sendMessage(client, m);
-              if (AdminResults.Contains("Failure sending mail"))
+              if (AdminResults != "")
               {
                 Global.AdminLog("ThreadCheckEmail - SendOutbox - send failed, leaving the file and will attempt to send it again later. Error = " + AdminResults, true);
                 MessageWasSent = false;
@@ -190,6 +198,7 @@ namespace FenveRen
 
         } // foreach
 
+        client.Dispose();
         Global.SendingAdminEmailsNow = false;
       }
     }
@@ -395,7 +404,7 @@ namespace FenveRen
                     // if any unsuccessful in parsing the admin command in subject line or the time, then default to assuming it's a normal email to process
                     if (typeOfAdminCommand == null || !SuccessfulInTryingToParseDate)
                     {
-                      Global.CurrentProgramSettings.SetDownloadedAdminEmailIdList(uid.Uid, true);
+                      // it stays in the list and is marked as downloaded once it has been downloaded
                     }
                     else if (typeOfAdminCommand == "Delete User")
                     {
@@ -519,43 +528,43 @@ namespace FenveRen
               {
                 Global.AdminLog("AdminEmailThread: Found 0 new emails", false);
               }
+            }
+          }
 
 
-              try
-              {
-                pop3Client.Disconnect();
-              }
-              catch (System.Exception err)
-              {
-                Global.AdminLog("AdminEmailThread: Error while trying to disconnect from the Pop3 server. Error = " + err.Message, true);
-              }
+          try
+          {
+            pop3Client.Disconnect();
+          }
+          catch (System.Exception err)
+          {
+            Global.AdminLog("AdminEmailThread: Error while trying to disconnect from the Pop3 server. Error = " + err.Message, true);
+          }
 
-              if (ConnectionMessagesDisplayed)
-              {
-                Global.AdminLog("AdminEmailThread: Disconnected from mail server: mailhost.example", false);
-              }
+          if (ConnectionMessagesDisplayed)
+          {
+            Global.AdminLog("AdminEmailThread: Disconnected from mail server: mailhost.example", false);
+          }
 
-              DateTime waitingTime = DateTime.Now;
-              bool WaitAgainBecauseEmailBoxNotRead = false; ;
-              while (!WaitAgainBecauseEmailBoxNotRead)
-              {
-                Thread.Sleep(5000);
-                // if timeout => check admin emails again, or something wrong, user interrupt 
-                if (DateTime.Now.Subtract(waitingTime) > TimeSpan.FromMinutes(3))
-                {
-                  WaitAgainBecauseEmailBoxNotRead = true;
-                }
-                // check the emails again, user interrupt
-                if (Global.CheckEmailNow)
-                {
-                  WaitAgainBecauseEmailBoxNotRead = true;
-                }
+          DateTime waitingTime = DateTime.Now;
+          bool WaitAgainBecauseEmailBoxNotRead = false; ;
+          while (!WaitAgainBecauseEmailBoxNotRead)
+          {
+            Thread.Sleep(5000);
+            // if timeout => check admin emails again, or something wrong, user interrupt 
+            if (DateTime.Now.Subtract(waitingTime) > TimeSpan.FromMinutes(3))
+            {
+              WaitAgainBecauseEmailBoxNotRead = true;
+            }
+            // check the emails again, user interrupt
+            if (Global.CheckEmailNow)
+            {
+              WaitAgainBecauseEmailBoxNotRead = true;
+            }
 
-                if (!isOutBoxEmpty())
-                {
-                  SendOutbox();
-                }
-              }
+            if (!isOutBoxEmpty())
+            {
+              SendOutbox();
             }
           }
         }
@@ -631,7 +640,7 @@ namespace FenveRen
             Directory.CreateDirectory("Admin\\Recycled\\");
           }
 
-          string destinationLauncherFileName = "Admin\\Recycled\\" + DateTime.Now.ToString("yyyyMMdd_mm") + "FenveRenLauncher.exe";
+          string destinationLauncherFileName = "Admin\\Recycled\\" + DateTime.Now.ToString("yyyyMMdd_HH_mm") + "FenveRenLauncher.exe";
           Global.AdminLog("Attempting to move FenveRenLauncher.exe to " + destinationLauncherFileName, false);
 
           if (File.Exists("FenveRenLauncher.exe"))
@@ -641,15 +650,12 @@ namespace FenveRen
 
           Global.AdminLog("Attempting to move " + sourceLauncherFileName + " to FenveRenLauncher.exe", false);
           File.Move(sourceLauncherFileName, "FenveRenLauncher.exe");
+          Global.AdminLog(DateTime.Now.ToLongDateString() + " - Successfuly updated program FenveRenLauncher.exe", false);
+          SendEmailMessageToAdmin("New FenveRenLauncher.exe", "[ThreadAdmin] Noticed you sent a Launcher, so copied FenveRenLauncher.exe over immediately.", null, null);
         }
         catch (System.Exception err)
         {
           Global.AdminLog("Error updating executable (FenveRenLauncher.exe): " + err.Message, true);
-        }
-        finally
-        {
-          Global.AdminLog(DateTime.Now.ToLongDateString() + " - Successfuly updated program FenveRenLauncher.exe", false);
-          SendEmailMessageToAdmin("New FenveRenLauncher.exe", "[ThreadAdmin] Noticed you sent a Launcher, so copied FenveRenLauncher.exe over immediately.", null, null);
         }
       }
     }

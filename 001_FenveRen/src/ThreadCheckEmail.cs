@@ -222,7 +222,7 @@ namespace FenveRen
                 return true;
 
             string sOutboxPath = checkEmailForThisUser.UserDirectoryPath + "Emails\\Outbox\\";
-            string[] files = { "" };
+            string[] files = { };
 
             try
             {
@@ -383,7 +383,7 @@ namespace FenveRen
 
                                     bSaveEmailInSentMessages = false;
                                 }
-                                else if (sError.Contains("Failure sending mail"))
+                                else if (sError != "" && !sError.Contains("SmtpFailedRecipient")) //a rejected recipient is not resent: the Bcc copy may have gone out
                                 {
                                     Global.Log("ThreadCheckEmail - SendOutbox - send failed, leaving the file and will attempt to send it again later. Error = " + sError, true);
 
@@ -395,7 +395,15 @@ namespace FenveRen
                                     if (iInfo.Exists)
                                     {
                                         string sentImageName = sent + iInfo.Name;
-                                        iInfo.CopyTo(sentImageName, true);
+                                        try
+                                        {
+                                            iInfo.CopyTo(sentImageName, true);
+                                        }
+                                        catch (Exception eCopy)
+                                        {
+                                            //the message went out: a failed copy must not send it again
+                                            Global.Log("ThreadCheckEmail - SendOutbox - could not copy the attachment to the Sent Messages folder. " + eCopy.Message, true);
+                                        }
                                     }
 
                                     bSaveEmailInSentMessages = true;
@@ -424,7 +432,7 @@ namespace FenveRen
 
                                 bSaveEmailInSentMessages = false;
                             }
-                            else if (sError.Contains("Failure sending mail"))
+                            else if (sError != "" && !sError.Contains("SmtpFailedRecipient")) //a rejected recipient is not resent: the Bcc copy may have gone out
                             {
                                 Global.Log("ThreadCheckEmail - SendOutbox - send failed, leaving the file and will attempt to send it again later. Error = " + sError, true);
 
@@ -448,7 +456,15 @@ namespace FenveRen
                         if (bSaveEmailInSentMessages)
                         {
                             string newFile = sent + e.Name;
-                            File.Move(file, newFile);
+                            Directory.CreateDirectory(sent);
+                            int i = 1;
+                            string unusedFileName = newFile;
+                            while (File.Exists(unusedFileName))
+                            {
+                                unusedFileName = newFile + i.ToString();
+                                i++;
+                            }
+                            File.Move(file, unusedFileName);
                         }
                     }
                     catch (Exception eMove)
@@ -464,6 +480,7 @@ namespace FenveRen
                         break;
                 }
 
+                client.Dispose();
                 Global.SendingUserEmailsNow = false;
             }
             else
@@ -510,6 +527,13 @@ namespace FenveRen
             catch(Exception e1)
             {
                 Global.Log("EmailThread: Error while getting the list of email Ids from the pop3 server, error = " + e1.Message, true);
+                try
+                {
+                    pi.Disconnect();
+                }
+                catch (Exception)
+                {
+                }
                 return false;
             }
 
@@ -931,7 +955,17 @@ namespace FenveRen
 
                                             DemoClient.GetAttachments = false;
 
-                                            bool bgetEmailError = DemoClient.GetEmail(emailUid.EmailId, ref mailMessage, ref b_retryTheCurrentUser);
+                                            bool bgetEmailError = false;
+                                            try
+                                            {
+                                                bgetEmailError = DemoClient.GetEmail(emailUid.EmailId, ref mailMessage, ref b_retryTheCurrentUser);
+                                            }
+                                            catch (Exception e)
+                                            {
+                                                //the connection was lost: leave the email for the retry of this user
+                                                Global.Log("EmailThread: Error while getting email (email index = " + emailUid.Uid + "). Error = " + e.Message, true);
+                                                break;
+                                            }
                                             if (b_retryTheCurrentUser)
                                             {
                                                 //if we had to retry the current user, then inform the main thread to restart right away
@@ -941,7 +975,7 @@ namespace FenveRen
 
                                             if (!bgetEmailError)
                                             {
-                                                Global.Log("DemoClient had an error when trying to GetEmail from " + mailMessage.From.Address, true);
+                                                Global.Log("DemoClient had an error when trying to GetEmail index " + emailUid.Uid + (mailMessage.From != null ? " from " + mailMessage.From.Address : ""), true);
                                             }
 
                                             //Respond to the sender with a "too large email" message
@@ -1152,8 +1186,8 @@ namespace FenveRen
                                             e1.Message, true);
                                     }
 
-                                    //This means a communications error occured and we need to abort the thread
-                                    if (b_retryTheCurrentUser || !downloadAllNewMessages)
+                                    //This means a communications error occured and we need to abort the thread, or the one email of this pass was handled
+                                    if (b_retryTheCurrentUser || (!downloadAllNewMessages && messageSize > 0))
                                     {
                                         break;
                                     }

@@ -40,9 +40,9 @@ namespace FenveRen
 
 
         /// <summary>
-        /// Thread entry point. Only ThreadAbortException is caught here. Each server call in the
-        /// helpers catches and logs its own errors. With no user set, nothing connects and only the
-        /// exit line is logged.
+        /// Thread entry point. Each server call in the helpers catches and logs its own errors; any
+        /// other error is logged here and the connection closed. With no user set, nothing connects
+        /// and only the exit line is logged.
         /// </summary>
         public static void GetSentMail()
         {
@@ -58,8 +58,8 @@ namespace FenveRen
                     {
                         DownloadSentMailFromServer();
                         
-                        // Reached only after a successful connect, so Disconnect is never called
-                        // on a client that failed to connect.
+                        // Reached only after a successful connect; after an error the catch
+                        // below disconnects.
                         DisconnectFromPop3Server();
                     }
                 }
@@ -68,6 +68,12 @@ namespace FenveRen
             catch ( ThreadAbortException )
             {
                 Global.SentMailLog("ThreadGetSentMail - GetSentMail - Thread was aborted exception caught. But .NET will throw another anyways...", false);
+            }
+            catch ( Exception ex )
+            {
+                // An error escaping the helpers ends this run only; the next pass starts a new thread.
+                Global.SentMailLog("ThreadGetSentMail - GetSentMail - Error while downloading the sent mail, error = " + ex.Message, true);
+                DisconnectFromPop3Server();
             }
 
 
@@ -260,9 +266,9 @@ namespace FenveRen
                                 }
 
                         		// This check is skipped when a size error breaks out early.
-                        		// Otherwise, with the flag off, only the first new message is
-                        		// handled per call, whether it succeeded, failed or had size zero.
-                        		if (m_bDownloadAllMessages == false)
+                        		// Otherwise, with the flag off, only the first new message with a
+                        		// size above zero is handled per call, whether it succeeded or failed.
+                        		if (m_bDownloadAllMessages == false && tmpSize > 0)
 		                        {
                                     break;  // Only download 1 message per iteration from the email server.
 		                        }

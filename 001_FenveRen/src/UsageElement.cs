@@ -7,7 +7,7 @@ namespace FenveRen
     /// entries already written.
     /// </summary>
     [Serializable()]
-    class UsageElement
+    public class UsageElement
     {
         private UsageRecorder.USAGE_HEADER_LABELS m_title;
         private string m_userID;

@@ -59,9 +59,10 @@ namespace FenveRen
                 {
                     try
                     {
-                        fs = new FileStream(Filename, FileMode.Open, FileAccess.Read, FileShare.Read);
-                        loadedConfiguration = (UsageRecorder)serializer.Deserialize(fs);
-                        fs.Close();
+                        using (fs = new FileStream(Filename, FileMode.Open, FileAccess.Read, FileShare.Read))
+                        {
+                            loadedConfiguration = (UsageRecorder)serializer.Deserialize(fs);
+                        }
                         Global.Log("UsageRecorder - Load - Successfuly loaded file: " + Filename, false, ProgramSettings.LogLevels.TRACE);
                         var_try = false;
                     }
@@ -112,6 +113,7 @@ namespace FenveRen
                     fs = new FileStream(tempFilename, FileMode.Create, FileAccess.Write, FileShare.Read);
                     tw = new StreamWriter(fs);
                     serializer.Serialize(tw, this);
+                    tw.Close();
                     // 3 - If things went alright, overwrite the current file with the new information
                     File.Copy(tempFilename, myFilename, true);
                     tryCatchSave = false;
@@ -296,7 +298,7 @@ namespace FenveRen
 
 
 
-        internal List<UsageElement> CurrentElements
+        public List<UsageElement> CurrentElements
         {
             get { return m_currentElements; }
             set { m_currentElements = value; }

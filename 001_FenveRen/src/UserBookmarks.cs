@@ -101,9 +101,8 @@ namespace FenveRen
         }
 
         /// <summary>
-        /// Any exception, not only a lock, repeats the whole attempt after one second, with no
-        /// attempt limit. This returns only once a write has succeeded, blocking the caller until
-        /// then.
+        /// Any exception, not only a lock, repeats the whole attempt after one second, up to ten
+        /// attempts in all. After the last failure the previously saved file stays as it was.
         /// </summary>
         public void Save()
         {
@@ -111,6 +110,7 @@ namespace FenveRen
             string userBookmarkFileName = userDir + "user_bookmarks.xml";
 
             bool fileIsLocked = false;
+            int attempt = 0;
 
             do
             {
@@ -132,18 +132,17 @@ namespace FenveRen
 
                     // FileMode.Create truncates a temp file left by an earlier failed attempt.
                     // FileShare.Read still lets others open it for reading while it is written.
-                    FileStream fileWrite = new FileStream(tempFileName,
+                    using (FileStream fileWrite = new FileStream(tempFileName,
                                          System.IO.FileMode.Create,
                                          System.IO.FileAccess.Write,
-                                         System.IO.FileShare.Read);
-
+                                         System.IO.FileShare.Read))
                     // write the file
-                    TextWriter writer = new StreamWriter(fileWrite);
-                    // XmlSerializer writes every public read/write property, so UserDirectoryPath,
-                    // EmailAddress and Dirty go into the file along with the lists.
-                    userBookmarkSerializer.Serialize(writer, this);
-                    writer.Close();
-                    fileWrite.Close();
+                    using (TextWriter writer = new StreamWriter(fileWrite))
+                    {
+                        // XmlSerializer writes every public read/write property, so UserDirectoryPath,
+                        // EmailAddress and Dirty go into the file along with the lists.
+                        userBookmarkSerializer.Serialize(writer, this);
+                    }
 
                     // The real file is overwritten only after the temp file is fully written and
                     // closed. A failure during serialization leaves the previously saved file
@@ -162,8 +161,9 @@ namespace FenveRen
                     Thread.Sleep(1000);
 
                     fileIsLocked = true;
+                    attempt++;
                 }
-            } while (fileIsLocked);
+            } while (fileIsLocked && attempt < 10);
         }
 
         /// <summary>

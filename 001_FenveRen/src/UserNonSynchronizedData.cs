@@ -116,6 +116,7 @@ namespace FenveRen
          string filePath = userDirectory + "user_no_sync_settings.xml";
 
          bool resave = false;
+         int attempt = 0;
          // The data is written to this side file and then copied over the real one, so the real
          // file is only replaced by File.Copy.
          string tmpFilename = filePath + "1";
@@ -132,8 +133,8 @@ namespace FenveRen
             Global.Log("UserNonSynchronizedData - Save - Error while trying to save settings file. Error = " + ex.Message, true);
          }
 
-         // The loop ends only after a pass that raises no exception. A lasting failure, such as a
-         // missing drive or denied access, makes it retry once a second without end.
+         // The loop ends after a pass that raises no exception. A lasting failure, such as a
+         // missing drive or denied access, makes it retry once a second, up to ten attempts in all.
          do
          {
             FileStream fs = null;
@@ -159,6 +160,7 @@ namespace FenveRen
                Global.Log("UserNonSynchronizedData - Save - error while trying to save the UserNonSynchronizedData file. Error = " + ex.Message, true);
                System.Threading.Thread.Sleep(1000);
                resave = true;
+               attempt++;
             }
             finally
             {
@@ -172,7 +174,7 @@ namespace FenveRen
                fs = null;
             }
          }
-         while (resave);
+         while (resave && attempt < 10);
 
          try
          {

@@ -92,6 +92,7 @@ namespace FenveRen
             string filePath = userDirectory + ProgramSettings.USER_SETTINGS_FILENAME;
 
             bool resave = false;
+            int attempt = 0;
             string tmpFilename = filePath + "1";
 
             try
@@ -104,7 +105,7 @@ namespace FenveRen
                 Global.Log("UserSettings - Save - Error while trying to save settings file. Error = " + ex.Message, true);
             }
 
-            // Retries once a second until a pass raises no exception.
+            // Retries once a second until a pass raises no exception, up to ten attempts in all.
             do
             {
                 FileStream fs = null;
@@ -132,6 +133,7 @@ namespace FenveRen
                     Global.Log("UserSettings - Save - error while trying to save the UserSettings file. Error = " + ex.Message, true);
                     System.Threading.Thread.Sleep(1000);
                     resave = true;
+                    attempt++;
                 }
                 finally
                 {
@@ -142,7 +144,7 @@ namespace FenveRen
                         fs.Close();
                 }
             }
-            while (resave);
+            while (resave && attempt < 10);
 
             try
             {

@@ -126,6 +126,7 @@ namespace FenveRen
             string filePath = userDirectory + ProgramSettings.USER_STATE_INFO_FILENAME;
 
             bool resave = false;
+            int attempt = 0;
             string tmpFilename = filePath + "1";
 
             try
@@ -138,7 +139,7 @@ namespace FenveRen
                 Global.Log("UserStateInfo - Save - Error while trying to save state info file. Error = " + ex.Message, true);
             }
 
-            // Retries once a second until a pass raises no exception.
+            // Retries once a second until a pass raises no exception, up to ten attempts in all.
             do
             {
                 FileStream fs = null;
@@ -166,6 +167,7 @@ namespace FenveRen
                     Global.Log("UserStateInfo - Save - error while trying to save the UserStateInfo file. Error = " + ex.Message, true);
                     System.Threading.Thread.Sleep(1000);
                     resave = true;
+                    attempt++;
                 }
                 finally
                 {
@@ -176,7 +178,7 @@ namespace FenveRen
                         fs.Close();
                 }
             }
-            while (resave);
+            while (resave && attempt < 10);
 
             try
             {

@@ -193,7 +193,9 @@ namespace FenveRen
 
         protected override void OnClosed(EventArgs e)
         {
-            // Stops any speech still queued when the window closes by any route.
+            // Stops any speech still queued when the window closes by any route. The handler is
+            // removed first, so the cancelled page does not queue the next one.
+            m_speechSynth.SpeakCompleted -= m_speechSynth_SpeakCompleted;
             m_speechSynth.SpeakAsyncCancelAll();
             base.OnClosed(e);
         }

@@ -70,7 +70,7 @@ namespace FenveRen
 
             textElementButtonText.TextChanged += new TextChangedEventHandler(OnTextChanged);
             textElementButtonText2.TextChanged += new TextChangedEventHandler(OnTextChanged2);
-            imageImageToDisplay.SourceUpdated += new EventHandler<DataTransferEventArgs>(imageImageToDisplay_SourceUpdated);
+            imageImageToDisplay.TargetUpdated += new EventHandler<DataTransferEventArgs>(imageImageToDisplay_SourceUpdated);
 
             // Takes MouseDown from any mouse button. Without handledEventsToo, presses already
             // marked handled are not seen here.

@@ -573,6 +573,7 @@ namespace FenveRenConfigure
                             Global.CurrentProgramSettings.OldWallpaperPath = Tools.EscapeFilePathForSerializingToXML(currentWallpaper);
                         }
                     }
+                    key2.Close();
                 }
 
                 
@@ -1155,8 +1156,10 @@ namespace FenveRenConfigure
                         // Data\Graphics\wallpaper.jpg becomes Data\Graphics\wallpaper.bmp,
                         // replacing any bmp already there.
                         string BmpWallpaperName = System.IO.Path.GetDirectoryName(wallpaperPath) + "\\" + System.IO.Path.GetFileNameWithoutExtension(wallpaperPath) + ".bmp";
-                        System.Drawing.Bitmap thumbnailBitmap = new System.Drawing.Bitmap(wallpaperPath);
-                        thumbnailBitmap.Save(BmpWallpaperName, System.Drawing.Imaging.ImageFormat.Bmp);
+                        using (System.Drawing.Bitmap thumbnailBitmap = new System.Drawing.Bitmap(wallpaperPath))
+                        {
+                            thumbnailBitmap.Save(BmpWallpaperName, System.Drawing.Imaging.ImageFormat.Bmp);
+                        }
                         wallpaperPath = BmpWallpaperName; // over-write this
                     }
                 }
@@ -1290,7 +1293,7 @@ namespace FenveRenConfigure
                 waveInStream.DataAvailable += waveInStream_DataAvailable;
                 waveInStream.RecordingStopped += new EventHandler<NAudio.Wave.StoppedEventArgs>(waveInStream_RecordingStopped);
                 // Streams are kept in this list so they stay reachable while recording callbacks
-                // are pending. Nothing here removes entries.
+                // are pending. StopRecording disposes a stream and removes its entry.
                 m_listOfStreamRefsSoTheyAreNotGC.Add(waveInStream);
               
 
@@ -1300,7 +1303,14 @@ namespace FenveRenConfigure
                 }
                 catch (Exception ee)
                {
-
+                    // The file is closed and the screen left as before, so a new try can delete it.
+                    Log("Error starting the test recording: " + ee.Message);
+                    StopRecording();
+                    waveInStream_RecordingStopped(this, null);
+                    imageAnimRecord.Visibility = Visibility.Hidden;
+                    m_recordingSound = false;
+                    System.Windows.MessageBox.Show("The test recording could not start. Check the microphone.\n\n" + ee.Message);
+                    return;
                 }
 
 
@@ -1438,6 +1448,8 @@ namespace FenveRenConfigure
                 // WaveIn posts RecordingStopped to the dispatcher, so it comes after the caller has
                 // already started the MP3 conversion; the WAV is completed here instead.
                 waveInStream_RecordingStopped(waveInStream, null);
+                waveInStream.Dispose();
+                m_listOfStreamRefsSoTheyAreNotGC.Remove(waveInStream);
             }
         }
 

@@ -256,8 +256,14 @@ namespace FenveRenLauncher
                     }
 
                     // The timestamp prefix keeps recycled copies of the same file name apart, e.g.
-                    // pattern yyyyMMdd_mm_ss followed by the file name.
-                    var recycledFileFullPath = "Admin\\Recycled\\" + DateTime.Now.ToString("yyyyMMdd_mm_ss") + destFileName;
+                    // pattern yyyyMMdd_HH_mm_ss followed by the file name. Same-named files of
+                    // other folders recycled in the same second get a number after the name.
+                    var recycledFileBasePath = "Admin\\Recycled\\" + DateTime.Now.ToString("yyyyMMdd_HH_mm_ss") + destFileName;
+                    var recycledFileFullPath = recycledFileBasePath;
+                    for (var i = 2; File.Exists(recycledFileFullPath); i++)
+                    {
+                        recycledFileFullPath = recycledFileBasePath + i;
+                    }
                     if (File.Exists(destFileFullPath))
                     {
                         // recycle the destination file before overwriting it with the new one ;)

@@ -230,6 +230,9 @@ namespace FenveRenWatcher {
             // running would set it back to FenveRenRunningFine.
             else if (m_stateCurrent == WatcherState.WatcherDisabled) {
                 StopAllTimers();
+                // The button then offers re-enabling, which also puts back the Startup item that
+                // Disable Permanently removed before exiting.
+                this.buttonRemovePermanently.Content = "Re-enable Watcher";
             }
             else {
                 Log("Waiting and watching...");
@@ -441,9 +444,10 @@ namespace FenveRenWatcher {
                 try {
                     // Deserialize program setting
                     XmlSerializer xmlSerializer = new XmlSerializer(typeof(ProgramSettings));
-                    FileStream xmlFileStream = new FileStream(programSettingsPath, System.IO.FileMode.Open);
-                    ProgramSettings ps = (ProgramSettings)xmlSerializer.Deserialize(xmlFileStream);
-                    xmlFileStream.Close();
+                    ProgramSettings ps;
+                    using (FileStream xmlFileStream = new FileStream(programSettingsPath, System.IO.FileMode.Open)) {
+                        ps = (ProgramSettings)xmlSerializer.Deserialize(xmlFileStream);
+                    }
 
 
                     // Create Client (Server)
@@ -505,11 +509,11 @@ namespace FenveRenWatcher {
             if (File.Exists(STATE_DIR + TIME_LEFT_TO_SLEEP_FILENAME)) {
                 XmlSerializer xmlSerializer = new XmlSerializer(typeof(int));
                 try {
-                    FileStream xmlFileStream = new FileStream(STATE_DIR + TIME_LEFT_TO_SLEEP_FILENAME, FileMode.Open, FileAccess.Read, FileShare.Read);
-                    int time = (int)xmlSerializer.Deserialize(xmlFileStream);
-                    xmlFileStream.Close();
+                    using (FileStream xmlFileStream = new FileStream(STATE_DIR + TIME_LEFT_TO_SLEEP_FILENAME, FileMode.Open, FileAccess.Read, FileShare.Read)) {
+                        int time = (int)xmlSerializer.Deserialize(xmlFileStream);
                     
-                    return time;
+                        return time;
+                    }
                 }
                 catch (Exception e) {
                     Log("Could not read sleep time: " + e.Message );
@@ -564,11 +568,11 @@ namespace FenveRenWatcher {
             if (File.Exists(STATE_DIR + STATE_FILENAME)) {
                 XmlSerializer xmlSerializer = new XmlSerializer(typeof(WatcherState));
                 try {
-                    FileStream xmlFileStream = new FileStream(STATE_DIR + STATE_FILENAME, FileMode.Open, FileAccess.Read, FileShare.Read);
-                    WatcherState state = (WatcherState)xmlSerializer.Deserialize(xmlFileStream);
-                    xmlFileStream.Close();
+                    using (FileStream xmlFileStream = new FileStream(STATE_DIR + STATE_FILENAME, FileMode.Open, FileAccess.Read, FileShare.Read)) {
+                        WatcherState state = (WatcherState)xmlSerializer.Deserialize(xmlFileStream);
                     
-                    return state;
+                        return state;
+                    }
                 }
                 catch (Exception e) {
                     Log("Could not read state: " + e.Message );
@@ -593,11 +597,10 @@ namespace FenveRenWatcher {
 
             XmlSerializer xmlSerializer = new XmlSerializer(typeof(WatcherState));
             try {
-                FileStream xmlFileStream = new FileStream(STATE_DIR + STATE_FILENAME, FileMode.Create, FileAccess.Write, FileShare.Read);
-                TextWriter xmlTextWriter = new StreamWriter(xmlFileStream);
-                xmlSerializer.Serialize(xmlTextWriter, w);
-            xmlTextWriter.Close();
-            xmlFileStream.Close();
+                using (FileStream xmlFileStream = new FileStream(STATE_DIR + STATE_FILENAME, FileMode.Create, FileAccess.Write, FileShare.Read))
+                using (TextWriter xmlTextWriter = new StreamWriter(xmlFileStream)) {
+                    xmlSerializer.Serialize(xmlTextWriter, w);
+                }
             }
             catch (Exception e) {
                 Log("Could not write watcher state: " + e.Message );
@@ -874,7 +877,8 @@ namespace FenveRenWatcher {
 
             try {
             // The button caption doubles as the mode flag. It is set to "Disable Permanently" in
-            // the constructor and flipped after each action. Any caption change must keep these
+            // the constructor, to "Re-enable Watcher" in Window1_Loaded for a disabled watcher,
+            // and flipped after each action. Any caption change must keep these
             // two strings in step.
             if (buttonRemovePermanently.Content.ToString() == "Disable Permanently" ) {
                 // Disable permanently fully 
@@ -899,7 +903,7 @@ namespace FenveRenWatcher {
                 // Window1_Loaded keeps it disabled until the user re-enables it.
                 ChangeWatcherState(WatcherState.WatcherDisabled);
                 // The caption change never shows, because the process exits on the next line. A
-                // restarted watcher starts again with "Disable Permanently".
+                // restarted watcher reads WatcherDisabled, and Window1_Loaded sets this caption.
                 this.buttonRemovePermanently.Content = "Re-enable Watcher";
 
                 // Exit from the program so the user can see the result!

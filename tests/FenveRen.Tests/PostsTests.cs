@@ -70,6 +70,8 @@ namespace FenveRen.Tests
             queued.PostItems.Add("userID", "7");
 
             Assert.StartsWith("Error.", ThroughQueueFile(queued).Post());
+            queued.PostType = HttpPostSubmitter.PostTypeEnum.PostREST;
+            Assert.StartsWith("Error.", ThroughQueueFile(queued).Post());
         }
 
         private static SerializedPosts ThroughQueueFile(SerializedPosts post)

@@ -74,5 +74,23 @@ namespace FenveRen.Tests
             Assert.False(loaded.RemoveDownloadTheseEmailsLast("uid2"));
             Assert.Empty(loaded.DownloadedEmailIdList);
         }
+
+        [Fact]
+        public void UsageFileKeepsTheRecordedElements()
+        {
+            UsageRecorder usage = new UsageRecorder();
+            UsageElement element = new UsageElement();
+            element.Start("17", UsageRecorder.USAGE_HEADER_LABELS.GAMES, "Solitaire", "Played");
+            element.Finish();
+            usage.CurrentElements.Add(element);
+
+            StringWriter file = new StringWriter();
+            XmlSerializer serializer = new XmlSerializer(typeof(UsageRecorder));
+            serializer.Serialize(file, usage);
+            UsageRecorder loaded = (UsageRecorder)serializer.Deserialize(new StringReader(file.ToString()));
+
+            Assert.Single(loaded.CurrentElements);
+            Assert.Equal("Solitaire", loaded.CurrentElements[0].MajorLabel);
+        }
     }
 }

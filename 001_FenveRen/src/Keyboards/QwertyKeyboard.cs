@@ -1,9 +1,9 @@
 namespace FenveRen.Keyboards {
     public class QwertyKeyboard : AbstractKeyboard {
         public QwertyKeyboard() {
-            // The letters run alphabetically in rows of ten, ten and six, with an empty fourth
-            // row.
-            this.InitTextButtons("abcdefghij", "klmnopqrst", "uvwxyz", "", true, false);
+            // The letters follow the QWERTY layout in rows of ten, nine and seven, with an empty
+            // fourth row.
+            this.InitTextButtons("qwertyuiop", "asdfghjkl", "zxcvbnm", "", true, false);
         }
     }
 }
