@@ -158,8 +158,6 @@ namespace FenveRen
                     // appended directly; "C:\Users\ann\" gives "C:\Users\ann\Contacts\".
                     this.m_path = userDirectoryPath + "Contacts\\";
 
-                    sr.Close();
-
                     bSuccess = true;
                     Global.Log("Contact - created Contact from " + filename, false, ProgramSettings.LogLevels.INFO);
                 }
