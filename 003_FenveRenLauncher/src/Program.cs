@@ -41,25 +41,25 @@ namespace FenveRenLauncher
                     {
                         sw.WriteLine(DateTime.Now.ToLongDateString() + " " + DateTime.Now.ToLongTimeString() + " - launcher argument found = " + args[0] );
 
-                        var startInfo = new Process();
-                        startInfo.StartInfo.UseShellExecute = true;
-                        startInfo.StartInfo.FileName = "FenveRen.exe";
+                        var fenveRenProcess = new Process();
+                        fenveRenProcess.StartInfo.UseShellExecute = true;
+                        fenveRenProcess.StartInfo.FileName = "FenveRen.exe";
 
                         if (args[0] == "restart_because_updated") // UPDATE
                         {
                             sw.WriteLine(DateTime.Now.ToLongDateString() + " " + DateTime.Now.ToLongTimeString() + " - UPDATE command found ");
-                            startInfo.StartInfo.Arguments = "restarted_updated";
+                            fenveRenProcess.StartInfo.Arguments = "restarted_updated";
                         }
                         else if (args[0] == "restart_because_crash") // CRASH
                         {
                             sw.WriteLine(DateTime.Now.ToLongDateString() + " " + DateTime.Now.ToLongTimeString() + " - CRASH restart command found ");
-                            startInfo.StartInfo.Arguments = "restarted_crashed";
+                            fenveRenProcess.StartInfo.Arguments = "restarted_crashed";
 
                         }
                         else if (args[0] == "restart") // REGULAR RESTART
                         {
                             sw.WriteLine(DateTime.Now.ToLongDateString() + " " + DateTime.Now.ToLongTimeString() + " - RESTART command found ");
-                            startInfo.StartInfo.Arguments = "restarted";
+                            fenveRenProcess.StartInfo.Arguments = "restarted";
 
                         }
                         else if (args[0] == "restart_because_updated_dont_restart") // UPDATE - no restart
@@ -72,7 +72,7 @@ namespace FenveRenLauncher
                         else if (args[0] == "restart_remote_command") // RESTART - From REMOTE
                         {
                             sw.WriteLine(DateTime.Now.ToLongDateString() + " " + DateTime.Now.ToLongTimeString() + " - RESTART REMOTE COMMAND command found ");
-                            startInfo.StartInfo.Arguments = "restarted";
+                            fenveRenProcess.StartInfo.Arguments = "restarted";
                         } else
                         {
                             sw.WriteLine(DateTime.Now.ToLongDateString() + " " + DateTime.Now.ToLongTimeString() + " - ERROR COMMAND LINE OPTION, ABORTING");
@@ -82,7 +82,7 @@ namespace FenveRenLauncher
                         sw.WriteLine(DateTime.Now.ToLongDateString() + " " + DateTime.Now.ToLongTimeString() + " - executing FenveRen.exe");
                         // With UseShellExecute, the relative FenveRen.exe is looked up from the
                         // working directory, which is the main folder.
-                        startInfo.Start();
+                        fenveRenProcess.Start();
 
 
                     }
@@ -107,9 +107,9 @@ namespace FenveRenLauncher
             try
             {
                 var processesToKill = Process.GetProcessesByName(processNameWithNoExtension);
-                foreach (var j in processesToKill)
+                foreach (var process in processesToKill)
                 {
-                    j.Kill();
+                    process.Kill();
                 }
             }
             catch (Exception ex)
@@ -154,10 +154,9 @@ namespace FenveRenLauncher
                 foreach (var file in fiList)
                 {
                     var destinationRelativeFilePath = relativeDirectory + file.Name;
-                    // Despite its name, this is the staged source file under the update root. It
-                    // is passed as the first argument, and the relative path is passed as the
-                    // destination.
-                    var destinationFilePath = rootDirectory + relativeDirectory + file.Name;
+                    // The staged source file under the update root. It is passed as the first
+                    // argument, and the relative path is passed as the destination.
+                    var stagedFilePath = rootDirectory + relativeDirectory + file.Name;
 
                     try
                     {
@@ -168,7 +167,7 @@ namespace FenveRenLauncher
                             Directory.CreateDirectory(relativeDirectory);
                         }
 
-                        CopyUpdatedFileToMainDirectory(destinationFilePath, destinationRelativeFilePath, file.Name);
+                        CopyUpdatedFileToMainDirectory(stagedFilePath, destinationRelativeFilePath, file.Name);
                     }
                     catch (Exception ex)
                     {
@@ -213,7 +212,7 @@ namespace FenveRenLauncher
             {
                 Log("Found a new file to copy over: " + updateFileName);
 
-                var start = new TimeSpan(0, 0, 0);
+                var timeWaited = new TimeSpan(0, 0, 0);
                 Log("Checking locking...");
                 var locked = true;
                 // Each pass adds one second and sleeps one second after a failed open. After 300
@@ -221,9 +220,9 @@ namespace FenveRenLauncher
                 // exceeds the limit, and the method gives up.
                 while (locked)
                 {
-                    start = start.Add(new TimeSpan(0, 0, 1));
+                    timeWaited = timeWaited.Add(new TimeSpan(0, 0, 1));
 
-                    if (start > new TimeSpan(0, WAIT_TO_BE_WRITEABLE_TIMEOUT_MIN, 0))
+                    if (timeWaited > new TimeSpan(0, WAIT_TO_BE_WRITEABLE_TIMEOUT_MIN, 0))
                     {
                         Log("Error updating file " + updateFileName + " - Timed Out on waiting for file to be writeable!");
                         return false;
