@@ -561,10 +561,10 @@ namespace FenveRenConfigure
                 // Configure keeps the user's original.
                 string currentWallpaperFilePathForCheckIfFenveRenAlreadyActivated = Environment.CurrentDirectory + "\\Data\\Graphics\\wallpaper"; // without extension, since either bmp or jpg may be in use
 
-                RegistryKey key2 = Registry.CurrentUser.CreateSubKey("Control Panel\\Desktop");
-                if (key2 != null)
+                RegistryKey desktopKey = Registry.CurrentUser.CreateSubKey("Control Panel\\Desktop");
+                if (desktopKey != null)
                 {
-                    string currentWallpaper = (string)key2.GetValue("Wallpaper");
+                    string currentWallpaper = (string)desktopKey.GetValue("Wallpaper");
                     if (currentWallpaper != null)
                     {
                         // Only remember the current wallpaper if it isn't already ours (e.g. Configure is being re-run)
@@ -573,7 +573,7 @@ namespace FenveRenConfigure
                             Global.CurrentProgramSettings.OldWallpaperPath = Tools.EscapeFilePathForSerializingToXML(currentWallpaper);
                         }
                     }
-                    key2.Close();
+                    desktopKey.Close();
                 }
 
                 
@@ -904,10 +904,10 @@ namespace FenveRenConfigure
             return ProgramSettings.ShutDownOptions.ShutDownComputer;
         }
 
-        private void SetShutdownTypeRadioButtons(ProgramSettings.ShutDownOptions O)
+        private void SetShutdownTypeRadioButtons(ProgramSettings.ShutDownOptions shutDownMode)
         {
             // A value outside these cases leaves the radio buttons as they were.
-            switch (O)
+            switch (shutDownMode)
             {
                 case ProgramSettings.ShutDownOptions.ExitToWindows:
                     radioButtonExitToWindows.IsChecked = true;
@@ -1039,19 +1039,19 @@ namespace FenveRenConfigure
             Log("Adding Needed reg keys for Java games to be played in our IE on Vista...");
             if (Global.RunningOnVista())
             {
-                RegistryKey key2;
-                key2 = Registry.CurrentUser.CreateSubKey("Software\\Microsoft\\Internet Explorer\\Main\\FeatureControl\\FEATURE_LOCALMACHINE_LOCKDOWN");
-                if (key2 != null)
+                RegistryKey key;
+                key = Registry.CurrentUser.CreateSubKey("Software\\Microsoft\\Internet Explorer\\Main\\FeatureControl\\FEATURE_LOCALMACHINE_LOCKDOWN");
+                if (key != null)
                 {
                     // The string is converted to a DWORD of 0 because the value kind is DWord.
-                    key2.SetValue("iexplore.exe", "00000000", RegistryValueKind.DWord);
+                    key.SetValue("iexplore.exe", "00000000", RegistryValueKind.DWord);
                 }
 
 
-                key2 = Registry.CurrentUser.CreateSubKey("Software\\Microsoft\\Internet Explorer\\Main\\FeatureControl\\FEATURE_LOCALMACHINE_LOCKDOWN\\Settings");
-                if (key2 != null)
+                key = Registry.CurrentUser.CreateSubKey("Software\\Microsoft\\Internet Explorer\\Main\\FeatureControl\\FEATURE_LOCALMACHINE_LOCKDOWN\\Settings");
+                if (key != null)
                 {
-                    key2.SetValue("LOCALMACHINE_CD_UNLOCK", "00000000", RegistryValueKind.DWord);
+                    key.SetValue("LOCALMACHINE_CD_UNLOCK", "00000000", RegistryValueKind.DWord);
                 }
             }
            
@@ -1078,56 +1078,56 @@ namespace FenveRenConfigure
         private void SetMouseCursors(bool large)
         {
             // Write the Registry keys
-            RegistryKey key2;
-            key2 = Registry.CurrentUser.CreateSubKey("Control Panel\\Cursors");
+            RegistryKey cursorsKey;
+            cursorsKey = Registry.CurrentUser.CreateSubKey("Control Panel\\Cursors");
             if (large)
             {
-                if (key2 != null)
+                if (cursorsKey != null)
                 {
 
                     // The unnamed default value holds the scheme name shown in the mouse settings.
                     // The other values are per-role cursor files, expanded against %SYSTEMROOT%
                     // when read.
-                    key2.SetValue("", "Windows Black (extra large)", RegistryValueKind.String);
-                    key2.SetValue("Arrow", "%SYSTEMROOT%\\cursors\\arrow_rl.cur", RegistryValueKind.ExpandString);
-                    key2.SetValue("Help", "%SYSTEMROOT%\\cursors\\help_rl.cur", RegistryValueKind.ExpandString);
-                    key2.SetValue("AppStarting", "%SYSTEMROOT%\\cursors\\wait_rl.cur", RegistryValueKind.ExpandString);
-                    key2.SetValue("Wait", "%SYSTEMROOT%\\cursors\\busy_rl.cur", RegistryValueKind.ExpandString);
-                    key2.SetValue("Crosshair", "%SYSTEMROOT%\\cursors\\cross_rl.cur", RegistryValueKind.ExpandString);
-                    key2.SetValue("IBeam", "%SYSTEMROOT%\\cursors\\beam_rl.cur", RegistryValueKind.ExpandString);
-                    key2.SetValue("NWPen", "%SYSTEMROOT%\\cursors\\pen_rl.cur", RegistryValueKind.ExpandString);
-                    key2.SetValue("No", "%SYSTEMROOT%\\cursors\\no_rl.cur", RegistryValueKind.ExpandString);
-                    key2.SetValue("SizeNS", "%SYSTEMROOT%\\cursors\\size4_rl.cur", RegistryValueKind.ExpandString);
-                    key2.SetValue("SizeWE", "%SYSTEMROOT%\\cursors\\size3_rl.cur", RegistryValueKind.ExpandString);
-                    key2.SetValue("SizeNWSE", "%SYSTEMROOT%\\cursors\\size2_rl.cur", RegistryValueKind.ExpandString);
-                    key2.SetValue("SizeNESW", "%SYSTEMROOT%\\cursors\\size1_rl.cur", RegistryValueKind.ExpandString);
-                    key2.SetValue("SizeAll", "%SYSTEMROOT%\\cursors\\move_rl.cur", RegistryValueKind.ExpandString);
-                    key2.SetValue("UpArrow", "%SYSTEMROOT%\\cursors\\up_rl.cur", RegistryValueKind.ExpandString);
-                    key2.Close();
+                    cursorsKey.SetValue("", "Windows Black (extra large)", RegistryValueKind.String);
+                    cursorsKey.SetValue("Arrow", "%SYSTEMROOT%\\cursors\\arrow_rl.cur", RegistryValueKind.ExpandString);
+                    cursorsKey.SetValue("Help", "%SYSTEMROOT%\\cursors\\help_rl.cur", RegistryValueKind.ExpandString);
+                    cursorsKey.SetValue("AppStarting", "%SYSTEMROOT%\\cursors\\wait_rl.cur", RegistryValueKind.ExpandString);
+                    cursorsKey.SetValue("Wait", "%SYSTEMROOT%\\cursors\\busy_rl.cur", RegistryValueKind.ExpandString);
+                    cursorsKey.SetValue("Crosshair", "%SYSTEMROOT%\\cursors\\cross_rl.cur", RegistryValueKind.ExpandString);
+                    cursorsKey.SetValue("IBeam", "%SYSTEMROOT%\\cursors\\beam_rl.cur", RegistryValueKind.ExpandString);
+                    cursorsKey.SetValue("NWPen", "%SYSTEMROOT%\\cursors\\pen_rl.cur", RegistryValueKind.ExpandString);
+                    cursorsKey.SetValue("No", "%SYSTEMROOT%\\cursors\\no_rl.cur", RegistryValueKind.ExpandString);
+                    cursorsKey.SetValue("SizeNS", "%SYSTEMROOT%\\cursors\\size4_rl.cur", RegistryValueKind.ExpandString);
+                    cursorsKey.SetValue("SizeWE", "%SYSTEMROOT%\\cursors\\size3_rl.cur", RegistryValueKind.ExpandString);
+                    cursorsKey.SetValue("SizeNWSE", "%SYSTEMROOT%\\cursors\\size2_rl.cur", RegistryValueKind.ExpandString);
+                    cursorsKey.SetValue("SizeNESW", "%SYSTEMROOT%\\cursors\\size1_rl.cur", RegistryValueKind.ExpandString);
+                    cursorsKey.SetValue("SizeAll", "%SYSTEMROOT%\\cursors\\move_rl.cur", RegistryValueKind.ExpandString);
+                    cursorsKey.SetValue("UpArrow", "%SYSTEMROOT%\\cursors\\up_rl.cur", RegistryValueKind.ExpandString);
+                    cursorsKey.Close();
                 }
             }
             else
             {
-                if (key2 != null)
+                if (cursorsKey != null)
                 {
-                    key2.SetValue("", "Windows Default", RegistryValueKind.String);
+                    cursorsKey.SetValue("", "Windows Default", RegistryValueKind.String);
                     // An empty path makes Windows use its built-in cursor for that role when the
                     // cursors are reloaded.
-                    key2.SetValue("Arrow", "", RegistryValueKind.ExpandString);
-                    key2.SetValue("Help", "", RegistryValueKind.ExpandString);
-                    key2.SetValue("AppStarting", "", RegistryValueKind.ExpandString);
-                    key2.SetValue("Wait", "", RegistryValueKind.ExpandString);
-                    key2.SetValue("Crosshair", "", RegistryValueKind.ExpandString);
-                    key2.SetValue("IBeam", "", RegistryValueKind.ExpandString);
-                    key2.SetValue("NWPen", "", RegistryValueKind.ExpandString);
-                    key2.SetValue("No", "", RegistryValueKind.ExpandString);
-                    key2.SetValue("SizeNS", "", RegistryValueKind.ExpandString);
-                    key2.SetValue("SizeWE", "", RegistryValueKind.ExpandString);
-                    key2.SetValue("SizeNWSE", "", RegistryValueKind.ExpandString);
-                    key2.SetValue("SizeNESW", "", RegistryValueKind.ExpandString);
-                    key2.SetValue("SizeAll", "", RegistryValueKind.ExpandString);
-                    key2.SetValue("UpArrow", "", RegistryValueKind.ExpandString);
-                    key2.Close();
+                    cursorsKey.SetValue("Arrow", "", RegistryValueKind.ExpandString);
+                    cursorsKey.SetValue("Help", "", RegistryValueKind.ExpandString);
+                    cursorsKey.SetValue("AppStarting", "", RegistryValueKind.ExpandString);
+                    cursorsKey.SetValue("Wait", "", RegistryValueKind.ExpandString);
+                    cursorsKey.SetValue("Crosshair", "", RegistryValueKind.ExpandString);
+                    cursorsKey.SetValue("IBeam", "", RegistryValueKind.ExpandString);
+                    cursorsKey.SetValue("NWPen", "", RegistryValueKind.ExpandString);
+                    cursorsKey.SetValue("No", "", RegistryValueKind.ExpandString);
+                    cursorsKey.SetValue("SizeNS", "", RegistryValueKind.ExpandString);
+                    cursorsKey.SetValue("SizeWE", "", RegistryValueKind.ExpandString);
+                    cursorsKey.SetValue("SizeNWSE", "", RegistryValueKind.ExpandString);
+                    cursorsKey.SetValue("SizeNESW", "", RegistryValueKind.ExpandString);
+                    cursorsKey.SetValue("SizeAll", "", RegistryValueKind.ExpandString);
+                    cursorsKey.SetValue("UpArrow", "", RegistryValueKind.ExpandString);
+                    cursorsKey.Close();
                 }
             }
 
