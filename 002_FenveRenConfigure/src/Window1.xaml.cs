@@ -444,7 +444,7 @@ namespace FenveRenConfigure
         {
             if ((string)buttonPrev.Content == NON_WIZARD_BUTTON_LEFT_TEXT)
             {
-                MessageBoxResult btnResult = System.Windows.MessageBox.Show("Cancel without saving?", "Cancel Configuration", System.Windows.MessageBoxButton.YesNo); ;
+                MessageBoxResult btnResult = System.Windows.MessageBox.Show("Cancel without saving?", "Cancel Configuration", System.Windows.MessageBoxButton.YesNo);
                 if (btnResult == MessageBoxResult.Yes)
                 {
                     Close(); // Just close the window; do not modify the program settings further since it wasn't valid for some reason
@@ -1067,12 +1067,12 @@ namespace FenveRenConfigure
 
         private void DisableScreenSaver(bool disable)
         {
-            // 17 is SPI_SETSCREENSAVEACTIVE. uiParam 0 turns the screensaver off and 1 turns it
+            // With SPI_SETSCREENSAVEACTIVE, uiParam 0 turns the screensaver off and 1 turns it
             // on. With fWinIni 0 the change is not written to the profile.
             if (disable)
-                SystemParametersInfo(17, 0, IntPtr.Zero, 0);
+                SystemParametersInfo(SPI_SETSCREENSAVEACTIVE, 0, IntPtr.Zero, 0);
             else
-                SystemParametersInfo(17, 1, IntPtr.Zero, 0);
+                SystemParametersInfo(SPI_SETSCREENSAVEACTIVE, 1, IntPtr.Zero, 0);
         }
 
         private void SetMouseCursors(bool large)
@@ -1384,7 +1384,7 @@ namespace FenveRenConfigure
                 int estimatedDurationInMS = SoundRecorder.GetDurationMS(recordFilenameWAV);
                 // A 3000 ms recording gives a 6000 ms timer. The timer stops playback, so it must
                 // not fire before the sound ends.
-                estimatedDurationInMS = estimatedDurationInMS * (2); // due to write delay - so use estimate + write delay as timout for playing the sound!
+                estimatedDurationInMS = estimatedDurationInMS * 2; // due to write delay - so use estimate + write delay as timout for playing the sound!
                 m_playbackTimer.Interval = estimatedDurationInMS;
                 m_playbackTimer.Tick += new EventHandler(m_playbackTimer_Tick);
 
