@@ -942,14 +942,14 @@ namespace FenveRenConfigure
             }
 
             // Create the Start Menu Icon for this computer:
-            IWshRuntimeLibrary.WshShellClass s = new IWshRuntimeLibrary.WshShellClass();
+            IWshRuntimeLibrary.WshShellClass shell = new IWshRuntimeLibrary.WshShellClass();
             // Using the same name on a later run rewrites the same .lnk instead of adding a second
             // one. The target and working folder are the current directory, so Configure must run
             // from the program folder.
-            IWshRuntimeLibrary.IWshShortcut sc = (IWshRuntimeLibrary.IWshShortcut)s.CreateShortcut(shortcutDirectory + nameOnStartupMenu + ".lnk");
-            sc.TargetPath = Environment.CurrentDirectory + "\\" + executableName;
-            sc.WorkingDirectory = Environment.CurrentDirectory + "\\";
-            sc.Save();
+            IWshRuntimeLibrary.IWshShortcut shortcut = (IWshRuntimeLibrary.IWshShortcut)shell.CreateShortcut(shortcutDirectory + nameOnStartupMenu + ".lnk");
+            shortcut.TargetPath = Environment.CurrentDirectory + "\\" + executableName;
+            shortcut.WorkingDirectory = Environment.CurrentDirectory + "\\";
+            shortcut.Save();
         }
 
 
@@ -1155,12 +1155,12 @@ namespace FenveRenConfigure
                         // The bmp is written next to the jpg. For example,
                         // Data\Graphics\wallpaper.jpg becomes Data\Graphics\wallpaper.bmp,
                         // replacing any bmp already there.
-                        string BmpWallpaperName = System.IO.Path.GetDirectoryName(wallpaperPath) + "\\" + System.IO.Path.GetFileNameWithoutExtension(wallpaperPath) + ".bmp";
-                        using (System.Drawing.Bitmap thumbnailBitmap = new System.Drawing.Bitmap(wallpaperPath))
+                        string bmpWallpaperName = System.IO.Path.GetDirectoryName(wallpaperPath) + "\\" + System.IO.Path.GetFileNameWithoutExtension(wallpaperPath) + ".bmp";
+                        using (System.Drawing.Bitmap wallpaperBitmap = new System.Drawing.Bitmap(wallpaperPath))
                         {
-                            thumbnailBitmap.Save(BmpWallpaperName, System.Drawing.Imaging.ImageFormat.Bmp);
+                            wallpaperBitmap.Save(bmpWallpaperName, System.Drawing.Imaging.ImageFormat.Bmp);
                         }
-                        wallpaperPath = BmpWallpaperName; // over-write this
+                        wallpaperPath = bmpWallpaperName; // over-write this
                     }
                 }
 
