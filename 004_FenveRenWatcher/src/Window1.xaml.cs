@@ -74,8 +74,8 @@ namespace FenveRenWatcher {
                 Assembly assm = Assembly.GetExecutingAssembly();
                 // A missing resource returns a null stream. BitmapFrame.Create then throws, which
                 // is caught here, but the tray icon lookup below has no catch.
-                Stream st = assm.GetManifestResourceStream("FenveRenWatcher.fenveren.ico");
-                this.Icon = (ImageSource)BitmapFrame.Create(st);
+                Stream iconStream = assm.GetManifestResourceStream("FenveRenWatcher.fenveren.ico");
+                this.Icon = BitmapFrame.Create(iconStream);
             }
             catch (Exception) {
                 Log("Error getting proper program icon.");
@@ -157,8 +157,8 @@ namespace FenveRenWatcher {
             // Check the process list a few times; only exit if another instance is seen every time.
             // Only one watcher is allowed to run.
             for (int i = 0; i < 10; i++) {
-                Process[] myProcesses2 = Process.GetProcessesByName("FenveRenWatcher");
-                if (myProcesses2.Length <= 1) {
+                Process[] watcherProcesses = Process.GetProcessesByName("FenveRenWatcher");
+                if (watcherProcesses.Length <= 1) {
                     return;
                 }
             }
@@ -482,11 +482,11 @@ namespace FenveRenWatcher {
         }
 
         
-        private void ChangeWatcherState(WatcherState w) {
-            Console.WriteLine("Change state: " + w.ToString());
+        private void ChangeWatcherState(WatcherState newState) {
+            Console.WriteLine("Change state: " + newState.ToString());
 
-            m_stateCurrent = w;
-            WriteState(w);
+            m_stateCurrent = newState;
+            WriteState(newState);
         }
         
         private bool FenveRenCurrentlyRunning() {
@@ -510,9 +510,7 @@ namespace FenveRenWatcher {
                 XmlSerializer xmlSerializer = new XmlSerializer(typeof(int));
                 try {
                     using (FileStream xmlFileStream = new FileStream(STATE_DIR + TIME_LEFT_TO_SLEEP_FILENAME, FileMode.Open, FileAccess.Read, FileShare.Read)) {
-                        int time = (int)xmlSerializer.Deserialize(xmlFileStream);
-                    
-                        return time;
+                        return (int)xmlSerializer.Deserialize(xmlFileStream);
                     }
                 }
                 catch (Exception e) {
@@ -524,12 +522,11 @@ namespace FenveRenWatcher {
         
 
         /// <summary>
-        /// D is in minutes. ReadSleepTime reads it back as a whole number of minutes, saved in XML
-        /// form.
+        /// ReadSleepTime reads the minutes back as a whole number, saved in XML form.
         /// </summary>
-        private void WriteSleepTime(int D) {  // D = Number of minutes to sleep
+        private void WriteSleepTime(int minutesToSleep) {
 
-            Log("Writing time left to sleep in minutes to file: " + D);
+            Log("Writing time left to sleep in minutes to file: " + minutesToSleep);
 
             if (!Directory.Exists(STATE_DIR)) {
                 // Don't write a log message because we are trying to write this to the log directory, and so this would be saying we can't write the log directory because it doesn't exist.
@@ -547,7 +544,7 @@ namespace FenveRenWatcher {
             try {
                 xmlFileStream = new FileStream(STATE_DIR + TIME_LEFT_TO_SLEEP_FILENAME, FileMode.Create, FileAccess.Write, FileShare.Read);
                 xmlTextWriter = new StreamWriter(xmlFileStream);
-                xmlSerializer.Serialize(xmlTextWriter, D);
+                xmlSerializer.Serialize(xmlTextWriter, minutesToSleep);
             }
             catch (Exception e) {
                 Log("Could not write sleep time: " + e.Message);
@@ -569,9 +566,7 @@ namespace FenveRenWatcher {
                 XmlSerializer xmlSerializer = new XmlSerializer(typeof(WatcherState));
                 try {
                     using (FileStream xmlFileStream = new FileStream(STATE_DIR + STATE_FILENAME, FileMode.Open, FileAccess.Read, FileShare.Read)) {
-                        WatcherState state = (WatcherState)xmlSerializer.Deserialize(xmlFileStream);
-                    
-                        return state;
+                        return (WatcherState)xmlSerializer.Deserialize(xmlFileStream);
                     }
                 }
                 catch (Exception e) {
@@ -583,7 +578,7 @@ namespace FenveRenWatcher {
         }
         
 
-        private void WriteState(WatcherState w) {
+        private void WriteState(WatcherState state) {
             if (!Directory.Exists(STATE_DIR)) {
                 // Don't write a log message because we are trying to write this to the log directory, and so this would be saying we can't write the log directory because it doesn't exist.
                 System.IO.Directory.CreateDirectory(STATE_DIR);
@@ -599,7 +594,7 @@ namespace FenveRenWatcher {
             try {
                 using (FileStream xmlFileStream = new FileStream(STATE_DIR + STATE_FILENAME, FileMode.Create, FileAccess.Write, FileShare.Read))
                 using (TextWriter xmlTextWriter = new StreamWriter(xmlFileStream)) {
-                    xmlSerializer.Serialize(xmlTextWriter, w);
+                    xmlSerializer.Serialize(xmlTextWriter, state);
                 }
             }
             catch (Exception e) {
@@ -608,10 +603,10 @@ namespace FenveRenWatcher {
         }
         private void StartFenveRen()  {
 		
-            Process process1 = new Process();
-            process1.StartInfo.FileName = EXE_NAME;
+            Process process = new Process();
+            process.StartInfo.FileName = EXE_NAME;
             try {
-                process1.Start();
+                process.Start();
             }
             catch (Exception e) {
                 Log ("Could start up fenveren executable: " + e.Message );
@@ -883,11 +878,11 @@ namespace FenveRenWatcher {
             if (buttonRemovePermanently.Content.ToString() == "Disable Permanently" ) {
                 // Disable permanently fully 
 
-                MessageBoxResult z = System.Windows.MessageBox.Show("Are you sure you want to permanently remove the FenveRen Watcher?\n\nThis will remove it form the Start Menu and you will have to run it manually from the FenveRen folder to restore this functionality.\n\nDisable FenveRen Watcher permanently?",
+                MessageBoxResult result = System.Windows.MessageBox.Show("Are you sure you want to permanently remove the FenveRen Watcher?\n\nThis will remove it form the Start Menu and you will have to run it manually from the FenveRen folder to restore this functionality.\n\nDisable FenveRen Watcher permanently?",
                                                         "Disable FenveRenWatcher",
                                                          MessageBoxButton.YesNo);
     
-                if (z == MessageBoxResult.No) {
+                if (result == MessageBoxResult.No) {
                     return; // Don't change, just return
                 }
 
