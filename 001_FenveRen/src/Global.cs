@@ -55,15 +55,15 @@ namespace FenveRen
 
             Stream input = response.GetResponseStream();
             StreamReader reader = new StreamReader(input, encoding);
-            string str = reader.ReadLine() ?? "";
-            if (str.Length > 0)
+            string firstLine = reader.ReadLine() ?? "";
+            if (firstLine.Length > 0)
             {
-                str = str.Substring(0, str.Length - 1);
+                firstLine = firstLine.Substring(0, firstLine.Length - 1);
             }
             reader.Close();
             input.Close();
-            Log("Global.GetDataFromServer: ... got response: " + str);
-            return str;
+            Log("Global.GetDataFromServer: ... got response: " + firstLine);
+            return firstLine;
         }
         private static ProgramState m_currentProgramState;
 
@@ -130,14 +130,14 @@ namespace FenveRen
         //http://forums.msdn.microsoft.com/en-US/wpf/thread/113cbd02-12e9-438e-9d7d-c64f5be3cb95/
 
         //http://msdn.microsoft.com/en-us/library/system.windows.controls.scrollviewer(VS.85).aspx
-        public static ScrollViewer FindScroll(ListBox L)
+        public static ScrollViewer FindScroll(ListBox listBox)
         {
             // Finds the ListBox's ScrollViewer only when its template root is a Border wrapping a
             // ScrollViewer. Before the template is applied, there are no children and the result
             // is null.
-            if (VisualTreeHelper.GetChildrenCount(L) > 0)
+            if (VisualTreeHelper.GetChildrenCount(listBox) > 0)
             {
-                Border border = VisualTreeHelper.GetChild(L, 0) as Border;
+                Border border = VisualTreeHelper.GetChild(listBox, 0) as Border;
                 if (border != null)
                 {
                     ScrollViewer scrollViewer = border.Child as ScrollViewer;
@@ -419,9 +419,8 @@ namespace FenveRen
                         WriteLogToDebugForm(msg);
                         if (isError || alwaysLog)
                         {
-                            string mySuffix = "";
-                            mySuffix = GetCurrentLogfile("logfile", ".txt");
-                            using (StreamWriter sw = new StreamWriter(mySuffix, true))
+                            string logFileName = GetCurrentLogfile("logfile", ".txt");
+                            using (StreamWriter sw = new StreamWriter(logFileName, true))
                             {
                                 sw.WriteLine(DateTime.Now.ToString() + " - " + msg);
                             }
@@ -471,9 +470,8 @@ namespace FenveRen
         /// </summary>
         public static string GetCurrentLogfile(string fileName, string fileExtension)
         {
-            string mySuffix = "Logs\\" + fileName + fileExtension;
-            string lastLog = mySuffix;
-            FileInfo fInfo = new FileInfo(mySuffix);
+            string logFile = "Logs\\" + fileName + fileExtension;
+            FileInfo fInfo = new FileInfo(logFile);
             long fileSize = 0;
             if (fInfo.Exists)
             {
@@ -484,8 +482,8 @@ namespace FenveRen
             // limit, so a gap in the numbering is filled before higher numbers are used.
             while (fileSize > 576 * 1024)
             {
-                mySuffix = "Logs\\" + fileName + counter.ToString() + fileExtension;
-                fInfo = new FileInfo(mySuffix);
+                logFile = "Logs\\" + fileName + counter.ToString() + fileExtension;
+                fInfo = new FileInfo(logFile);
                 if (!fInfo.Exists)
                 {
                     break;
@@ -493,7 +491,7 @@ namespace FenveRen
                 fileSize = fInfo.Length;
                 counter = counter + 1;
             }
-            return mySuffix;
+            return logFile;
         }
 
         public static void AdminLog(String msg, bool isError)
@@ -830,9 +828,9 @@ namespace FenveRen
         public static string getFullPathForURI(string file)
         {
             // Returns the absolute path, or null if the file does not exist.
-            FileInfo infF = new FileInfo(file);
-            if (infF.Exists)
-                return infF.FullName;
+            FileInfo fileInfo = new FileInfo(file);
+            if (fileInfo.Exists)
+                return fileInfo.FullName;
             return null;
         }
 
@@ -1307,12 +1305,12 @@ namespace FenveRen
         /// </summary>
         public static UserData LoadUserData(string userName)
         {
-            string userDirectory = "";
-            string bookmarksDirectory = "";
-            string userStateInfoDirectory = "";
-            string userValidationSentMailDirectory = "";
-            string userNonSyncDirectory = "";
-            string userJunkMailDirectory = "";
+            string settingsFile = "";
+            string bookmarksFile = "";
+            string stateInfoFile = "";
+            string validationSentMailFile = "";
+            string nonSyncFile = "";
+            string junkMailFile = "";
 
             if ((userName != null) &&
                 (userName != ""))
@@ -1324,12 +1322,12 @@ namespace FenveRen
                     if (path == userName)
                     {
                         userFound = true;
-                        userDirectory = path + "user_settings.xml";
-                        bookmarksDirectory = path + "user_bookmarks.xml";
-                        userStateInfoDirectory = path + "user_state_info.xml";
-                        userValidationSentMailDirectory = path + "user_validation_sent_mail.xml";
-                        userNonSyncDirectory = path + "user_no_sync_settings.xml";
-                        userJunkMailDirectory = path + "user_junk_mail.xml";
+                        settingsFile = path + "user_settings.xml";
+                        bookmarksFile = path + "user_bookmarks.xml";
+                        stateInfoFile = path + "user_state_info.xml";
+                        validationSentMailFile = path + "user_validation_sent_mail.xml";
+                        nonSyncFile = path + "user_no_sync_settings.xml";
+                        junkMailFile = path + "user_junk_mail.xml";
                         break;
                     }
                 }
@@ -1340,12 +1338,12 @@ namespace FenveRen
                 {
                     if (userName == "Users\\" + CurrentProgramSettings.GUEST_USER_DIRECTORY)
                     {
-                        userDirectory = userName + "\\user_settings.xml";
-                        bookmarksDirectory = userName + "\\user_bookmarks.xml";
-                        userStateInfoDirectory = userName + "\\user_state_info.xml";
-                        userValidationSentMailDirectory = userName + "\\user_validation_sent_mail.xml";
-                        userNonSyncDirectory = userName + "\\user_no_sync_settings.xml";
-                        userJunkMailDirectory = userName + "\\user_junk_mail.xml";
+                        settingsFile = userName + "\\user_settings.xml";
+                        bookmarksFile = userName + "\\user_bookmarks.xml";
+                        stateInfoFile = userName + "\\user_state_info.xml";
+                        validationSentMailFile = userName + "\\user_validation_sent_mail.xml";
+                        nonSyncFile = userName + "\\user_no_sync_settings.xml";
+                        junkMailFile = userName + "\\user_junk_mail.xml";
                     }
                     else
                     {
@@ -1359,12 +1357,12 @@ namespace FenveRen
                 List<string> existingUsers = GetUserDirectories();
                 if (existingUsers.Count == 1)
                 {
-                    userDirectory = existingUsers[0] + "user_settings.xml";
-                    bookmarksDirectory = existingUsers[0] + "user_bookmarks.xml";
-                    userStateInfoDirectory = existingUsers[0] + "user_state_info.xml";
-                    userValidationSentMailDirectory = existingUsers[0] + "user_validation_sent_mail.xml";
-                    userNonSyncDirectory = existingUsers[0] + "user_no_sync_settings.xml";
-                    userJunkMailDirectory = existingUsers[0] + "user_junk_mail.xml";
+                    settingsFile = existingUsers[0] + "user_settings.xml";
+                    bookmarksFile = existingUsers[0] + "user_bookmarks.xml";
+                    stateInfoFile = existingUsers[0] + "user_state_info.xml";
+                    validationSentMailFile = existingUsers[0] + "user_validation_sent_mail.xml";
+                    nonSyncFile = existingUsers[0] + "user_no_sync_settings.xml";
+                    junkMailFile = existingUsers[0] + "user_junk_mail.xml";
                 }
                 else
                 {
@@ -1372,14 +1370,14 @@ namespace FenveRen
                 }
             }
             Global.Log("LoadUserSettings: Found username: " + userName, false, ProgramSettings.LogLevels.INFO);
-            return LoadUserDataFromFiles(userName, userDirectory, bookmarksDirectory, userStateInfoDirectory, userValidationSentMailDirectory, userNonSyncDirectory, userJunkMailDirectory);
+            return LoadUserDataFromFiles(userName, settingsFile, bookmarksFile, stateInfoFile, validationSentMailFile, nonSyncFile, junkMailFile);
         }
 
         /// <summary>
         /// The settings file is required. Without it the result is null. The other three files are
         /// optional.
         /// </summary>
-        public static UserData LoadUserDataFromFiles(string userName, string userNamePath, string userBookmarksPath, string userStateInfoPath, string userValidationSentMailPath,
+        public static UserData LoadUserDataFromFiles(string userName, string userSettingsPath, string userBookmarksPath, string userStateInfoPath, string userValidationSentMailPath,
             string userNonSynchronizedDataPath, string userJunkMailPath)
         {
             UserData u = new UserData();
@@ -1387,7 +1385,7 @@ namespace FenveRen
             u.userBookmarks = null;
             u.userStateInfo = null;
 
-            u.userSettings = LoadUserSettingsFile(userNamePath);
+            u.userSettings = LoadUserSettingsFile(userSettingsPath);
             if (u.userSettings != null)
             {
                 u.userStateInfo = LoadUserStateInfoFile(userStateInfoPath);
@@ -1451,10 +1449,10 @@ namespace FenveRen
         /// Retries up to ten times, 150 ms apart. A missing file gives null. A file that parses but
         /// fails ConfirmInitialize also gives null without a retry, because no exception is thrown.
         /// </summary>
-        private static UserSettings LoadUserSettingsFile(string userNamePath)
+        private static UserSettings LoadUserSettingsFile(string userSettingsPath)
         {
             UserSettings returnObj = null;
-            if (File.Exists(userNamePath))
+            if (File.Exists(userSettingsPath))
             {
                 int curAttempt = 0;
                 bool tryLoadUserSettings = true;
@@ -1463,16 +1461,16 @@ namespace FenveRen
                     FileStream fs = null;
                     try
                     {
-                        fs = new FileStream(userNamePath, FileMode.Open, FileAccess.Read, FileShare.Read);
+                        fs = new FileStream(userSettingsPath, FileMode.Open, FileAccess.Read, FileShare.Read);
                         returnObj = LoadUserSettingsFile(fs);
                         fs.Close();
                         fs = null;
-                        Global.Log("Global - LoadUserSettings - Successfuly loaded USER settings file: " + userNamePath, false, ProgramSettings.LogLevels.TRACE);
+                        Global.Log("Global - LoadUserSettings - Successfuly loaded USER settings file: " + userSettingsPath, false, ProgramSettings.LogLevels.TRACE);
                         tryLoadUserSettings = false;
                     }
                     catch (Exception ex)
                     {
-                        Global.Log("Global - LoadUserSettings - Error loading user file: " + userNamePath + ex.Message, true);
+                        Global.Log("Global - LoadUserSettings - Error loading user file: " + userSettingsPath + ex.Message, true);
                         curAttempt++;
                         Global.Log("Global - LoadUserSettings - Attempt # " + curAttempt, true);
                         System.Threading.Thread.Sleep(150);
@@ -1601,9 +1599,9 @@ namespace FenveRen
             { }
             if (s.Length > 0)
             {
-                byte[] bs = new byte[s.Length];
-                s.Read(bs, 0, (int)s.Length);
-                string str = Encoding.UTF8.GetString(bs);
+                byte[] bytes = new byte[s.Length];
+                s.Read(bytes, 0, (int)s.Length);
+                string str = Encoding.UTF8.GetString(bytes);
                 str = str.Trim();
                 // Line breaks are dropped everywhere, including inside element values, not only
                 // between elements.
@@ -1619,8 +1617,7 @@ namespace FenveRen
                 // Every remaining single backslash is doubled again, so the four backslashes in
                 // the example end up as two.
                 str = str.Replace(@"\", @"\\");
-                MemoryStream newS = new MemoryStream(Encoding.UTF8.GetBytes(str));
-                return newS;
+                return new MemoryStream(Encoding.UTF8.GetBytes(str));
             }
             return null;
         }
@@ -2470,7 +2467,7 @@ namespace FenveRen
         {
             string fullpath = currentFullPathToFile;
 
-            // Github issue #18. Users don't yet have the benefit of tracking when they are using a "Beta" build,
+            // Users don't yet have the benefit of tracking when they are using a "Beta" build,
             // so there is no easy way to find it. We'll use the directory as a hint for this purpose.
             // This is a more generic code to handle this issue.
             string[] dirs = fullpath.Split(new char[] { '\\' } );
