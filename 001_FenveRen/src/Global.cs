@@ -480,7 +480,7 @@ namespace FenveRen
             int counter = 1;
             // The search stops at the first numbered file that is missing or still under the
             // limit, so a gap in the numbering is filled before higher numbers are used.
-            while (fileSize > 576 * 1024)
+            while (fileSize > ProgramSettings.MAX_LOG_FILE_SIZE)
             {
                 logFile = "Logs\\" + fileName + counter.ToString() + fileExtension;
                 fInfo = new FileInfo(logFile);
@@ -627,8 +627,8 @@ namespace FenveRen
             }
             // The rate range is -10 to 10, so -2 is a little slower than normal. Volume 100 is the
             // maximum.
-            m_speechSynth.Rate = -2;
-            m_speechSynth.Volume = 100;
+            m_speechSynth.Rate = ProgramSettings.SOUND_SPEECH_SYNTH_RATE;
+            m_speechSynth.Volume = ProgramSettings.SOUND_SPEECH_VOLUME;
         }
 
         /// <summary>
@@ -916,12 +916,12 @@ namespace FenveRen
         internal static double ScaleWidthFactor()
         {
             // The layout base is 1024×768. For example, a 1280-pixel-wide screen gives 1.25.
-            return ScreenWidth / 1024.0;
+            return ScreenWidth / ProgramSettings.SCALING_SCREEN_WIDTH_WE_DESIGNED_FOR;
         }
 
         internal static double ScaleHeightFactor()
         {
-            return ScreenHeight / 768.0;
+            return ScreenHeight / ProgramSettings.SCALING_SCREEN_HEIGHT_WE_DESIGNED_FOR;
         }
         public static bool SendingEmailsNow
         {

@@ -136,7 +136,7 @@ namespace FenveRen
        /// </summary>
        public bool DangerousKeyClickTriggered()
        {
-           if (userSettings.NumberOfDangerousKeysHitSinceLastReset >= 3)
+           if (userSettings.NumberOfDangerousKeysHitSinceLastReset >= ProgramSettings.KEYBOARD_NUMBER_OF_DANGER_KEYS_TO_HIT_BEFORE_ASKING_TO_ENABLE)
            {
                ResetDangerousKeyClick();
                return true;
