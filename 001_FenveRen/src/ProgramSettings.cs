@@ -685,8 +685,7 @@ namespace FenveRen
         {
             get
             { 
-                string s = @"(\s|^@|http(s)?://)([a-zA-Z]*\.)*(\w+)(\.)(" + TOP_LEVEL_DOMAIN_LIST_FOR_REGEX + @")((/[a-zA-Z0-9%=&#-]*(\.\w+)?)(\?\w*=\w*(&\w*=\w*)*)?)*(\s|\W)" ;
-                return s;
+                return @"(\s|^@|http(s)?://)([a-zA-Z]*\.)*(\w+)(\.)(" + TOP_LEVEL_DOMAIN_LIST_FOR_REGEX + @")((/[a-zA-Z0-9%=&#-]*(\.\w+)?)(\?\w*=\w*(&\w*=\w*)*)?)*(\s|\W)" ;
 
             }
         }
@@ -887,10 +886,10 @@ namespace FenveRen
       /// </summary>
       public void Save() 
       {
-        var saveSuccessful = false;
+        var saveFailed = false;
         var numSaveAttempts = 1;
 
-        // saveSuccessful is set true when an attempt throws and false when it completes. The loop
+        // saveFailed is set true when an attempt throws and false when it completes. The loop
         // repeats while it is true and fewer than ten attempts have been counted, so there are at
         // most nine tries, 150 ms apart.
         do
@@ -917,21 +916,21 @@ namespace FenveRen
                 // deleting the leftover side file.
                 System.IO.File.Copy(fileNameToSave, PROGRAM_SETTINGS_FILENAME, true);
                 System.IO.File.Delete(fileNameToSave);
-                saveSuccessful = false;
+                saveFailed = false;
             }
             catch (Exception e)
             {
                 Global.Log("Global - SaveProgramSettings - Error while trying to save the program settings...Error = " + e.Message, true);
                 Global.Log("Global - SaveProgramSettings - Attempt # " + numSaveAttempts + " trying again...", true);
-                saveSuccessful = true;
+                saveFailed = true;
                 numSaveAttempts++;
                 Thread.Sleep(150);
             }
-        } while ((saveSuccessful == true) && (numSaveAttempts < 10));
+        } while ((saveFailed == true) && (numSaveAttempts < 10));
 
         // True here only after the ninth consecutive failure, when the older settings file is
         // still the one on disk.
-        if (saveSuccessful == true)
+        if (saveFailed == true)
         {
             Global.Log("Global - SaveProgramSettings - Unable to save the program settings file", true);
         }
