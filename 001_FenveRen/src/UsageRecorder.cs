@@ -46,12 +46,12 @@ namespace FenveRen
             FileStream fs;
             UsageRecorder loadedConfiguration;
             int attempt;
-            bool var_try = false;
+            bool retry = false;
             // With no file present, nothing changes.
             if (File.Exists(Filename))
             {
                 attempt = 0;
-                var_try = true;
+                retry = true;
                 loadedConfiguration = null;
                 // Up to 10 attempts with 150 ms sleeps, about 1.5 s in all. If every attempt
                 // fails, the current elements stay as they were.
@@ -64,7 +64,7 @@ namespace FenveRen
                             loadedConfiguration = (UsageRecorder)serializer.Deserialize(fs);
                         }
                         Global.Log("UsageRecorder - Load - Successfuly loaded file: " + Filename, false, ProgramSettings.LogLevels.TRACE);
-                        var_try = false;
+                        retry = false;
                     }
                     catch (Exception ex)
                     {
@@ -74,7 +74,7 @@ namespace FenveRen
                         Thread.Sleep(150);
                     }
                 }
-                while ((var_try == true) && (attempt < 10));
+                while ((retry == true) && (attempt < 10));
                 if (loadedConfiguration != null)
                 {
                     // This replaces rather than merges, so elements recorded before Load are
@@ -228,13 +228,13 @@ namespace FenveRen
                 // count, so start, start, start, finish yields one element with MinorLabel "2".
                 if (this.UnfinishedElements.ContainsKey(dictionaryKey))
                 {
-                    UsageElement re_element = this.UnfinishedElements[dictionaryKey];
+                    UsageElement pendingElement = this.UnfinishedElements[dictionaryKey];
                     // Parsing a count above 32767 throws OverflowException.
-                    int re_minorLabel = Convert.ToInt16(re_element.MinorLabel);
-                    re_minorLabel++;
-                    re_element.MinorLabel = "" + re_minorLabel;
+                    int count = Convert.ToInt16(pendingElement.MinorLabel);
+                    count++;
+                    pendingElement.MinorLabel = "" + count;
                     // Writing back keeps the update whether UsageElement is a class or a struct.
-                    this.UnfinishedElements[dictionaryKey] = re_element;
+                    this.UnfinishedElements[dictionaryKey] = pendingElement;
                 }
                 else
                 {
