@@ -19,54 +19,54 @@ namespace FenveRen
       public List<string> UserPasswordType = new List<string>();
       public List<bool> UserUseWhiteListSystemForEmail = new List<bool>();
 
-      public ListOfUsers(String m_body)
+      public ListOfUsers(String body)
       {
          //--The previous code is body separated by carriage returns.  So get back the array of strings that were returned.
-         string[] results;
+         string[] records;
          // Records are split on either "\n\r" or "\n\n", and empty pieces are dropped. Fields
          // within a record are split on ';'.
          string[] separator = { "\n\r", "\n\n" };
-         results = m_body.Split(separator, System.StringSplitOptions.RemoveEmptyEntries);
-         foreach (string s in results)
+         records = body.Split(separator, System.StringSplitOptions.RemoveEmptyEntries);
+         foreach (string s in records)
          {
             //--We want to set the Email information to be retrieved.
-            string[] secondResult = s.Split(';');
+            string[] fields = s.Split(';');
 
             // Records with fewer than 9 fields are skipped without notice.
-            if (secondResult.Length >= 9)
+            if (fields.Length >= 9)
             {
-               UserDirectories.Add(secondResult[0].Trim());
-               UserNames.Add(secondResult[1].Trim());
-               UserEmails.Add(secondResult[2].Trim());
-               UserPrivatePasswords.Add(secondResult[3].Trim());
-               UserPublicPasswords.Add(secondResult[4].Trim());
-               UserPasswords.Add(secondResult[5].Trim());
-               UserCities.Add(secondResult[6].Trim());
-               UserID.Add(secondResult[7].Trim());
+               UserDirectories.Add(fields[0].Trim());
+               UserNames.Add(fields[1].Trim());
+               UserEmails.Add(fields[2].Trim());
+               UserPrivatePasswords.Add(fields[3].Trim());
+               UserPublicPasswords.Add(fields[4].Trim());
+               UserPasswords.Add(fields[5].Trim());
+               UserCities.Add(fields[6].Trim());
+               UserID.Add(fields[7].Trim());
                // A non-numeric counter throws and stops the whole parse.
-               UserContactsAddedCounters.Add(Convert.ToUInt32(secondResult[8]));
+               UserContactsAddedCounters.Add(Convert.ToUInt32(fields[8]));
                // The tenth field is optional like the eleventh; without it the type is empty.
-               if (secondResult.Length >= 10)
-                  UserPasswordType.Add(secondResult[9]);
+               if (fields.Length >= 10)
+                  UserPasswordType.Add(fields[9]);
                else
                   UserPasswordType.Add("");
 
-               if (secondResult.Length >= 11)
+               if (fields.Length >= 11)
                {
                   // The optional eleventh field is read as a number, so "0" gives false and any
                   // other integer gives true. If the field is missing, the value is false.
-                  UserUseWhiteListSystemForEmail.Add(Convert.ToBoolean(Convert.ToInt16(secondResult[10])));
+                  UserUseWhiteListSystemForEmail.Add(Convert.ToBoolean(Convert.ToInt16(fields[10])));
                }
                else
                   UserUseWhiteListSystemForEmail.Add(false);
 
                // Name lists grow only when the first field has exactly one comma, so they can be
                // shorter than the other lists and are not index-aligned with them.
-               string[] nameResult = secondResult[0].Split(',');
-               if (nameResult.Length == 2)
+               string[] nameParts = fields[0].Split(',');
+               if (nameParts.Length == 2)
                {
-                  UserFirstnames.Add(nameResult[1].Trim());
-                  UserLastnames.Add(nameResult[0].Trim());
+                  UserFirstnames.Add(nameParts[1].Trim());
+                  UserLastnames.Add(nameParts[0].Trim());
                }
             }
          }
