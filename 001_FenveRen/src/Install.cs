@@ -171,12 +171,12 @@ namespace FenveRen
 
             // Only the first path is tried before falling back to the second. If neither exists
             // the result is only logged and startup continues.
-            string soft = System.Environment.GetEnvironmentVariable("windir") + @"\system32\PhotoScreensaver.scr";
-            if (!File.Exists(soft))
+            string screenSaverPath = System.Environment.GetEnvironmentVariable("windir") + @"\system32\PhotoScreensaver.scr";
+            if (!File.Exists(screenSaverPath))
             {
-                soft = System.Environment.GetEnvironmentVariable("windir") + @"\system32\ssmypics.scr";
+                screenSaverPath = System.Environment.GetEnvironmentVariable("windir") + @"\system32\ssmypics.scr";
             }
-            if (!File.Exists(soft))
+            if (!File.Exists(screenSaverPath))
             {
                 Global.Log("Install - InitializeAndLoadProgramSettings - Could not find proper Photos ScreenSaver in both Vista or WinXP folders.", true);
             }
@@ -577,7 +577,7 @@ namespace FenveRen
                 // Example: Current 200, Total 1000, 3 users gives (800 - 200) / 3 = 200 per user,
                 // ending at 800. On a brand-new install Current is 2, so 3 users give 798 / 3 =
                 // 266 each.
-                int amountPerUser = Math.Max(0, (int)((double)(this.Total * 0.8 - this.Current) / numUserPathsInInstall));
+                int amountPerUser = Math.Max(0, (int)((this.Total * 0.8 - this.Current) / numUserPathsInInstall));
                 // Starts as every local user directory. Each directory that belongs to a listed
                 // user is taken out, and the ones left at the end are moved to the recycled users
                 // folder. The names must match the format produced by UserDirectoryFromUserName,
@@ -651,18 +651,18 @@ namespace FenveRen
                     if (!File.Exists(settingsFile))  //a new user!
                     {
                         string sharedPassword = "public99";
-                        string loginPassword = "private99";
+                        string privatePassword = "private99";
                         uint contactsAddedCount = 1;
                         string passwordType = "";
                         bool useWhiteListSystemForEmail = false;
 
                         string city = userList.UserCities[i];
 
-                        loginPassword = userList.UserPrivatePasswords[i];
+                        privatePassword = userList.UserPrivatePasswords[i];
                         sharedPassword = userList.UserPublicPasswords[i];
                         firstName = userList.UserFirstnames[i];
                         string lastName = userList.UserLastnames[i];
-                        string attempPass = userList.UserPasswords[i];
+                        string loginPassword = userList.UserPasswords[i];
 
                         string userID = userList.UserID[i];
                         contactsAddedCount = userList.UserContactsAddedCounters[i];
@@ -674,7 +674,7 @@ namespace FenveRen
                         // when its settings file is being created in this run.
                         bool bIsDefaultUser = (i == 0);
                         // gotUsers is reused here for the result of SetupBrandNewUser.
-                        gotUsers = SetupBrandNewUser(ref curUserData, userID, curUserEmail, firstName, lastName, sharedPassword, loginPassword, attempPass, bIsDefaultUser, contactsAddedCount, passwordType, useWhiteListSystemForEmail, out emailAddressToContact);
+                        gotUsers = SetupBrandNewUser(ref curUserData, userID, curUserEmail, firstName, lastName, sharedPassword, privatePassword, loginPassword, bIsDefaultUser, contactsAddedCount, passwordType, useWhiteListSystemForEmail, out emailAddressToContact);
 
                         if (gotUsers)
                         {
@@ -714,13 +714,13 @@ namespace FenveRen
                     // The path is relative and resolves against the working directory, the same as
                     // destDir in ProcessFilesMarkedForDeletionQueue.
                     string removedUser = "Admin\\Recycled\\Users\\" + curUserName;
-                    int counter2 = 2;
+                    int suffix = 2;
                     // Collisions get a number appended with no separator, so Bob becomes Bob2,
                     // then Bob3.
                     while (Directory.Exists(removedUser))
                     {
-                        removedUser = "Admin\\Recycled\\Users\\" + curUserName + counter2;
-                        counter2++;
+                        removedUser = "Admin\\Recycled\\Users\\" + curUserName + suffix;
+                        suffix++;
                     }
                     // A failed move is logged and the loop goes on with the next directory.
                     try { Directory.Move(curPath, removedUser); }
