@@ -315,7 +315,7 @@ namespace FenveRen
        }
 
        //DON'T use this field!
-       public String PrivatedPassword
+       public String EncryptedPrivatePassword
        {
            // Reads and writes the encrypted form as is; nothing is encrypted on the way in.
            get { return userSettings.PrivatePassword; }
