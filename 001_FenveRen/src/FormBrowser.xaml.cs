@@ -222,7 +222,7 @@ namespace FenveRen
             // m_baseCSSFileDirectory.
             string s_cssFilename = m_cssFilePrefix + currentFontSizeAsInt.ToString() + ".css";
 
-            return s_cssFilename as string;
+            return s_cssFilename;
         }
 
         private string GetStyleFromCurrentFontSize(FontSizes fontSize)
@@ -237,16 +237,16 @@ namespace FenveRen
 
         private bool GetFontSizeFromFontString(string fontString, out FontSizes fontSize)
         {
-            int currFontSizeString = 0;
+            int fontSizeIndex = 0;
 
             foreach (var s in m_fontSizeStrings)
             {
                 if (s == fontString)
                 {
-                    fontSize = (FontSizes)currFontSizeString;
+                    fontSize = (FontSizes)fontSizeIndex;
                     return true;
                 }
-                ++currFontSizeString;
+                ++fontSizeIndex;
             }
 
             // NUM_FONT_SIZES acts as the no-match value. A null or unknown string returns false.
@@ -275,7 +275,7 @@ namespace FenveRen
             }
             else if (deltaFontSize < 0)
             {
-                if ((int)currentFontSize == (int)FontSizes.XX_SMALL)
+                if (currentFontSize == FontSizes.XX_SMALL)
                 {
                     return false;
                 }
@@ -344,7 +344,7 @@ namespace FenveRen
             if (bwThread.IsBusy)
                 bwThread.CancelAsync();
 
-            bwThread.RunWorkerAsync((object)navigateTo);
+            bwThread.RunWorkerAsync(navigateTo);
 
             try
             {
@@ -352,8 +352,8 @@ namespace FenveRen
             }
             catch (Exception exc)
             {
-                string error2 = "FormBrowser - ShowAndTryNavigation - Error while running ShowDialog on FormBrowser starting at <" + navigateTo + ">. Error = " + exc.Message;
-                Global.Log(error2, true);
+                string error = "FormBrowser - ShowAndTryNavigation - Error while running ShowDialog on FormBrowser starting at <" + navigateTo + ">. Error = " + exc.Message;
+                Global.Log(error, true);
                 Tools.SendErrorMessage(exc);
             }
         }
@@ -776,16 +776,16 @@ namespace FenveRen
                 
             this.Topmost = false;
 
-            DialogPrompt promptToSave2 = new DialogPrompt(new BitmapImage(new Uri("pack://application:,,,/Images/save.png")), "Do you want to save the website: \"" + websiteTitle + "\"?");
+            DialogPrompt promptToSave = new DialogPrompt(new BitmapImage(new Uri("pack://application:,,,/Images/save.png")), "Do you want to save the website: \"" + websiteTitle + "\"?");
 
-            promptToSave2.ShowDialog();
+            promptToSave.ShowDialog();
             this.Topmost = true;
             // Suppress the next activation's base handler and button refresh once. OnActivated
             // resets the flag.
             m_shouldActivateForm = false;
 
             // Save answer
-            if (promptToSave2.AnswerToPromptIsYes)
+            if (promptToSave.AnswerToPromptIsYes)
             {
                 Global.Log("FormBrowser - buttonSave_Click - User has said they want to save the current website ", false);
                 String websiteTitleToSave = title;
@@ -839,7 +839,7 @@ namespace FenveRen
                 // height of the Web page in the browser window client region by using the 
                 // ScrollWidth and ScrollHeight properties. These properties tell the size of 
                 // the current page in pixels.
-                String scrollHeight = (string)wb.Document.Body.GetAttribute("scrollheight");
+                String scrollHeight = wb.Document.Body.GetAttribute("scrollheight");
                 int totalScrollHeight = System.Convert.ToInt32(System.Convert.ToDouble(scrollHeight));
 
                 int wbClientOffset = wb.Size.Height;
@@ -952,7 +952,7 @@ namespace FenveRen
         {
             setNewFontSize(-1);
 
-            if ((int)currentFontSize == (int)FontSizes.XX_SMALL)
+            if (currentFontSize == FontSizes.XX_SMALL)
             {
                 this.buttonDecreaseFont.Visibility = Visibility.Hidden;
             }
@@ -1108,7 +1108,7 @@ namespace FenveRen
                 {
                     this.buttonIncreaseFont.Visibility = Visibility.Visible;
                 }
-                if ((int)currentFontSize == (int)FontSizes.XX_SMALL)
+                if (currentFontSize == FontSizes.XX_SMALL)
                 {
                     this.buttonDecreaseFont.Visibility = Visibility.Hidden;
                 }
