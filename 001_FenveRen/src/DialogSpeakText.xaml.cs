@@ -87,7 +87,7 @@ namespace FenveRen
 
             // The count is taken once from the full length. For example, 300 characters give
             // ceil(300 / 130) = 3.
-            m_numberOfPages = Convert.ToInt16(Math.Ceiling((double)m_remainderText.Length / (double)(numberOfCharactersInDialogSpeakText)));
+            m_numberOfPages = Convert.ToInt16(Math.Ceiling((double)m_remainderText.Length / numberOfCharactersInDialogSpeakText));
             m_currentPage = 1;
 
             m_speechSynth.SpeakCompleted += m_speechSynth_SpeakCompleted;

@@ -167,8 +167,8 @@ namespace FenveRen
 
             // Dividing by 3 columns and 2 rows, minus 50 for margins, lets a 3 by 2 grid fit. A
             // 1200-wide list gives a MaxWidth of 350.
-            double newWidth = ContactList.ActualWidth / (double)(FormContacts.maxHorizontalContacts) - 50;
-            double newHeight = ContactList.ActualHeight / (double)(FormContacts.maxVerticalContacts) - 50;
+            double newWidth = ContactList.ActualWidth / FormContacts.maxHorizontalContacts - 50;
+            double newHeight = ContactList.ActualHeight / FormContacts.maxVerticalContacts - 50;
 
             theButton.MaxHeight = newHeight;
             theButton.MaxWidth = newWidth;
@@ -239,7 +239,7 @@ namespace FenveRen
             {
                 // Matching relies on Trim undoing the space-only padding added at initialization.
                 // Only the first contact with a given email is ever acted on.
-                if (c.Email.Equals( (theButton.MySubText).Trim() ))
+                if (c.Email.Equals( theButton.MySubText.Trim() ))
                 {
                     if (currentState == ContactFormState.DELETE_CONTACT)
                     {
@@ -282,7 +282,7 @@ namespace FenveRen
 
                         // Declining the mailing-list warning leaves the user on this form in
                         // select mode.
-                        if (!(dlg).AnswerToPromptIsYes)
+                        if (!dlg.AnswerToPromptIsYes)
                             return;
                     }
 
@@ -518,7 +518,7 @@ namespace FenveRen
             {
                 // Partial rows count as a row. For example, 7 contacts give 3 rows and 0 contacts
                 // give 0.
-                return (int)Math.Ceiling((double)ContactList.Items.Count / (double)FormContacts.maxHorizontalContacts);
+                return (int)Math.Ceiling((double)ContactList.Items.Count / FormContacts.maxHorizontalContacts);
             }
         }
         public int NumberOfContacts
