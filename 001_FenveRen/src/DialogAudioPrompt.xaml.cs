@@ -128,14 +128,14 @@ namespace FenveRen
                                        
                     // 22050 Hz, 16-bit mono is 44,100 bytes per second, so five minutes comes to
                     // about 13.2 MB of WAV.
-                    WaveFormat m_fileFormat = new WaveFormat(22050, 16, 1);
-                    writer = new WaveFileWriter(WavFileName, m_fileFormat);
+                    WaveFormat fileFormat = new WaveFormat(22050, 16, 1);
+                    writer = new WaveFileWriter(WavFileName, fileFormat);
                     // WaveIn is made here on the UI thread: its data arrives through window
                     // messages, so DataAvailable runs on this thread and StopRecording hands over
                     // the last chunks before it returns. The device is the one chosen in Configure.
                     waveInStream = new WaveIn();
                     waveInStream.DeviceNumber = SoundRecorder.ConvertDeviceStringToIndex(Global.CurrentProgramSettings.AudioInputDevice);
-                    waveInStream.WaveFormat = m_fileFormat;
+                    waveInStream.WaveFormat = fileFormat;
 
                     waveInStream.DataAvailable += waveInStream_DataAvailable;
                     waveInStream.StartRecording();

@@ -29,7 +29,7 @@ namespace FenveRen
         /// <summary>
         /// Makes the button widths match only once, on the first render.
         /// </summary>
-        private bool m_bMatchButtonSizes;
+        private bool m_buttonSizesMatched;
 
         public bool AnswerToPromptIsYes
         {
@@ -167,7 +167,7 @@ namespace FenveRen
 
             // ActualWidth is known by the first render. The button with the shorter text gets the
             // other's width as its minimum, and on equal lengths Yes takes No's width.
-            if ( m_bMatchButtonSizes == false)
+            if ( m_buttonSizesMatched == false)
             {
                 if (this.buttonYes.MyText.Length > this.buttonNo.MyText.Length)
                 {
@@ -178,7 +178,7 @@ namespace FenveRen
                     this.buttonYes.MinWidth = this.buttonNo.ActualWidth;
                 }
 
-                m_bMatchButtonSizes = true;
+                m_buttonSizesMatched = true;
             }
         }
 

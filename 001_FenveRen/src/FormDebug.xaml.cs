@@ -37,11 +37,11 @@ namespace FenveRen
          // Text that is not a whole number up to 32767, or a value of zero or less, sends nothing.
          short numMessagesToSend;
          short.TryParse(textBoxNumberOfMessagesToSend.Text, out numMessagesToSend);
-         for (int iui = 0; iui < numMessagesToSend; iui++)
+         for (int i = 0; i < numMessagesToSend; i++)
          {
             // The entered address with the loop index appended is passed as the second argument.
             // For example, "x" with a count of 3 gives x0, x1 and x2.
-            EmailToSend emailToSend = new EmailToSend(false, textBoxEmailAddressToSendTo.Text + iui, textBoxEmailAddressToSendTo.Text, Convert.ToString(iui), Convert.ToString(iui), null,
+            EmailToSend emailToSend = new EmailToSend(false, textBoxEmailAddressToSendTo.Text + i, textBoxEmailAddressToSendTo.Text, Convert.ToString(i), Convert.ToString(i), null,
                Global.CurrentUserData.UserDirectoryPath);
             emailToSend.Save();
          }

@@ -141,7 +141,7 @@ namespace FenveRen
             // Clear is not marshalled through the dispatcher, so this method should run on the
             // dispatcher's thread.
             Clear();
-            DateTime dt2 = DateTime.Now;
+            DateTime startTime = DateTime.Now;
             // Add all the photos found
             try
             {
@@ -166,8 +166,8 @@ namespace FenveRen
                 // list.
                 Global.Log("FormPhotos: Error while adding photos from folder = " + this.m_savedPhotosPath + " error = " + e.Message, true);
             }
-            TimeSpan ts2 = DateTime.Now.Subtract(dt2);
-            Global.Log("FormPhotos - AddPhotosInFolder took " + (int)ts2.TotalMilliseconds + "ms", false);
+            TimeSpan elapsed = DateTime.Now.Subtract(startTime);
+            Global.Log("FormPhotos - AddPhotosInFolder took " + (int)elapsed.TotalMilliseconds + "ms", false);
         }
 
         public static string GetPicturePath(string picturePath)
