@@ -13,13 +13,13 @@ namespace FenveRen {
         
         #region Fields
 
-        public const double COLUMN_WIDTH = ((double)(380));
+        public const double COLUMN_WIDTH = 380;
         
-        public const double TOTAL_COLUMNS_WIDTH = ((double)(1000));
+        public const double TOTAL_COLUMNS_WIDTH = 1000;
         
-        public const double THREE_COLUMN_WIDTH = ((double)(250));
+        public const double THREE_COLUMN_WIDTH = 250;
         
-        public const double TOTAL_GRID_HEIGHT = ((double)(500));
+        public const double TOTAL_GRID_HEIGHT = 500;
         
         public const int MAX_LINKS = 8;
         
