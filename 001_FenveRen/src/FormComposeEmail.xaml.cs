@@ -38,10 +38,10 @@ namespace FenveRen {
             m_contactToSendTo = c;
             Global.DisableContextMenu(this.textBoxMessageBody);
             this.textBoxMessageBody.PreviewKeyDown += new System.Windows.Input.KeyEventHandler(this.textBoxMessageBody_PreviewKeyDown);
-            if ((c.Name != null)) {
+            if (c.Name != null) {
                 this.lblPrompt.Document.Blocks.Clear();
                 System.Windows.Controls.Image img = new System.Windows.Controls.Image();
-                System.Uri myuri = new System.Uri(@c.ImagePath);
+                System.Uri myuri = new System.Uri(c.ImagePath);
                 img.Source = new System.Windows.Media.Imaging.BitmapImage(myuri);
                 System.Windows.Documents.BlockUIContainer blockContainer = new System.Windows.Documents.BlockUIContainer();
                 blockContainer.Margin = new System.Windows.Thickness(0, 0, 0, 10);
@@ -51,8 +51,8 @@ namespace FenveRen {
                 theFigure.HorizontalAnchor = System.Windows.FigureHorizontalAnchor.ContentRight;
                 theFigure.VerticalAnchor = System.Windows.FigureVerticalAnchor.ContentTop;
                 theFigure.Padding = new System.Windows.Thickness(0);
-                theFigure.Width = new System.Windows.FigureLength((Global.ScreenWidth / 3));
-                theFigure.Height = new System.Windows.FigureLength((Global.ScreenHeight / 3));
+                theFigure.Width = new System.Windows.FigureLength(Global.ScreenWidth / 3);
+                theFigure.Height = new System.Windows.FigureLength(Global.ScreenHeight / 3);
                 theFigure.Blocks.Add(blockContainer);
                 System.Windows.Documents.Paragraph p0 = new System.Windows.Documents.Paragraph();
                 System.Windows.Documents.Run r;
@@ -63,7 +63,7 @@ namespace FenveRen {
                 r.FontFamily = new System.Windows.Media.FontFamily("Calibri");
                 p.Inlines.Add(r);
                 string contactName = c.Name;
-                if ((contactName == "")) {
+                if (contactName == "") {
                     contactName = c.Email;
                 }
                 r = new System.Windows.Documents.Run(contactName);
@@ -76,9 +76,9 @@ namespace FenveRen {
                 p.Inlines.Add(r);
                 this.lblPrompt.Document.Blocks.Add(p);
             }
-            this.gridScalable.Width = (this.gridScalable.Width * Global.ScaleWidthFactor());
-            this.promptDocument.FontSize = (this.promptDocument.FontSize * Global.ScaleWidthFactor());
-            this.textBoxMessageBody.FontSize = (this.textBoxMessageBody.FontSize * Global.ScaleHeightFactor());
+            this.gridScalable.Width = this.gridScalable.Width * Global.ScaleWidthFactor();
+            this.promptDocument.FontSize = this.promptDocument.FontSize * Global.ScaleWidthFactor();
+            this.textBoxMessageBody.FontSize = this.textBoxMessageBody.FontSize * Global.ScaleHeightFactor();
             this.UpdatePageControls(this.textBoxMessageBody);
             Global.CurrentProgramState = ProgramState.ComposingEmail;
             Global.EmailComposeForm = this;
@@ -87,9 +87,9 @@ namespace FenveRen {
         }
         
         private void buttonNextPage_Click(object sender, System.Windows.RoutedEventArgs e) {
-            if ((m_currentPage < m_numberOfPages)) {
-                m_currentPage = (m_currentPage + 1);
-                for (int i = 0; (i < 7); i = (i + 1)) {
+            if (m_currentPage < m_numberOfPages) {
+                m_currentPage = m_currentPage + 1;
+                for (int i = 0; i < 7; i++) {
                     this.textBoxMessageBody.LineDown();
                 }
                 this.UpdatePageControls(this.textBoxMessageBody);
@@ -97,11 +97,11 @@ namespace FenveRen {
         }
         
         private void buttonPreviousPage_Click(object sender, System.Windows.RoutedEventArgs e) {
-            if ((m_currentPage > 0)) {
-                for (int i = 0; (i < 7); i = (i + 1)) {
+            if (m_currentPage > 0) {
+                for (int i = 0; i < 7; i++) {
                     this.textBoxMessageBody.LineUp();
                 }
-                m_currentPage = (m_currentPage - 1);
+                m_currentPage = m_currentPage - 1;
                 this.UpdatePageControls(this.textBoxMessageBody);
                 this.ShowNextPageToolTip();
             }
@@ -111,14 +111,14 @@ namespace FenveRen {
             buttonPreviousPage.Visibility = System.Windows.Visibility.Collapsed;
             textboxPageNumberString.Visibility = System.Windows.Visibility.Collapsed;
             buttonNextPage.Visibility = System.Windows.Visibility.Collapsed;
-            if ((T.LineCount >= 0)) {
+            if (T.LineCount >= 0) {
                 m_numberOfPages = GetNumberOfPages(T);
             }
             else {
                 m_numberOfPages = 0;
             }
-            if ((m_numberOfPages > 0)) {
-                if ((m_currentPage == 0)) {
+            if (m_numberOfPages > 0) {
+                if (m_currentPage == 0) {
                     buttonPreviousPage.Visibility = System.Windows.Visibility.Collapsed;
                 }
                 else {
@@ -129,7 +129,7 @@ namespace FenveRen {
                             + " of ") 
                             + (m_numberOfPages + 1)));
                 textboxPageNumberString.Visibility = System.Windows.Visibility.Visible;
-                if ((m_currentPage == m_numberOfPages)) {
+                if (m_currentPage == m_numberOfPages) {
                     buttonNextPage.Visibility = System.Windows.Visibility.Collapsed;
                 }
                 else {
@@ -141,18 +141,18 @@ namespace FenveRen {
         }
         
         private int GetNumberOfPages(System.Windows.Controls.TextBox T) {
-            return ((int)(System.Math.Floor((T.LineCount / 7d))));
+            return (int)System.Math.Floor(T.LineCount / 7d);
         }
         
         private void textBoxMessageBody_PreviewKeyDown(object sender, System.Windows.Input.KeyEventArgs e) {
             System.Windows.Controls.TextBox tb = (sender as System.Windows.Controls.TextBox);
-            m_currentPage = ((int)(System.Math.Floor((tb.LineCount / 7d))));
+            m_currentPage = (int)System.Math.Floor(tb.LineCount / 7d);
             this.UpdatePageControls(this.textBoxMessageBody);
         }
         
         private void ShowPreviousPageToolTip() {
-            if ((m_showedPreviousPageToolTip == false)) {
-                Global.PlayAsyncSound((Global.CurrentProgramPath + "Data\\Sounds\\tooltipnotice.wav"));
+            if (m_showedPreviousPageToolTip == false) {
+                Global.PlayAsyncSound(Global.CurrentProgramPath + "Data\\Sounds\\tooltipnotice.wav");
                 textblockToolTip.Text = "You have typed in more than a page of text. To see what you have written before" +
                     ", touch \'Previous Page\'";
                 m_showedPreviousPageToolTip = true;
@@ -160,8 +160,8 @@ namespace FenveRen {
         }
         
         private void ShowNextPageToolTip() {
-            if ((m_showedNextPageToolTip == false)) {
-                Global.PlayAsyncSound((Global.CurrentProgramPath + "Data\\Sounds\\tooltipnotice.wav"));
+            if (m_showedNextPageToolTip == false) {
+                Global.PlayAsyncSound(Global.CurrentProgramPath + "Data\\Sounds\\tooltipnotice.wav");
                 textblockToolTip.Text = "You are reading previously typed pages. Touch \'Next Page\' to return to your typi" +
                     "ng.";
                 m_showedNextPageToolTip = true;
@@ -201,9 +201,9 @@ namespace FenveRen {
         }
         
         private void buttonMessageSend_Click(object sender, System.Windows.RoutedEventArgs e) {
-            string n = m_contactToSendTo.Name;
-            if ((n == "")) {
-                n = m_contactToSendTo.Email;
+            string recipientName = m_contactToSendTo.Name;
+            if (recipientName == "") {
+                recipientName = m_contactToSendTo.Email;
             }
             string address = m_contactToSendTo.Email;
             string message = (textBoxMessageBody.Text.Trim() + Emails.ReplaceFlagsWithProgramConstants("\n\n___________________________________________________________\rThis email w" +
@@ -212,17 +212,17 @@ namespace FenveRen {
                         "IZATION?u=FLAG_USERID&s=FLAG_SENDER_EMAILADDRESS&c=FLAG_CODE&st=FLAG_SOFTWARE_TYPE" +
                         " \n", m_contactToSendTo.Email, Global.CurrentUserData.FirstName, Global.CurrentUserData.LastName, Global.CurrentUserData.FullName, Global.CurrentUserData.EmailAddress, Global.CurrentUserData.PublicPassword, Global.CurrentUserData.GetPrivatePassword(), Global.CurrentUserData.UserID));
             this.mainGrid.Visibility = System.Windows.Visibility.Collapsed;
-            if (Emails.UserSaysSendTheMessage(message, n)) {
-                Emails.SendTheMessage(n, address, message, Email.getSubjectFromMessageBody(message), true, m_emailToReplyTo);
+            if (Emails.UserSaysSendTheMessage(message, recipientName)) {
+                Emails.SendTheMessage(recipientName, address, message, Email.getSubjectFromMessageBody(message), true, m_emailToReplyTo);
                 this.Close();
             }
             this.mainGrid.Visibility = System.Windows.Visibility.Visible;
         }
         
         public void MessageSendUserIdleTooLong() {
-            string n = m_contactToSendTo.Name;
-            if ((n == "")) {
-                n = m_contactToSendTo.Email;
+            string recipientName = m_contactToSendTo.Name;
+            if (recipientName == "") {
+                recipientName = m_contactToSendTo.Email;
             }
             string address = m_contactToSendTo.Email;
             string message = (textBoxMessageBody.Text.Trim() + Emails.ReplaceFlagsWithProgramConstants("\n\n___________________________________________________________\rThis email w" +
@@ -230,7 +230,7 @@ namespace FenveRen {
                         "e photos and websites with FLAG_FIRSTNAME at:\nFLAG_WEB_INTRO_TO_FENVEREN_CUSTOM" +
                         "IZATION?u=FLAG_USERID&s=FLAG_SENDER_EMAILADDRESS&c=FLAG_CODE&st=FLAG_SOFTWARE_TYPE" +
                         " \n", m_contactToSendTo.Email, Global.CurrentUserData.FirstName, Global.CurrentUserData.LastName, Global.CurrentUserData.FullName, Global.CurrentUserData.EmailAddress, Global.CurrentUserData.PublicPassword, Global.CurrentUserData.GetPrivatePassword(), Global.CurrentUserData.UserID));
-            Emails.SendTheMessage(n, address, message, Email.getSubjectFromMessageBody(message), false, m_emailToReplyTo);
+            Emails.SendTheMessage(recipientName, address, message, Email.getSubjectFromMessageBody(message), false, m_emailToReplyTo);
             this.Close();
             Global.EmailsForm.Activate();
         }
