@@ -13,7 +13,7 @@ namespace FenveRen
     public partial class DialogAudioPlayPrompt : Window
     {
         private readonly MediaPlayer m_mediaPlayer;
-        private readonly Timer m_myTimer;
+        private readonly Timer m_countdownTimer;
 
         private string m_soundFilePath;
 
@@ -40,9 +40,9 @@ namespace FenveRen
             m_mediaPlayer.MediaEnded += m_mediaPlayer_MediaEnded;
             m_mediaPlayer.MediaFailed += m_mediaPlayer_MediaFailed;
 
-            m_myTimer = new Timer();
-            m_myTimer.Interval = 1000;
-            m_myTimer.Tick += TimerEventProcessor;
+            m_countdownTimer = new Timer();
+            m_countdownTimer.Interval = 1000;
+            m_countdownTimer.Tick += TimerEventProcessor;
         }
 
         protected override void OnContentRendered(EventArgs e)
@@ -56,11 +56,11 @@ namespace FenveRen
         private void m_mediaPlayer_MediaOpened(object sender, EventArgs e)
         {
             m_mediaPlayer.Play();
-            TimerEventProcessor(m_myTimer, EventArgs.Empty);
-            m_myTimer.Start();
+            TimerEventProcessor(m_countdownTimer, EventArgs.Empty);
+            m_countdownTimer.Start();
         }
 
-        private void TimerEventProcessor(Object myObject, EventArgs myEventArgs)
+        private void TimerEventProcessor(Object sender, EventArgs e)
         {
             if (m_mediaPlayer.NaturalDuration.HasTimeSpan)
             {
@@ -82,7 +82,7 @@ namespace FenveRen
         protected override void OnClosed(EventArgs e)
         {
             // The sound stops whichever way the window closes.
-            m_myTimer.Stop();
+            m_countdownTimer.Stop();
             m_mediaPlayer.Stop();
             m_mediaPlayer.Close();
 

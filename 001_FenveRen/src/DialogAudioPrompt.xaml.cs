@@ -56,7 +56,7 @@ namespace FenveRen
             m_myTimer.Interval = 100;
         }
 
-        private void TimerEventProcessor(Object myObject, EventArgs myEventArgs)
+        private void TimerEventProcessor(Object sender, EventArgs e)
         {
             // Timer ticks run on the UI thread and block in Speak and Sleep, so the timer is
             // paused for the whole tick. Only the first tick comes after 100 ms; every later one

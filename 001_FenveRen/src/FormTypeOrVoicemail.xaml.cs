@@ -17,11 +17,11 @@ namespace FenveRen
         private Contact m_contactToWrite;
         private Email m_emailToReplyTo;
 
-        public FormTypeOrVoicemail(Contact contactToWriteTo, Email emailToWriteTo)
+        public FormTypeOrVoicemail(Contact contactToWriteTo, Email emailToReplyTo)
         {
             InitializeComponent();
             m_contactToWrite = contactToWriteTo;
-            m_emailToReplyTo = emailToWriteTo;
+            m_emailToReplyTo = emailToReplyTo;
             this.WindowState = System.Windows.WindowState.Maximized;
 
             this.Loaded += new RoutedEventHandler(FormTypeOrVoicemail_Loaded);

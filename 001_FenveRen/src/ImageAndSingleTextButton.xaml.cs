@@ -91,8 +91,8 @@ namespace FenveRen
               m_raiseSingleButtonDownEvent = true;
               m_mouseDownTimer.Start();
               m_buttonReadyForAnotherClickTimer.Start(); 
-              RoutedEventArgs newEventArgs1 = new RoutedEventArgs(MyButtonMouseDownThatRepeatsWhenHeldDownEvent);
-              RaiseEvent(newEventArgs1);
+              RoutedEventArgs newEventArgs = new RoutedEventArgs(MyButtonMouseDownThatRepeatsWhenHeldDownEvent);
+              RaiseEvent(newEventArgs);
               this.BeginStoryboard(m_clickAnim);
           }
       }
@@ -110,8 +110,8 @@ namespace FenveRen
             // stops itself.
             if (this.IsVisible)
             {
-                RoutedEventArgs newEventArgs1 = new RoutedEventArgs(MyButtonMouseDownThatRepeatsWhenHeldDownEvent);
-                RaiseEvent(newEventArgs1);
+                RoutedEventArgs newEventArgs = new RoutedEventArgs(MyButtonMouseDownThatRepeatsWhenHeldDownEvent);
+                RaiseEvent(newEventArgs);
                 this.BeginStoryboard(m_clickAnim);
             }
             else m_mouseDownTimer.Stop();
