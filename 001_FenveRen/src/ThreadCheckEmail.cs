@@ -9,7 +9,7 @@ namespace FenveRen
 {
     class ThreadCheckEmail
     {
-        private static Pop3MimeClient DemoClient = null;
+        private static Pop3MimeClient m_popClient = null;
 
         private static DateTime m_writeToLogTimeStamp = DateTime.Today;
 
@@ -495,10 +495,10 @@ namespace FenveRen
 
             Global.Log("EmailThread - DeleteAllEmailsOnServer - Now attempting to delete all emails on the POP server.", false);
 
-            Pop3.Pop3MimeClient pi = new Pop3.Pop3MimeClient();
+            Pop3.Pop3MimeClient popClient = new Pop3.Pop3MimeClient();
             try
             {
-                pi = new Pop3MimeClient("mail.vendor.example", Global.CurrentProgramSettings.MailPort, false, userEmailAddress, userPrivatePassword);
+                popClient = new Pop3MimeClient("mail.vendor.example", Global.CurrentProgramSettings.MailPort, false, userEmailAddress, userPrivatePassword);
             }
             catch(Exception pe1)
             {
@@ -508,7 +508,7 @@ namespace FenveRen
 
             try
             {
-                pi.Connect();
+                popClient.Connect();
             }
             catch (Exception pe2)
             {
@@ -518,18 +518,18 @@ namespace FenveRen
 
             List<EmailUid> allEmailsOnServer = null;
 
-            bool b_Message;
+            bool bResult;
 
             try
             {
-                b_Message = pi.GetUniqueEmailIdList(out allEmailsOnServer);
+                bResult = popClient.GetUniqueEmailIdList(out allEmailsOnServer);
             }
             catch(Exception e1)
             {
                 Global.Log("EmailThread: Error while getting the list of email Ids from the pop3 server, error = " + e1.Message, true);
                 try
                 {
-                    pi.Disconnect();
+                    popClient.Disconnect();
                 }
                 catch (Exception)
                 {
@@ -537,13 +537,13 @@ namespace FenveRen
                 return false;
             }
 
-            if (b_Message)
+            if (bResult)
             {
                 foreach (EmailUid emailUid in allEmailsOnServer)
                 {
                     try
                     {
-                        pi.DeleteEmail(emailUid.EmailId);
+                        popClient.DeleteEmail(emailUid.EmailId);
                     }
                     catch(Exception pe22)
                     {
@@ -554,7 +554,7 @@ namespace FenveRen
 
             try
             {
-                pi.Disconnect();
+                popClient.Disconnect();
             }
             catch (Exception e3)
             {
@@ -575,7 +575,7 @@ namespace FenveRen
 
                 Global.Log("ThreadCheckEmail - done waiting!", false);
 
-                DemoClient = new Pop3.Pop3MimeClient();
+                m_popClient = new Pop3.Pop3MimeClient();
                 RxMailMessage mailMessage = new RxMailMessage();
 
                 m_writeToLogTimeStamp = DateTime.Today;
@@ -804,23 +804,23 @@ namespace FenveRen
             bRestartRightAway = false;
             bool success = false;
 
-            if (DemoClient == null)
+            if (m_popClient == null)
             {
                 return false;
             }
 
-            if (DemoClient.isConnected())
+            if (m_popClient.isConnected())
             {
-                DemoClient.IsCollectRawEmail = true;
+                m_popClient.IsCollectRawEmail = true;
                 
                 //Get total emails and inbox size in bytes
                 int messageCount = 0;
                 int mailboxSize = 0;
-                bool b_Message;
+                bool bResult;
 
                 try
                 {
-                    b_Message = DemoClient.GetMailboxStats(out messageCount, out mailboxSize);
+                    bResult = m_popClient.GetMailboxStats(out messageCount, out mailboxSize);
                 }
                 catch (Exception e)
                 {
@@ -828,13 +828,13 @@ namespace FenveRen
                     return false;
                 }
 
-                if (b_Message)
+                if (bResult)
                 {
                     List<EmailUid> allEmailsOnServer = null;
                     
                     try
                     {
-                        b_Message = DemoClient.GetUniqueEmailIdList(out allEmailsOnServer);
+                        bResult = m_popClient.GetUniqueEmailIdList(out allEmailsOnServer);
                     }
                     catch (Exception e)
                     {
@@ -842,7 +842,7 @@ namespace FenveRen
                         return false;
                     }
 
-                    if (b_Message)
+                    if (bResult)
                     {
                         if (m_bWriteToLogFile)
                         {
@@ -867,17 +867,17 @@ namespace FenveRen
 
                             List<EmailUid> newUpdateBookmarkEmails = new List<EmailUid>();
                             List<EmailUid> newConfigurationUpdateEmails = new List<EmailUid>();
-                            List<string> lstrTemp = null;
+                            List<string> headerLines = null;
 
                             foreach (EmailUid emailUid in newEmails)
                             {
                                 bool b_ResponseFromPopCommand = false;
 
-                                b_ResponseFromPopCommand = DemoClient.GetHeadersCommand(emailUid.EmailId, ref lstrTemp);
+                                b_ResponseFromPopCommand = m_popClient.GetHeadersCommand(emailUid.EmailId, ref headerLines);
 
                                 if (b_ResponseFromPopCommand)
                                 {
-                                    foreach (string str in lstrTemp)
+                                    foreach (string str in headerLines)
                                     {
                                         if (str.Contains("Subject:"))
                                         {
@@ -906,7 +906,7 @@ namespace FenveRen
                                 foreach (EmailUid eu in newUpdateBookmarkEmails)
                                 {
                                     //remove this bookmark update
-                                    DemoClient.DeleteEmail(eu.EmailId);
+                                    m_popClient.DeleteEmail(eu.EmailId);
                                     newEmails.Remove(eu);
                                 }
                             }
@@ -919,7 +919,7 @@ namespace FenveRen
                                 foreach (EmailUid eu in newConfigurationUpdateEmails)
                                 {
                                     //remove this configuration update
-                                    DemoClient.DeleteEmail(eu.EmailId);
+                                    m_popClient.DeleteEmail(eu.EmailId);
                                     newEmails.Remove(eu);
                                 }
                             }
@@ -937,7 +937,7 @@ namespace FenveRen
 
                                     try
                                     {
-                                        messageSize = DemoClient.GetEmailSize(emailUid.EmailId);
+                                        messageSize = m_popClient.GetEmailSize(emailUid.EmailId);
                                     }
                                     catch(Exception e)
                                     {
@@ -953,12 +953,12 @@ namespace FenveRen
                                             Global.Log("Emailed received is too large! Size = " + messageSize + ". Max allowable is = " +
                                                 Global.CurrentProgramSettings.MaxSizeOfEmailsToDownloadBytes, false);
 
-                                            DemoClient.GetAttachments = false;
+                                            m_popClient.GetAttachments = false;
 
-                                            bool bgetEmailError = false;
+                                            bool bGotEmail = false;
                                             try
                                             {
-                                                bgetEmailError = DemoClient.GetEmail(emailUid.EmailId, ref mailMessage, ref b_retryTheCurrentUser);
+                                                bGotEmail = m_popClient.GetEmail(emailUid.EmailId, ref mailMessage, ref b_retryTheCurrentUser);
                                             }
                                             catch (Exception e)
                                             {
@@ -973,15 +973,15 @@ namespace FenveRen
                                                 bRestartRightAway = true;
                                             }
 
-                                            if (!bgetEmailError)
+                                            if (!bGotEmail)
                                             {
                                                 Global.Log("DemoClient had an error when trying to GetEmail index " + emailUid.Uid + (mailMessage.From != null ? " from " + mailMessage.From.Address : ""), true);
                                             }
 
                                             //Respond to the sender with a "too large email" message
-                                            Email downloaded229message = new Email(mailMessage, emailUid.Uid, ref checkEmailForThisUser, false);
+                                            Email tooLargeMessage = new Email(mailMessage, emailUid.Uid, ref checkEmailForThisUser, false);
 
-                                            string text229 = Emails.ReplaceFlagsWithProgramConstants("Thank you for your email to FLAG_USERNAME.\n\nFLAG_USERNAME is using the FenveRen Computer System to easily manage their computer. \n\rThe email you sent was too large. Currently FenveRen only accepts emails with total size up to 11 megabytes. If you are sending multiple items try sending each item in a separate message. If you have an image editor, you could also convert them to a smaller size and send them again. \n\rFor more information please visit http://www.vendor.example/support/",
+                                            string tooLargeReply = Emails.ReplaceFlagsWithProgramConstants("Thank you for your email to FLAG_USERNAME.\n\nFLAG_USERNAME is using the FenveRen Computer System to easily manage their computer. \n\rThe email you sent was too large. Currently FenveRen only accepts emails with total size up to 11 megabytes. If you are sending multiple items try sending each item in a separate message. If you have an image editor, you could also convert them to a smaller size and send them again. \n\rFor more information please visit http://www.vendor.example/support/",
                                                 null,
                                                 checkEmailForThisUser.FirstName,
                                                 checkEmailForThisUser.LastName,
@@ -991,17 +991,17 @@ namespace FenveRen
                                                 checkEmailForThisUser.GetPrivatePassword(),
                                                 checkEmailForThisUser.UserID);
 
-                                            text229 += "\n\rYour previous email was " + messageSize + " bytes!\n\r";
+                                            tooLargeReply += "\n\rYour previous email was " + messageSize + " bytes!\n\r";
 
-                                            //Append the previous message to this text229 with a return to sender separator
-                                            text229 += Email.FormatMessageAsForwardString(downloaded229message, checkEmailForThisUser.EmailAddress);
+                                            //Append the previous message to the reply with a return to sender separator
+                                            tooLargeReply += Email.FormatMessageAsForwardString(tooLargeMessage, checkEmailForThisUser.EmailAddress);
 
-                                            Global.Log("Sending an error email back to " + downloaded229message.EmailAddress, false);
+                                            Global.Log("Sending an error email back to " + tooLargeMessage.EmailAddress, false);
 
                                             EmailToSend se = new EmailToSend(false,
-                                                downloaded229message.Sender,
-                                                downloaded229message.EmailAddress,
-                                                text229,
+                                                tooLargeMessage.Sender,
+                                                tooLargeMessage.EmailAddress,
+                                                tooLargeReply,
                                                 Emails.ReplaceFlagsWithProgramConstants("Your email was too large!", null,
                                                 checkEmailForThisUser.FirstName,
                                                 checkEmailForThisUser.LastName,
@@ -1017,7 +1017,7 @@ namespace FenveRen
                                         }
                                         else
                                         {
-                                            DemoClient.GetAttachments = true;
+                                            m_popClient.GetAttachments = true;
 
                                             bool getEmailSucceeded = false;
                                             string getEmailFailureError = "";
@@ -1026,7 +1026,7 @@ namespace FenveRen
                                             {
                                                 Global.Log("EmailThread: Attempting to get email UID = " + emailUid.Uid, false);
 
-                                                getEmailSucceeded = DemoClient.GetEmail(emailUid.EmailId, ref mailMessage, ref b_retryTheCurrentUser);
+                                                getEmailSucceeded = m_popClient.GetEmail(emailUid.EmailId, ref mailMessage, ref b_retryTheCurrentUser);
                                                 if (b_retryTheCurrentUser)
                                                 {
                                                     //if we had to retry the current user, then inform the main thread to restart right away
@@ -1229,7 +1229,7 @@ namespace FenveRen
             //Log off POP account
             try
             {
-                DemoClient.Disconnect();
+                m_popClient.Disconnect();
             }
             catch (Exception e)
             {
@@ -1320,7 +1320,7 @@ namespace FenveRen
         private static bool ConnectToPop3Server()
         {
             //Connect to POP3 Email server
-            DemoClient = new Pop3.Pop3MimeClient("mail.vendor.example", Global.CurrentProgramSettings.MailPort, false,
+            m_popClient = new Pop3.Pop3MimeClient("mail.vendor.example", Global.CurrentProgramSettings.MailPort, false,
                 checkEmailForThisUser.EmailAddress,
                 checkEmailForThisUser.GetPrivatePassword());
 
@@ -1337,11 +1337,11 @@ namespace FenveRen
             }
 
             //Limit the read timeout so that a server that does not respond does not block this thread
-            DemoClient.ReadTimeout = 10000;
+            m_popClient.ReadTimeout = 10000;
 
             try
             {
-                DemoClient.Connect();
+                m_popClient.Connect();
             }
             catch (Exception e)
             {

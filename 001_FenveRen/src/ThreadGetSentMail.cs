@@ -16,7 +16,7 @@ namespace FenveRen
 	class ThreadGetSentMail
 	{
 		static Thread T;
-        static Pop3.Pop3MimeClient DemoClient = null;
+        static Pop3.Pop3MimeClient m_popClient = null;
         public static UserData checkEmailForThisUser;
 
         static bool m_bDownloadAllMessages;
@@ -48,8 +48,8 @@ namespace FenveRen
         {
             try
             {
-                DemoClient = new Pop3.Pop3MimeClient();
-                Pop3.RxMailMessage MeMail = new Pop3.RxMailMessage();
+                m_popClient = new Pop3.Pop3MimeClient();
+                Pop3.RxMailMessage mailMessage = new Pop3.RxMailMessage();
 
                 if (checkEmailForThisUser != null)
                 {
@@ -86,15 +86,15 @@ namespace FenveRen
         /// </summary>
         static bool DownloadSentMailFromServer()
         {
-            Pop3.RxMailMessage MeMail = new Pop3.RxMailMessage();
-            if (DemoClient == null)
+            Pop3.RxMailMessage mailMessage = new Pop3.RxMailMessage();
+            if (m_popClient == null)
             {
                 return false;
             }
             
-            if (DemoClient.isConnected())
+            if (m_popClient.isConnected())
             {
-                DemoClient.IsCollectRawEmail = true;
+                m_popClient.IsCollectRawEmail = true;
 
                 int count = 0;
 
@@ -104,7 +104,7 @@ namespace FenveRen
                 
                 try
                 {
-                    getMailboxStatsResults =  DemoClient.GetMailboxStats(out count, out size);
+                    getMailboxStatsResults =  m_popClient.GetMailboxStats(out count, out size);
                 }
                 catch (Exception ex)
                 {
@@ -119,7 +119,7 @@ namespace FenveRen
                     bool results = false;
                     try
                     {
-                        results = DemoClient.GetUniqueEmailIdList( out currentEmailsOnServer );
+                        results = m_popClient.GetUniqueEmailIdList( out currentEmailsOnServer );
                     }
                     catch (Exception ex)
                     {
@@ -137,13 +137,13 @@ namespace FenveRen
                         {
                             Global.SentMailLog("ThreadGetSentMail - DownloadSentMailFromServer - Attempting to download " + newEmailsOnServer.Count + " new email(s) from the total email count of " + currentEmailsOnServer.Count + " for " + checkEmailForThisUser.UserDirectoryPath + ".", false);
 
-                            bool getEmailFlag = false;
+                            bool reconnectNeeded = false;
                             foreach (Pop3.EmailUid tmpEmailUid in newEmailsOnServer)
                             {
                                 int tmpSize = 0;
                                 try
                                 {
-                                    tmpSize = DemoClient.GetEmailSize(tmpEmailUid.EmailId);
+                                    tmpSize = m_popClient.GetEmailSize(tmpEmailUid.EmailId);
                                 }
                                 catch (Exception ex)
                                 {
@@ -158,16 +158,16 @@ namespace FenveRen
                                 // offered again next run.
                                 if (tmpSize > 0)
                                 {
-                                    DemoClient.GetAttachments = true;
+                                    m_popClient.GetAttachments = true;
                                     bool result = false;
 
                                     try
                                     {
                                         Global.SentMailLog("ThreadGetSentMail - DownloadSentMailFromServer - Attempting to get email UID = " + tmpEmailUid.Uid, false);
-                                        // MeMail and getEmailFlag are reused across iterations. If
+                                        // mailMessage and reconnectNeeded are reused across iterations. If
                                         // GetEmail throws, result stays false and the message is
                                         // handled as a failed download.
-                                        result = DemoClient.GetEmail(tmpEmailUid.EmailId, ref MeMail, ref getEmailFlag);
+                                        result = m_popClient.GetEmail(tmpEmailUid.EmailId, ref mailMessage, ref reconnectNeeded);
                                     }
                                     catch (Exception ex)
                                     {
@@ -180,11 +180,11 @@ namespace FenveRen
                                     // forever.
                                     if (result == false)
                                     {
-                                        if (MeMail != null)
+                                        if (mailMessage != null)
                                         {
-                                            if (MeMail.From != null)
+                                            if (mailMessage.From != null)
                                             {
-                                                Global.SentMailLog("ThreadGetSentMail - DownloadSentMailFromServer - Error when trying to GetEmail from " + MeMail.From.Address, true);
+                                                Global.SentMailLog("ThreadGetSentMail - DownloadSentMailFromServer - Error when trying to GetEmail from " + mailMessage.From.Address, true);
                                             }
                                         }
                                         Global.SentMailLog("ThreadGetSentMail - DownloadSentMailFromServer - Adding Email Index " + tmpEmailUid.Uid + " to the problem email list.", false);
@@ -194,9 +194,9 @@ namespace FenveRen
                                         string body = "Error found while processing email index " + tmpEmailUid.Uid + " for email " + checkEmailForThisUser.EmailAddress + "\n\r";
 
                                         // could be null, so check for null.
-                                        if (MeMail != null)
+                                        if (mailMessage != null)
                                         {
-                                            body = body + "\n\rPartial original message:\n\r" + MeMail.MailStructure();
+                                            body = body + "\n\rPartial original message:\n\r" + mailMessage.MailStructure();
                                         }
                                         // The report is saved as an outgoing message, not sent
                                         // from this thread.
@@ -216,7 +216,7 @@ namespace FenveRen
                                             // If the Email cannot be built from the message, it is
                                             // reported and marked as a problem, the same as a
                                             // failed download.
-                                            myStoredEmailMessage = new Email(MeMail, tmpEmailUid.Uid, ref checkEmailForThisUser, true);
+                                            myStoredEmailMessage = new Email(mailMessage, tmpEmailUid.Uid, ref checkEmailForThisUser, true);
                                         }
                                         catch (Exception ex)
                                         {
@@ -225,7 +225,7 @@ namespace FenveRen
                                             string subject = "Error when creating Email object from RxMailMessage for " + checkEmailForThisUser.FullName + "'s Sent Mail!";
                                             string body = "Error found while processing email index " + tmpEmailUid.Uid + " for email " + checkEmailForThisUser.EmailAddress + "\n\r";
                                             body = body + "Error = " + ex.Message;
-                                            body = body + "\n\rOriginal message:\n\r" + MeMail.MailStructure();
+                                            body = body + "\n\rOriginal message:\n\r" + mailMessage.MailStructure();
                                             EmailToSend tmpEmail = new EmailToSend(false, "Incompatible Emails", "incompatibleemails@mail.example", body, subject, null, checkEmailForThisUser.UserDirectoryPath);
                                             tmpEmail.Save();
                                             // mark the ProblemEmailHash
@@ -331,7 +331,7 @@ namespace FenveRen
         {
             try
             {
-                DemoClient.Disconnect();
+                m_popClient.Disconnect();
             }
             catch (Exception ex)
             {
@@ -345,12 +345,12 @@ namespace FenveRen
         static bool ConnectToPop3Server()
         {
             // Replaces the client created in GetSentMail, so all later calls use this connection.
-            DemoClient = new Pop3.Pop3MimeClient("mail.example", Global.CurrentProgramSettings.MailPort, false, checkEmailForThisUser.SendCCEmailAddress, checkEmailForThisUser.GetPrivatePassword());
+            m_popClient = new Pop3.Pop3MimeClient("mail.example", Global.CurrentProgramSettings.MailPort, false, checkEmailForThisUser.SendCCEmailAddress, checkEmailForThisUser.GetPrivatePassword());
             Global.SentMailLog("ThreadGetSentMail - ConnectToPop3Server - Connecting to mail server: mail.example for " + checkEmailForThisUser.UserDirectoryPath, false);
-            DemoClient.ReadTimeout = 10000;
+            m_popClient.ReadTimeout = 10000;
             try
             {
-                DemoClient.Connect();
+                m_popClient.Connect();
             }
             catch ( Exception ex )
             {
