@@ -103,7 +103,7 @@ namespace FenveRen
         
         public static Email Deserialize(string filename)
         {
-            Email obj = null;
+            Email email = null;
             for (int tries = 1; tries <= 3; tries++)
             {
                 if (File.Exists(filename))
@@ -116,7 +116,7 @@ namespace FenveRen
                             XmlSerializer ser = new XmlSerializer(typeof(Email));
                             using (FileStream fs = new FileStream(filename, FileMode.Open, FileAccess.Read, FileShare.Read))
                             {
-                                obj = ((Email)ser.Deserialize(fs));
+                                email = ((Email)ser.Deserialize(fs));
                             }
                             break;
                         }
@@ -139,12 +139,12 @@ namespace FenveRen
                     Thread.Sleep(500);
                 }
             }
-            if (obj == null)
+            if (email == null)
             {
                 Global.Log("Thread " + Thread.CurrentThread.ManagedThreadId + " Email - Deserialize - file '" + filename + "' couldn't be found...throwing an exception!", true);
                 throw new Exception("Email file does not exist!");
             }
-            return obj;
+            return email;
         }
 
 
@@ -153,8 +153,8 @@ namespace FenveRen
             try
             {
                 String listID = msg.Headers.Get("list-id");
-                String maalingListType = msg.Headers.Get("mailing-list");
-                if (listID != null && listID != "" && maalingListType != null && maalingListType != "")
+                String mailingListType = msg.Headers.Get("mailing-list");
+                if (listID != null && listID != "" && mailingListType != null && mailingListType != "")
                 {
                     Sender = listID;
                     if (msg.Sender != null)
@@ -167,7 +167,7 @@ namespace FenveRen
                     }
                     else
                     {
-                        string listStr = maalingListType;
+                        string listStr = mailingListType;
                         int listIndex = listStr.IndexOf("list "); ;
                         if (listIndex > -1)
                         {
@@ -317,16 +317,16 @@ namespace FenveRen
                 if (rxMsg.AlternateViews[0].ContentType.CharSet != null)
                 {
                     Encoding encoder = Encoding.GetEncoding(rxMsg.AlternateViews[0].ContentType.CharSet);
-                    String t_body = Pop3.Pop3MimeClient.DecodeByteArryToString(bytes, encoder);
+                    String decodedBody = Pop3.Pop3MimeClient.DecodeByteArryToString(bytes, encoder);
                     if (rxMsg.AlternateViews[0].ContentType.MediaType.Equals("text/plain"))
                     {
-                        this.m_body += t_body;
-                        m_originalBody = t_body;
+                        this.m_body += decodedBody;
+                        m_originalBody = decodedBody;
                     }
                     else if (rxMsg.AlternateViews[0].ContentType.MediaType.Equals("text/html"))
                     {
-                        this.m_body += this.StripHTML(t_body);
-                        m_originalBody = t_body;
+                        this.m_body += this.StripHTML(decodedBody);
+                        m_originalBody = decodedBody;
                     }
                 }
                 else if (rxMsg.AlternateViews[0].ContentType.MediaType != null)
@@ -334,9 +334,9 @@ namespace FenveRen
                     if (rxMsg.AlternateViews[0].ContentType.MediaType.Equals("text/plain"))
                     {
                         Encoding encoder = Encoding.ASCII;
-                        String t_body = Pop3.Pop3MimeClient.DecodeByteArryToString(bytes, encoder);
-                        this.m_body += t_body;
-                        m_originalBody = t_body;
+                        String decodedBody = Pop3.Pop3MimeClient.DecodeByteArryToString(bytes, encoder);
+                        this.m_body += decodedBody;
+                        m_originalBody = decodedBody;
                     }
                 }
                 else
@@ -369,10 +369,10 @@ namespace FenveRen
             if (IsSentMessage)
             {
                 m_isSystemSentMessage = IsThisSentMessageFromFenveRen(Subject, RecipientEmails);
-                String[] fenverenTypes = rxMsg.Headers.GetValues("RespondingToMailUID");
-                if (fenverenTypes != null && fenverenTypes.Length > 0 && fenverenTypes[0] != null && fenverenTypes[0] != "")
+                String[] respondingToMailUIDs = rxMsg.Headers.GetValues("RespondingToMailUID");
+                if (respondingToMailUIDs != null && respondingToMailUIDs.Length > 0 && respondingToMailUIDs[0] != null && respondingToMailUIDs[0] != "")
                 {
-                    RespondingToEmailUID = fenverenTypes[0];
+                    RespondingToEmailUID = respondingToMailUIDs[0];
                 }
                 if (rxMsg.Attachments.Count > 0 && !m_isSystemSentMessage)
                 {
@@ -1542,8 +1542,8 @@ namespace FenveRen
                         return true;
                     }
                     //create a copy of the bitmap and inherit its attributes to remove issues with GDI, then save it to the file
-                    Bitmap t_bitmapTest = new Bitmap(bmp);
-                    t_bitmapTest.Save(outputFile, imgFormat);
+                    Bitmap bitmapCopy = new Bitmap(bmp);
+                    bitmapCopy.Save(outputFile, imgFormat);
                     return true;
                 }
                 catch (Exception e)
@@ -1895,10 +1895,9 @@ namespace FenveRen
 
         public bool Equals(Email other)
         {
-            Email email = other as Email;
-            if (email != null)
+            if (other != null)
             {
-                if (email.FileName == this.FileName) return true;
+                if (other.FileName == this.FileName) return true;
                 else return false;
             }
             else

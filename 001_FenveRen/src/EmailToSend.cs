@@ -108,7 +108,7 @@ namespace FenveRen
                 XmlSerializer ser = new XmlSerializer(typeof(EmailToSend));
                 using (System.IO.FileStream stream = new System.IO.FileStream(fullpath, System.IO.FileMode.Create))
                 {
-                    ser.Serialize((Stream)stream, this);
+                    ser.Serialize(stream, this);
                 }
             }
         }

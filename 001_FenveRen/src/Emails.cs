@@ -162,7 +162,7 @@ namespace FenveRen
         {
             for (int i = 0; i < email_body.Length; i++)
             {
-                int currentvalue = (int)email_body[i];
+                int currentvalue = email_body[i];
                 if ((currentvalue < 32 || currentvalue > 126))
                 {
                     email_body = email_body.Remove(i, 1);
@@ -302,14 +302,14 @@ namespace FenveRen
         /// Loops only when the user chooses to record again. Returns true only after the voicemail
         /// has been saved for sending. Returns false when nothing was recorded or the user cancels.
         /// </summary>
-        public static bool RecordVoiceMail(Contact m_contactToSendTo, Email emailToReplyTo)
+        public static bool RecordVoiceMail(Contact contactToSendTo, Email emailToReplyTo)
         {
             bool keepRecording = true;
             string soundPath = "";
             while (keepRecording)
             {
                 keepRecording = false;
-                DialogAudioPrompt di = new FenveRen.DialogAudioPrompt(m_contactToSendTo);
+                DialogAudioPrompt di = new FenveRen.DialogAudioPrompt(contactToSendTo);
                 di.ShowDialog();
 
                 if (di.ActuallyRecordedSomething)
@@ -319,15 +319,15 @@ namespace FenveRen
                     promptListen.ShowDialog();
                     if (promptListen.AnswerToPromptIsYes)
                     {
-                        DialogAudioPlayPrompt dap = new FenveRen.DialogAudioPlayPrompt(di.SoundFilePath, m_contactToSendTo);
+                        DialogAudioPlayPrompt dap = new FenveRen.DialogAudioPlayPrompt(di.SoundFilePath, contactToSendTo);
                         dap.ShowDialog();
                     }
-                    DialogPrompt promptSend = new DialogPrompt(new System.Windows.Media.Imaging.BitmapImage(new Uri("pack://application:,,,/Images/mailbox.png")), "Send this voicemail to " + m_contactToSendTo.Name + "?");
+                    DialogPrompt promptSend = new DialogPrompt(new System.Windows.Media.Imaging.BitmapImage(new Uri("pack://application:,,,/Images/mailbox.png")), "Send this voicemail to " + contactToSendTo.Name + "?");
                     promptSend.ShowDialog();
                     if (promptSend.AnswerToPromptIsYes)
                     {
-                        string toName = m_contactToSendTo.Name;
-                        string toEmail = m_contactToSendTo.Email;
+                        string toName = contactToSendTo.Name;
+                        string toEmail = contactToSendTo.Email;
 
                         // The first template has no FLAG_SENDER_EMAILADDRESS, so a null recipient
                         // is passed. The footer template does use it, so it receives toEmail.
@@ -349,7 +349,7 @@ namespace FenveRen
                     }
                     else
                     {
-                        DialogPrompt promptPlayAgain = new DialogPrompt(new System.Windows.Media.Imaging.BitmapImage(new Uri("pack://application:,,,/Images/questionmark.png")), "\nDo you want to record your message to " + m_contactToSendTo.Name + " again?");
+                        DialogPrompt promptPlayAgain = new DialogPrompt(new System.Windows.Media.Imaging.BitmapImage(new Uri("pack://application:,,,/Images/questionmark.png")), "\nDo you want to record your message to " + contactToSendTo.Name + " again?");
                         promptPlayAgain.ShowDialog();
                         if (promptPlayAgain.AnswerToPromptIsYes)
                         {
@@ -508,9 +508,9 @@ namespace FenveRen
             return messageBody;
         }
 
-        internal static bool IsFenveRenVoiceMail(Email E)
+        internal static bool IsFenveRenVoiceMail(Email email)
         {
-            if (URLContainsFenveRenEmailSuffix(E.EmailAddress) && E.Subject.Contains("You have a new voicemail message!"))
+            if (URLContainsFenveRenEmailSuffix(email.EmailAddress) && email.Subject.Contains("You have a new voicemail message!"))
                 return true;
             return false;
         }
