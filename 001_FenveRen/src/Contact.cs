@@ -227,10 +227,10 @@ namespace FenveRen
             {
                 if (name == "")
                 {
-                    int iLength = email.IndexOf("@");
-                    if (iLength > -1)
+                    int atIndex = email.IndexOf("@");
+                    if (atIndex > -1)
                     {
-                        name = email.Substring(0, iLength);
+                        name = email.Substring(0, atIndex);
                         this.Name = name;
                     }
                 }
@@ -614,7 +614,7 @@ namespace FenveRen
         {
             List<Email> listOfJunkEmail = new List<Email>();
 
-            int argCounter = 0;
+            int restoredCount = 0;
 
             bool moveJunkToReal = false;
 
@@ -633,9 +633,9 @@ namespace FenveRen
                 // nothing is moved.
                 string[] files = System.IO.Directory.GetFiles(@fullPath, name + "*.xml");
 
-                foreach (string browser in files)
+                foreach (string junkFile in files)
                 {
-                    listOfJunkEmail.Add(FenveRen.Email.Deserialize(browser));
+                    listOfJunkEmail.Add(FenveRen.Email.Deserialize(junkFile));
                 }
                 //add in actual emails from users too - guess if they are from this user based on the filename
 
@@ -646,11 +646,11 @@ namespace FenveRen
                     // For addresses with the FenveRen suffix the main folder is searched as well.
                     // Those files are already in place, so they are re-saved but never deleted,
                     // because only paths under the junk folder are queued for deletion.
-                    string[] files2 = System.IO.Directory.GetFiles(@fullPath, name + "*.xml");
+                    string[] inboxFiles = System.IO.Directory.GetFiles(@fullPath, name + "*.xml");
 
-                    foreach (string browser in files2)
+                    foreach (string inboxFile in inboxFiles)
                     {
-                        listOfJunkEmail.Add(FenveRen.Email.Deserialize(browser));
+                        listOfJunkEmail.Add(FenveRen.Email.Deserialize(inboxFile));
                     }
                 }
 
@@ -658,10 +658,8 @@ namespace FenveRen
                 
                 try
                 {
-                    foreach (Email e in listOfJunkEmail)
+                    foreach (Email curEmail in listOfJunkEmail)
                     {
-                        Email curEmail = e;           
-
                         if (curEmail.EmailAddress == newEmail)
                         {
                             DateTime emailDate = curEmail.Date;
@@ -683,8 +681,7 @@ namespace FenveRen
                                     // Path is changed before Save so the restored mail is written
                                     // into the main Emails folder.
                                     curEmail.Path = pathToMove;
-                                    Contact cont = restoreEmailFromThisContact;
-                                    curEmail.ContactImagePath = cont.RelativeImagePath;
+                                    curEmail.ContactImagePath = restoreEmailFromThisContact.RelativeImagePath;
                                     curEmail.UnknownSender = false;
 
                                     foreach (String curFile in curEmail.AttachmentFileNames)
@@ -728,7 +725,7 @@ namespace FenveRen
 
                                     curEmail.Save();
 
-                                    argCounter++;
+                                    restoredCount++;
 
 
                                     // Each restored mail may update the contact's name from its
@@ -774,7 +771,7 @@ namespace FenveRen
 
                 //refresh inboxes if theres new emails
 
-                if (argCounter > 0)
+                if (restoredCount > 0)
                 {
                     // Set only when at least one mail was restored, so the inbox is refreshed.
                     ThreadCheckEmail.NewEmailsFound = true;

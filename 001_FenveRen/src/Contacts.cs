@@ -167,7 +167,7 @@ namespace FenveRen
             return Global.ScreenWidth / 3d;
         }
 
-        public static Bitmap ScaleImageToResolutionIndependentContactThumbnail(Image I)
+        public static Bitmap ScaleImageToResolutionIndependentContactThumbnail(Image image)
         {
             double iWidthRatio, iHeightRatio;
 
@@ -181,8 +181,8 @@ namespace FenveRen
             // The larger of the two ratios is used, so the photo fits inside both limits and keeps
             // its aspect ratio. On a 1920x1080 screen the box is 640x360, and a 1280x480 photo
             // gives ratios 2 and 1.33. It is drawn at 640x240, 60 pixels from the top.
-            iWidthRatio = Convert.ToDouble(I.Width) / GetPhotoMaxWidth();
-            iHeightRatio = Convert.ToDouble(I.Height) / GetPhotoMaxHeight();
+            iWidthRatio = Convert.ToDouble(image.Width) / GetPhotoMaxWidth();
+            iHeightRatio = Convert.ToDouble(image.Height) / GetPhotoMaxHeight();
 
             double ratio = iWidthRatio;
             if (iHeightRatio > iWidthRatio)
@@ -196,7 +196,7 @@ namespace FenveRen
             graph.FillRectangle(Brushes.White, 0, 0, Convert.ToInt32(GetPhotoMaxWidth()), Convert.ToInt32(GetPhotoMaxHeight()));
 
             // A ratio below 1 enlarges photos that are smaller than the box.
-            Bitmap tmpBmp = new Bitmap(I, Convert.ToInt32(I.Width / ratio), Convert.ToInt32(I.Height / ratio));
+            Bitmap tmpBmp = new Bitmap(image, Convert.ToInt32(image.Width / ratio), Convert.ToInt32(image.Height / ratio));
             double xPos = (GetPhotoMaxWidth() - tmpBmp.Width) / 2;
             double yPos = (GetPhotoMaxHeight() - tmpBmp.Height) / 2;
             graph.DrawImage(tmpBmp, (float)xPos, (float)yPos);
@@ -233,8 +233,7 @@ namespace FenveRen
                 // we then need to check if the contact is on disk. If so we create a contact object from the xml file,
                 // otherwise we return null.
                 string contactPath = userDirectoryPath + "Contacts\\";
-                string file = filename;
-                string fullPath = contactPath + file;
+                string fullPath = contactPath + filename;
                 Global.Log("Contact - getContact - attempting to get the contact from their filename " + fullPath, false);
                 if(File.Exists(fullPath))
                 {
