@@ -204,11 +204,11 @@ namespace FenveRen
 
             // For a FenveRen voicemail this run is empty, and the message can only be heard through
             // the listen button added further down.
-            Run thre = new Run(displayMe);
+            Run bodyRun = new Run(displayMe);
 
             Paragraph para = new Paragraph();
             para.Inlines.Add(run);
-            para.Inlines.Add(thre);
+            para.Inlines.Add(bodyRun);
             para.Margin = new Thickness(0);
 
             //PREPEND THE VOICEMAIL AND IMAGES TO THE TOP RIGHT OF THE EMAILS CONTENT AS A BUTTON ONLY
@@ -677,12 +677,12 @@ namespace FenveRen
             ER.PageCount = GetNumberOfPages(ER.MessageBox, ER.Offset);
 
             //Pad the bottom in case the content is hidden under the footer
-            Paragraph para99 = new Paragraph();
+            Paragraph paddingPara = new Paragraph();
             // These blank lines let the last real lines be scrolled up past the footer that covers
             // the bottom of the box. They are added after PageCount is set, so paging ignores
             // them.
-            para99.Inlines.Add(new Run("\n\n\n\n\n\n\n\n\n\n\n\n\n\n\n\n\n\n\n\n\n\n\n\n\n\n\n\n\n\n\n\n\n\n\n\n\n\n\n\n\n\n\n\n\n\n\n\n\n\n\n\n"));
-            ER.MessageBox.Document.Blocks.Add(para99);
+            paddingPara.Inlines.Add(new Run("\n\n\n\n\n\n\n\n\n\n\n\n\n\n\n\n\n\n\n\n\n\n\n\n\n\n\n\n\n\n\n\n\n\n\n\n\n\n\n\n\n\n\n\n\n\n\n\n\n\n\n\n"));
+            ER.MessageBox.Document.Blocks.Add(paddingPara);
 
             ER.MessageBox.UpdateLayout();
 
@@ -693,10 +693,10 @@ namespace FenveRen
         /// <summary>
         /// Returns how many viewport heights, less offset, the content fills.
         /// </summary>
-        private static int GetNumberOfPages(RichTextBox T, int offset)
+        private static int GetNumberOfPages(RichTextBox textBox, int offset)
         {
-            double height = T.ViewportHeight - offset;
-            double extentHeight = T.ExtentHeight;
+            double height = textBox.ViewportHeight - offset;
+            double extentHeight = textBox.ExtentHeight;
             // Both are zero before the first layout pass or for an empty document. Returning 0
             // avoids a division by zero.
             if (extentHeight == 0 || height == 0)
@@ -711,15 +711,15 @@ namespace FenveRen
             }
         }
 
-        public static void SetTextboxHeightToMultipleOfIndividualLineHeight(RichTextBox T, double textSize, int offset)
+        public static void SetTextboxHeightToMultipleOfIndividualLineHeight(RichTextBox textBox, double textSize, int offset)
         {
             //Make the RTB Height be a multiple of the number of lines that can be displayed in the height 
-            double width = T.ViewportHeight;
-            double lines = width / textSize;
+            double viewportHeight = textBox.ViewportHeight;
+            double lines = viewportHeight / textSize;
             // Example: viewport 700 and text size 32 give 21.875 lines, floored to 21, so 672
             // minus offset.
-            T.Height = textSize * Math.Floor(lines) - offset;
-            Console.WriteLine("Textsize: " + textSize + " Oldheight: " + width + " Newheight: " + T.Height);
+            textBox.Height = textSize * Math.Floor(lines) - offset;
+            Console.WriteLine("Textsize: " + textSize + " Oldheight: " + viewportHeight + " Newheight: " + textBox.Height);
         }
 
         #region Controller Functions 
@@ -741,8 +741,8 @@ namespace FenveRen
             ER.CurrentPage--;
             // Each page is one box height less VerticalOffsetToSubtractFromTextbox. Example:
             // height 800, offset 50 and page 2 scroll to 1500.
-            double temp = (ER.MessageBox.ActualHeight - ER.VerticalOffsetToSubtractFromTextbox) * ER.CurrentPage;
-            ER.MessageBox.ScrollToVerticalOffset(temp);
+            double pageOffset = (ER.MessageBox.ActualHeight - ER.VerticalOffsetToSubtractFromTextbox) * ER.CurrentPage;
+            ER.MessageBox.ScrollToVerticalOffset(pageOffset);
         }
 
         public static void buttonNextEmail_MyButtonClicked(IEmailReader ER)
@@ -761,8 +761,8 @@ namespace FenveRen
             ER.CurrentPage++;
             // Uses the same page height as the previous-page step, so both directions land on the
             // same offsets.
-            double temp = (ER.MessageBox.ActualHeight - ER.VerticalOffsetToSubtractFromTextbox) * ER.CurrentPage;
-            ER.MessageBox.ScrollToVerticalOffset(temp);
+            double pageOffset = (ER.MessageBox.ActualHeight - ER.VerticalOffsetToSubtractFromTextbox) * ER.CurrentPage;
+            ER.MessageBox.ScrollToVerticalOffset(pageOffset);
         }
 
         public static void buttonAccept_MyButtonClicked(IEmailReader ER)
@@ -940,12 +940,12 @@ namespace FenveRen
             if (ER.View != null)
                 if (ER.View.CurrentItem != null)
                 {
-                    Email c = ER.View.CurrentItem as Email;
+                    Email email = ER.View.CurrentItem as Email;
                     // Read emails are queued rather than marked at once. Contains keeps only one
                     // entry per email.
-                    if (c.UnRead)
-                        if (!Global.EmailsForm.EmailListToMarkRead.Contains(c))
-                            Global.EmailsForm.EmailListToMarkRead.Add(c);
+                    if (email.UnRead)
+                        if (!Global.EmailsForm.EmailListToMarkRead.Contains(email))
+                            Global.EmailsForm.EmailListToMarkRead.Add(email);
                 }
         }
         #endregion
