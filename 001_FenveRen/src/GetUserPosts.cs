@@ -34,10 +34,10 @@ namespace FenveRen
             submitter.PostItems.Add("userEmail", emailAddress);
             submitter.PostItems.Add("getID", "");
             submitter.PostItems.Add("softwareTypeUsed", Global.CurrentProgramSettings.SoftwareTypeUsed);
-            string str = submitter.Post();
-            if (!str.StartsWith("Error."))
+            string response = submitter.Post();
+            if (!response.StartsWith("Error."))
             {
-                userID = Convert.ToInt64(str);
+                userID = Convert.ToInt64(response);
                 return true;
             }
             userID = 0L;
@@ -52,10 +52,10 @@ namespace FenveRen
             submitter.PostItems.Add("userEmail", emailAddress);
             submitter.PostItems.Add("getContactsAddedCounter", "");
             submitter.PostItems.Add("softwareTypeUsed", Global.CurrentProgramSettings.SoftwareTypeUsed);
-            string str = submitter.Post();
-            if (!str.StartsWith("Error."))
+            string response = submitter.Post();
+            if (!response.StartsWith("Error."))
             {
-                contactsCounter = Convert.ToUInt32(str);
+                contactsCounter = Convert.ToUInt32(response);
                 return true;
             }
             contactsCounter = 0;
@@ -70,10 +70,10 @@ namespace FenveRen
             submitter.PostItems.Add("userEmail", emailAddress);
             submitter.PostItems.Add("getCity", "");
             submitter.PostItems.Add("softwareTypeUsed", Global.CurrentProgramSettings.SoftwareTypeUsed);
-            string str = submitter.Post();
-            if (!str.StartsWith("Error."))
+            string response = submitter.Post();
+            if (!response.StartsWith("Error."))
             {
-                city = str;
+                city = response;
                 return true;
             }
             city = null;
@@ -88,10 +88,10 @@ namespace FenveRen
             submitter.PostItems.Add("userEmail", emailAddress);
             submitter.PostItems.Add("getPrivatePassword", "");
             submitter.PostItems.Add("softwareTypeUsed", Global.CurrentProgramSettings.SoftwareTypeUsed);
-            string str = submitter.Post();
-            if (!str.StartsWith("Error."))
+            string response = submitter.Post();
+            if (!response.StartsWith("Error."))
             {
-                privatePassword = str;
+                privatePassword = response;
                 return true;
             }
             privatePassword = null;
@@ -106,10 +106,10 @@ namespace FenveRen
             submitter.PostItems.Add("userEmail", emailAddress);
             submitter.PostItems.Add("getPublicPassword", "");
             submitter.PostItems.Add("softwareTypeUsed", Global.CurrentProgramSettings.SoftwareTypeUsed);
-            string str = submitter.Post();
-            if (!str.StartsWith("Error."))
+            string response = submitter.Post();
+            if (!response.StartsWith("Error."))
             {
-                sharedPassword = str;
+                sharedPassword = response;
                 return true;
             }
             sharedPassword = null;
@@ -124,10 +124,10 @@ namespace FenveRen
             submitter.PostItems.Add("userEmail", emailAddress);
             submitter.PostItems.Add("getUserBookmarksLastUpdated", "_");
             submitter.PostItems.Add("softwareTypeUsed", Global.CurrentProgramSettings.SoftwareTypeUsed);
-            string str = submitter.Post();
-            if (!str.StartsWith("Error."))
+            string response = submitter.Post();
+            if (!response.StartsWith("Error."))
             {
-                lastDateSynced = Tools.ConvertStringIntoDateTime(str);
+                lastDateSynced = Tools.ConvertStringIntoDateTime(response);
                 return true;
             }
             lastDateSynced = DateTime.MinValue;
@@ -142,10 +142,10 @@ namespace FenveRen
             submitter.PostItems.Add("userEmail", emailAddress);
             submitter.PostItems.Add("getUserBookmarks", "");
             submitter.PostItems.Add("softwareTypeUsed", Global.CurrentProgramSettings.SoftwareTypeUsed);
-            string str = submitter.Post();
-            if (!str.StartsWith("Error."))
+            string response = submitter.Post();
+            if (!response.StartsWith("Error."))
             {
-                userBookmarksFile = str;
+                userBookmarksFile = response;
                 return true;
             }
             userBookmarksFile = null;
@@ -160,10 +160,10 @@ namespace FenveRen
             submitter.PostItems.Add("userEmail", emailAddress);
             submitter.PostItems.Add("getUserSettingsLastUpdated", "");
             submitter.PostItems.Add("softwareTypeUsed", Global.CurrentProgramSettings.SoftwareTypeUsed);
-            string str = submitter.Post();
-            if (!str.StartsWith("Error."))
+            string response = submitter.Post();
+            if (!response.StartsWith("Error."))
             {
-                lastDateSynced = Tools.ConvertStringIntoDateTime(str);
+                lastDateSynced = Tools.ConvertStringIntoDateTime(response);
                 return true;
             }
             lastDateSynced = DateTime.MinValue;
@@ -178,10 +178,10 @@ namespace FenveRen
             submitter.PostItems.Add("userEmail", emailAddress);
             submitter.PostItems.Add("getUserSettings", "");
             submitter.PostItems.Add("softwareTypeUsed", Global.CurrentProgramSettings.SoftwareTypeUsed);
-            string str = submitter.Post();
-            if (!str.StartsWith("Error."))
+            string response = submitter.Post();
+            if (!response.StartsWith("Error."))
             {
-                userSettingsFile = str;
+                userSettingsFile = response;
                 return true;
             }
             userSettingsFile = null;
@@ -196,10 +196,10 @@ namespace FenveRen
             submitter.PostItems.Add("userEmail", emailAddress);
             submitter.PostItems.Add("getUserStateInfoLastUpdated", "");
             submitter.PostItems.Add("softwareTypeUsed", Global.CurrentProgramSettings.SoftwareTypeUsed);
-            string str = submitter.Post();
-            if (!str.StartsWith("Error."))
+            string response = submitter.Post();
+            if (!response.StartsWith("Error."))
             {
-                lastDateSynced = Tools.ConvertStringIntoDateTime(str);
+                lastDateSynced = Tools.ConvertStringIntoDateTime(response);
                 return true;
             }
             lastDateSynced = DateTime.MinValue;
@@ -214,10 +214,10 @@ namespace FenveRen
             submitter.PostItems.Add("userEmail", emailAddress);
             submitter.PostItems.Add("getUserStateInfo", "");
             submitter.PostItems.Add("softwareTypeUsed", Global.CurrentProgramSettings.SoftwareTypeUsed);
-            string str = submitter.Post();
-            if (!str.StartsWith("Error."))
+            string response = submitter.Post();
+            if (!response.StartsWith("Error."))
             {
-                userStateInfoFile = str;
+                userStateInfoFile = response;
                 return true;
             }
             userStateInfoFile = null;
@@ -231,10 +231,10 @@ namespace FenveRen
             submitter.Type = HttpPostSubmitter.PostTypeEnum.Post;
             submitter.PostItems.Add("userEmail", emailAddress);
             submitter.PostItems.Add("getUserValidationSentMail", "");
-            string str = submitter.Post();
-            if (!str.StartsWith("Error.") && (str != ""))
+            string response = submitter.Post();
+            if (!response.StartsWith("Error.") && (response != ""))
             {
-                userValidationSentMailFile = str;
+                userValidationSentMailFile = response;
                 return true;
             }
             userValidationSentMailFile = null;
@@ -260,16 +260,16 @@ namespace FenveRen
 
         public static bool getUserEmailFromDirectory(string userDirectory, out string userEmail)
         {
-            string str = userDirectory.Replace("Users\\", "").Trim();
-            str = str.Replace("\\", "");
+            string userDirectoryName = userDirectory.Replace("Users\\", "").Trim();
+            userDirectoryName = userDirectoryName.Replace("\\", "");
             HttpPostSubmitter submitter = new HttpPostSubmitter();
             submitter.Url = ProgramSettings.HTTP_GET_INFO_ON_USER_URL;
-            submitter.PostItems.Add("userDirectory", str);
+            submitter.PostItems.Add("userDirectory", userDirectoryName);
             submitter.Type = HttpPostSubmitter.PostTypeEnum.Post;
-            string str2 = submitter.Post();
-            if (!str2.StartsWith("Error."))
+            string response = submitter.Post();
+            if (!response.StartsWith("Error."))
             {
-                userEmail = str2;
+                userEmail = response;
                 return true;
             }
             userEmail = null;

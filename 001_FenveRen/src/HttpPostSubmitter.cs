@@ -189,8 +189,8 @@ namespace FenveRen
                         m_values.GetKey(count), m_values[count]);
                     count++;
                 }
-                string requestText = PostData(m_url, text.ToString(), null);
-                return requestText;
+                string responseText = PostData(m_url, text.ToString(), null);
+                return responseText;
             }
             else if (Type == PostTypeEnum.PostREST)
             {
@@ -202,8 +202,8 @@ namespace FenveRen
                     EncodeAndAddItemREST(ref text,
                         m_values.GetKey(i), m_values[i], "client");
                 }
-                string requestText = PostData(m_url, text.ToString(), null);
-                return requestText.StartsWith("Error.") ? requestText : "Success.";
+                string responseText = PostData(m_url, text.ToString(), null);
+                return responseText.StartsWith("Error.") ? responseText : "Success.";
             }
             else if (Type == PostTypeEnum.MultipartPost)
             {
@@ -212,8 +212,8 @@ namespace FenveRen
                 // match the one written into the payload.
                 m_mimePayload.Finish();
                 requestData = m_mimePayload.Data;
-                string requestText = PostData(m_url, null, requestData);
-                return requestText;
+                string responseText = PostData(m_url, null, requestData);
+                return responseText;
             }
             else
                 return "Error. Invalid post type";

@@ -58,15 +58,15 @@ namespace FenveRen
             try
             {
                XmlSerializer ser = new XmlSerializer(typeof(SerializedPosts));
-               SerializedPosts deserFiles;
+               SerializedPosts loaded;
                using (FileStream stream = new FileStream(filename, FileMode.Open, FileAccess.Read, FileShare.Read))
-                  deserFiles = (SerializedPosts)ser.Deserialize(stream);
-               URL = deserFiles.URL;
-               PostItems = deserFiles.PostItems;
+                  loaded = (SerializedPosts)ser.Deserialize(stream);
+               URL = loaded.URL;
+               PostItems = loaded.PostItems;
                m_filename = Path.GetFileName(filename);
-               UserEmail = deserFiles.UserEmail;
-               TimeOfUpdate = deserFiles.TimeOfUpdate;
-               PostType = deserFiles.PostType;
+               UserEmail = loaded.UserEmail;
+               TimeOfUpdate = loaded.TimeOfUpdate;
+               PostType = loaded.PostType;
 
                bSucceeded = true;
                Global.PostLog("SerializedPosts - Load - Successfully loaded " + filename, false, threadID);
@@ -158,22 +158,22 @@ namespace FenveRen
       //-------------------------------------------------------------------------
       public string Post()
       {
-         HttpPostSubmitter objPostSubmitter = new HttpPostSubmitter();
+         HttpPostSubmitter submitter = new HttpPostSubmitter();
 
-         objPostSubmitter.Url = URL;
-         objPostSubmitter.Type = m_postType;
+         submitter.Url = URL;
+         submitter.Type = m_postType;
          foreach (string key in PostItems.Keys)
          {
             string value = PostItems[key];
 
             //--If we have a valid file path, then proceed as such.
             if (File.Exists(value))
-               objPostSubmitter.AddFile(key, value);
+               submitter.AddFile(key, value);
             else
-               objPostSubmitter.AddValue(key, value);
+               submitter.AddValue(key, value);
          }
 
-         return objPostSubmitter.Post();
+         return submitter.Post();
       }
       //-------------------------------------------------------------------------
       public string URL
