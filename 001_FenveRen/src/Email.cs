@@ -1566,7 +1566,7 @@ namespace FenveRen
             return false;
         }
 
-        public static bool SaveFileIntoPhotos(String attachmentFilename, Image I, ImageFormat imgFormat, string userDirectoryPath)
+        public static bool SaveFileIntoPhotos(String attachmentFilename, Image image, ImageFormat imgFormat, string userDirectoryPath)
         {
             bool failure = false;
             Global.Log("EmailThread: Got an image. Processing into Photo directories.", false);
@@ -1577,7 +1577,7 @@ namespace FenveRen
             Size finalSizeBounds = new Size();
             finalSizeBounds.Width = (int)(Global.ScreenWidth - 201.0 - 161.0 - 40.0);
             finalSizeBounds.Height = (int)Global.ScreenHeight - 40;
-            Bitmap bitmap = new Bitmap(I);
+            Bitmap bitmap = new Bitmap(image);
             String originalFile = userDirectoryPath + "Photos\\Originals\\" + fileName;
             String savedOriginalFile = originalFile;
             
@@ -1610,13 +1610,13 @@ namespace FenveRen
             String optimizedFile = originalFile;
             try 
             {
-                if(I.Width * 2.5 < finalSizeBounds.Width && I.Height * 2.5 < finalSizeBounds.Height)
+                if(image.Width * 2.5 < finalSizeBounds.Width && image.Height * 2.5 < finalSizeBounds.Height)
                 {
-                    optimizedBitmap = new Bitmap(I, Convert.ToInt32(I.Width * 2.5), Convert.ToInt32(I.Height * 2.5));
+                    optimizedBitmap = new Bitmap(image, Convert.ToInt32(image.Width * 2.5), Convert.ToInt32(image.Height * 2.5));
                 }
                 else
                 {
-                    optimizedBitmap = ScaleImageToBitmap(finalSizeBounds, I);
+                    optimizedBitmap = ScaleImageToBitmap(finalSizeBounds, image);
                     optimizedBitmap = ScaleImageToBitmap(finalSizeBounds, optimizedBitmap);
                 }
                 if(SaveBitmap(optimizedBitmap, optimizedFile, imgFormat) == false)
@@ -1638,7 +1638,7 @@ namespace FenveRen
                 finalSizeBounds.Width = (int)Photos.GetThumbnailMaxWidth();
                 finalSizeBounds.Height = (int)Photos.GetThumbnailMaxHeight();
                 //must scale several times to remove artifacts
-                optimizedBitmap = ScaleImageToBitmap(finalSizeBounds, I);
+                optimizedBitmap = ScaleImageToBitmap(finalSizeBounds, image);
                 optimizedBitmap = ScaleImageToBitmap(finalSizeBounds, optimizedBitmap);
                 optimizedBitmap.Save(thumbnailFile, imgFormat);
             }
@@ -1687,27 +1687,27 @@ namespace FenveRen
             return true;
         }
 
-        private static Bitmap ScaleImageToBitmap(Size finalSizeBounds, Image I)
+        private static Bitmap ScaleImageToBitmap(Size finalSizeBounds, Image image)
         {
-            double widthFactor = ((double)finalSizeBounds.Width) / ((double)I.Width);
-            double heightFactor = ((double)finalSizeBounds.Height) / ((double)I.Height);
+            double widthFactor = (double)finalSizeBounds.Width / image.Width;
+            double heightFactor = (double)finalSizeBounds.Height / image.Height;
 
 
             Bitmap bitmap = null;
             try
             {
-                if (I.Width - finalSizeBounds.Width > I.Height - finalSizeBounds.Height)
+                if (image.Width - finalSizeBounds.Width > image.Height - finalSizeBounds.Height)
                 {
-                    bitmap = new Bitmap(I, finalSizeBounds.Width, (int)Math.Round(I.Height * widthFactor));
+                    bitmap = new Bitmap(image, finalSizeBounds.Width, (int)Math.Round(image.Height * widthFactor));
                 }
                 else
                 {
-                    bitmap = new Bitmap(I, (int)Math.Round(I.Width * heightFactor), finalSizeBounds.Height);
+                    bitmap = new Bitmap(image, (int)Math.Round(image.Width * heightFactor), finalSizeBounds.Height);
                 }
             }
             catch (Exception e)
             {
-                Global.Log("Email: ScaleImageToBitmap failed while trying to scale a bitmap from (" + I.Width.ToString() + "," + I.Height.ToString() + ") to (" + finalSizeBounds.Width + "," + finalSizeBounds.Height + ")", true);
+                Global.Log("Email: ScaleImageToBitmap failed while trying to scale a bitmap from (" + image.Width.ToString() + "," + image.Height.ToString() + ") to (" + finalSizeBounds.Width + "," + finalSizeBounds.Height + ")", true);
             }
 
             return bitmap;
