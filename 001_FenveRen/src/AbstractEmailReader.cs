@@ -861,7 +861,7 @@ namespace FenveRen
                     displayme = ce.Sender_FirstName + " wrote:\n\n" + Emails.StripOutEmailFooters(ce.FilteredBody, true);
             }
             else
-                displayme = ce.Sender_FirstName + " wrote:\n\n" + Emails.StripOutEmailFooters(ce.FilteredBody, true); ;
+                displayme = ce.Sender_FirstName + " wrote:\n\n" + Emails.StripOutEmailFooters(ce.FilteredBody, true);
 
             //TTS it out
             DialogSpeakText DSB = new DialogSpeakText(displayme, c, DialogSpeakText.ButtonLocation.Right);

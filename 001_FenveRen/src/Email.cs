@@ -168,7 +168,7 @@ namespace FenveRen
                     else
                     {
                         string listStr = mailingListType;
-                        int listIndex = listStr.IndexOf("list "); ;
+                        int listIndex = listStr.IndexOf("list ");
                         if (listIndex > -1)
                         {
                             listIndex += "list ".Length;

@@ -547,7 +547,7 @@ namespace FenveRen
           }
 
           DateTime waitingTime = DateTime.Now;
-          bool WaitAgainBecauseEmailBoxNotRead = false; ;
+          bool WaitAgainBecauseEmailBoxNotRead = false;
           while (!WaitAgainBecauseEmailBoxNotRead)
           {
             Thread.Sleep(5000);
@@ -630,7 +630,7 @@ namespace FenveRen
 
     private static void checkForNewFenveRenLauncherAndUpdateIt()
     {
-      string sourceLauncherFileName = ("Admin\\Updates\\FenveRenLauncher.exe");
+      string sourceLauncherFileName = "Admin\\Updates\\FenveRenLauncher.exe";
       if (File.Exists(sourceLauncherFileName))
       {
         try
